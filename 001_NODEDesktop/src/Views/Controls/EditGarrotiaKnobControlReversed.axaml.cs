@@ -1,0 +1,12 @@
+using Avalonia.Controls;
+
+namespace NODE.Desktop.Views.Controls;
+
+public partial class EditGarrotiaKnobControlReversed : UserControl
+{
+    public EditGarrotiaKnobControlReversed()
+    {
+        // Loads markup identical to EditGarrotiaKnobControl; its bindings also need a KnobViewModel.
+        this.InitializeComponent();
+    }
+}

@@ -1,0 +1,12 @@
+namespace NODE.Core.Enums;
+
+/// <summary>
+/// Numbered from 1, so the default value 0 is not a valid control type.
+/// </summary>
+public enum ControlType
+{
+    Knob = 1,
+    Button = 2,
+    Bypass = 3,
+    PresetBank = 4,
+}

@@ -1,0 +1,12 @@
+namespace NODE.Core.Enums
+{
+    /// <summary>
+    /// DAWs the program can target.
+    /// </summary>
+    public enum DAW
+    {
+        ABLETONLIVE,
+        CUBASE,
+        LOGICPRO
+    }
+}

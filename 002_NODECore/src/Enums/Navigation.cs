@@ -1,0 +1,13 @@
+namespace NODE.Core.Enums;
+
+/// <summary>
+/// Direction input; None is the default.
+/// </summary>
+public enum Navigation
+{
+    None,
+    Up,
+    Down,
+    Left,
+    Right
+}

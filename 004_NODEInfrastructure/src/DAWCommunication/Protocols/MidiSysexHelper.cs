@@ -1,0 +1,243 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using NODE.Core.Models.Cubase;
+using System.Globalization;
+using System.Text;
+using NODE.Infrastructure.Services;
+using NODE.Infrastructure.DAWCommunication.Protocols;
+
+namespace NODE.Infrastructure.DAWCommunication.Protocols;
+
+/// <summary>
+/// Frames are F0, then a command byte, then fields separated by 0x7C ('|'), then F7.
+/// </summary>
+public static class MidiSysexHelper
+{
+    public static (MidiSysexAddress address, object? parsedObject) ParseSysex(byte[] sysexMessage)
+    {
+        // Anything shorter than 3 bytes, or not framed by F0/F7, is ignored rather than rejected
+        // with an error.
+        if (sysexMessage.Length < 3 || sysexMessage[0] != 0xF0 || sysexMessage[sysexMessage.Length - 1] != 0xF7)
+        {
+            return (MidiSysexAddress.None, null);
+        }
+
+        // Strips F0 and F7, so dataMessage[0] is the command byte.
+        byte[] dataMessage = new byte[sysexMessage.Length - 2];
+        Array.Copy(sysexMessage, 1, dataMessage, 0, sysexMessage.Length - 2);
+
+        byte device_info = dataMessage[0];
+        switch (device_info)
+        {
+            case 0x10:
+                return ParseDeviceInfo(dataMessage);
+            case 0x11:
+                return ParseParameterProcessValue(dataMessage);
+            case 0x12:
+                return ParseParameterDisplayValue(dataMessage);
+            case 0x13:
+                return ParseParameterInfo(dataMessage);
+            case 0x14:
+                // The empty string instead of null is needed so the caller's null check does not
+                // drop this signal.
+                return (MidiSysexAddress.DevicInfoDone, "");
+            case 0x16:
+                return (MidiSysexAddress.NoDeviceSelected, "");
+            case 0x17:
+                return ParseTrackInfo(dataMessage);
+            default:
+                return (MidiSysexAddress.None, null);
+        }
+    }
+    private static (MidiSysexAddress, object) ParseDeviceInfo(byte[] message)
+    {
+        message = message.Skip(1).ToArray(); // Remove the first byte
+        List<byte[]> parts = SplitByteArray(message, 0x7C);
+
+        // Six fields are expected: name, version, vendor, format, index and device count. The last
+        // two are single raw bytes.
+        if (parts.Count != 6)
+        {
+            // Returns the raw bytes with address None, so the caller still receives a non-null
+            // object.
+            return (MidiSysexAddress.None, message); // Invalid message format
+        }
+        CubaseDeviceInfo result = new CubaseDeviceInfo
+        {
+            Name = Encoding.ASCII.GetString(parts[0]),
+            Version = Encoding.ASCII.GetString(parts[1]),
+            Vendor = Encoding.ASCII.GetString(parts[2]),
+            Format = Encoding.ASCII.GetString(parts[3]),
+            Index = (int)parts[4][0],
+            NumberOfDevicesOnCurrentTrack = (int)parts[5][0]
+        };
+        return (MidiSysexAddress.DeviceInfo, result);
+    }
+    private static (MidiSysexAddress, object) ParseTrackInfo(byte[] message)
+    {
+        message = message.Skip(1).ToArray(); // Remove the first byte
+        List<byte[]> parts = SplitByteArray(message, 0x7C);
+
+        if (parts.Count != 4)
+        {
+            return (MidiSysexAddress.None, message); // Invalid message format
+        }
+        string name = Encoding.ASCII.GetString(parts[0]);
+        byte trackIndex = parts[1][0];
+        byte numberOfTracks = parts[2][0];
+        byte numberOfPluginsOnTrack = parts[3][0];
+
+        CubaseTrackInfo result = new CubaseTrackInfo
+        {
+            Name = name,
+            Index = trackIndex,
+            NumberOfTracks = numberOfTracks,
+            NumberOfPluginsOnTrack = numberOfPluginsOnTrack
+        };
+        return (MidiSysexAddress.TrackInfo, result);
+    }
+    /// <summary>
+    /// The index and value fields are ASCII text, not raw bytes, and they are parsed with int.Parse
+    /// and invariant-culture float.Parse. A bad number throws, and the queue loop logs it.
+    /// </summary>
+    private static (MidiSysexAddress, object) ParseParameterProcessValue(byte[] message)
+    {
+        byte param_value_info = message[0];
+        message = message.Skip(1).ToArray(); // Remove the first byte
+        List<byte[]> parts = SplitByteArray(message, 0x7C);
+        if (parts.Count != 3)
+        {
+            return (MidiSysexAddress.None, BitConverter.ToString(message));
+        }
+        int index = int.Parse(Encoding.ASCII.GetString(parts[0]));
+        string name = Encoding.ASCII.GetString(parts[1]);
+        // Invariant culture makes "0.5" parse the same on every system locale.
+        float processValue = float.Parse(Encoding.ASCII.GetString(parts[2]), CultureInfo.InvariantCulture);
+
+        CubaseParameterInfo result = new CubaseParameterInfo
+        {
+            Index = index,
+            ParameterName = name,
+            ParameterProcessValue = processValue
+        };
+        return (MidiSysexAddress.ParameterProcessValue, result);
+    }
+    private static (MidiSysexAddress, object) ParseParameterDisplayValue(byte[] message)
+    {
+        byte param_value_info = message[0];
+        message = message.Skip(1).ToArray(); // Remove the first byte
+        List<byte[]> parts = SplitByteArray(message, 0x7C);
+        if (parts.Count != 3)
+        {
+            // Unlike the other parsers, this returns the real address with a null payload, which
+            // the queue loop then drops.
+            return (MidiSysexAddress.ParameterDisplayValue, null);
+        }
+        int index = int.Parse(Encoding.ASCII.GetString(parts[0]));
+        string name = Encoding.ASCII.GetString(parts[1]);
+        CubaseParameterInfo result = new CubaseParameterInfo
+        {
+            Index = index,
+            ParameterName = name,
+            ParameterDisplayValue = Encoding.ASCII.GetString(parts[2]),
+        };
+        return (MidiSysexAddress.ParameterDisplayValue, result);
+    }
+    private static (MidiSysexAddress, object) ParseParameterInfo(byte[] message)
+    {
+        byte param_value_info = message[0];
+        message = message.Skip(1).ToArray(); // Remove the first byte
+
+        List<byte[]> parts = SplitByteArray(message, 0x7C);
+        if (parts.Count != 4)
+        {
+            return (MidiSysexAddress.None, BitConverter.ToString(message));
+        }
+        int index = int.Parse(Encoding.ASCII.GetString(parts[0]));
+        string name = Encoding.ASCII.GetString(parts[1]);
+        float processValue = float.Parse(Encoding.ASCII.GetString(parts[2]), CultureInfo.InvariantCulture);
+        string displayValue = Encoding.ASCII.GetString(parts[3]);
+
+        CubaseParameterInfo result = new CubaseParameterInfo
+        {
+            Index = index,
+            ParameterName = name,
+            ParameterProcessValue = processValue,
+            ParameterDisplayValue = displayValue,
+        };
+        return (MidiSysexAddress.ParameterInfo, result);
+    }
+    public static byte[] GetNextDeviceSysex(byte steps)
+    {
+        return new byte[] { 0xF0, 0x20, steps, 0xF7 };
+    }
+    public static byte[] GetPreviousDeviceSysex(byte steps)
+    {
+        return new byte[] { 0xF0, 0x21, steps, 0xF7 };
+    }
+    public static byte[] GetUndoSysex()
+    {
+        return new byte[] { 0xF0, 0x1C, 0xF7 };
+    }
+    public static byte[] GetRedoSysex()
+    {
+        return new byte[] { 0xF0, 0x1D, 0xF7 };
+    }
+    public static byte[] GetConnectSysex()
+    {
+        return new byte[] { 0xF0, 0x25, 0xF7 };
+    }
+    public static byte[] GetBypassSysex(bool bypassOn)
+    {
+        // Byte 2 is 0x01 for on and 0x00 for off.
+        byte[] sysex = new byte[] { 0xF0, 0x24, 0x00, 0xF7 };
+        sysex[2] = bypassOn ? (byte)0x01 : (byte)0x00;
+        return sysex;
+    }
+    public static byte[] GetGetParametersSysex()
+    {
+        return new byte[] { 0xF0, 0x1A, 0xF7 };
+    }
+    public static byte[] GetNextTrackSysex(byte steps)
+    {
+        return new byte[] { 0xF0, 0x22, steps, 0xF7 };
+    }
+    public static byte[] GetPreviousTrackSysex(byte steps)
+    {
+        return new byte[] { 0xF0, 0x23, steps, 0xF7 };
+    }
+    public static byte[] GetGetPresetsSysex()
+    {
+        return new byte[] { 0xF0, 0x1B, 0xF7 };
+    }
+    /// <summary>
+    /// A separator at the very end adds no empty trailing part, but consecutive separators do
+    /// produce empty parts. For example, "a||b" gives three parts and "a|" gives one.
+    /// </summary>
+    private static List<byte[]> SplitByteArray(byte[] source, byte separator)
+    {
+        List<byte[]> parts = new List<byte[]>();
+        int startIndex = 0;
+
+        for (int i = 0; i < source.Length; i++)
+        {
+            if (source[i] == separator)
+            {
+                byte[] part = new byte[i - startIndex];
+                Array.Copy(source, startIndex, part, 0, part.Length);
+                parts.Add(part);
+                startIndex = i + 1;
+            }
+        }
+
+        if (startIndex < source.Length)
+        {
+            byte[] lastPart = new byte[source.Length - startIndex];
+            Array.Copy(source, startIndex, lastPart, 0, lastPart.Length);
+            parts.Add(lastPart);
+        }
+
+        return parts;
+    }
+}

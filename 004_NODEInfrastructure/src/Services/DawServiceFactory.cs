@@ -1,0 +1,26 @@
+using NODE.Core.Enums;
+using NODE.Core.Interfaces;
+
+namespace NODE.Infrastructure.Services
+{
+    /// <summary>
+    /// Picks the registered service whose GetDawEnum matches. Only Unknown and Cubase are mapped,
+    /// and any other DAW value yields null even if a matching service is registered.
+    /// </summary>
+    public class DawServiceFactory
+    {
+        private readonly IEnumerable<IDawService> _dawServices;
+
+        public DawServiceFactory(IEnumerable<IDawService> dawServices)
+        {
+            _dawServices = dawServices;
+        }
+
+        public IDawService? GetService(DAW daw) => daw switch
+        {
+            DAW.Unknown => _dawServices.FirstOrDefault(s => s.GetDawEnum() == DAW.Unknown),
+            DAW.Cubase => _dawServices.FirstOrDefault(s => s.GetDawEnum() == DAW.Cubase),
+            _ => null
+        };
+    }
+}
