@@ -14,6 +14,10 @@ namespace NODE.Data.CompiledModels
     {
         private static readonly bool _useOldBehavior31751 =
             System.AppContext.TryGetSwitch("Microsoft.EntityFrameworkCore.Issue31751", out var enabled31751) && enabled31751;
+        public NodeDbContextModel()
+        {
+        }
+
         static NodeDbContextModel()
         {
             var model = new NodeDbContextModel();

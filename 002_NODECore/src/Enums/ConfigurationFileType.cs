@@ -6,5 +6,6 @@ namespace NODE.Core.Enums;
 public enum ConfigurationFileType
 {
     AbletonLiveAPPC,
-    AbletonRemoteScriptsFile
+    AbletonRemoteScriptsFile,
+    InsufficientParameters,
 }

@@ -13,5 +13,6 @@ public enum ControlBehaviorType
     Disabled,
     Toggle,
     Momentary,
-    ABToggle
+    ABToggle,
+    Suspto,
 }

@@ -9,4 +9,8 @@ public enum ControlType
     Button = 2,
     Bypass = 3,
     PresetBank = 4,
+    Toggle = 5,
+    Trigger = 6,
+    TextInput = 7,
+    Hierarchy = 8,
 }

@@ -7,6 +7,7 @@ namespace NODE.Core.Enums
     {
         ABLETONLIVE,
         CUBASE,
-        LOGICPRO
+        LOGICPRO,
+        Unknown,
     }
 }

@@ -11,5 +11,7 @@ namespace NODE.Core.Enums
         RESTART = 3,
         DFU = 4,
         MESSAGE = 5,
+        REQUEST = 6,
+        RESPONSE = 7,
     }
 }

@@ -6,5 +6,7 @@ namespace NODE.Core.Enums;
 public enum InfoSelector
 {
     Top = 0,
-    Bottom
+    Bottom,
+    On,
+    Off,
 }

@@ -20,5 +20,9 @@ public enum PackageType
     /// <summary>
     /// 0xEF is the largest value and still fits in the single header byte.
     /// </summary>
-    DEVICE_INFO = 0xEF // = 239
+    DEVICE_INFO = 0xEF, // = 239
+    /// <summary>
+    /// Host to device: the LEDStates values, then the left and right InfoSelector states.
+    /// </summary>
+    LED_STATE = 0x16 // = 22
 }

@@ -7,6 +7,7 @@ namespace NODE.Core.Enums
     {
         RAW,
         AI,
-        USER
+        USER,
+        Local,
     }
 }

@@ -15,5 +15,14 @@ namespace NODE.Core.Enums
         FailedInCloud,
         FailedFetching,
         NotInCloud,
+        Synced,
+        CloudSynced,
+        UploadFailed,
+        StatusChangeFailed,
+        FullySynced,
+        InServer,
+        Uploading,
+        Parsing,
+        ParsingFailed,
     }
 }

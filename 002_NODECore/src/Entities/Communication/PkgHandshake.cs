@@ -4,11 +4,16 @@ using NODE.Core.Enums;
 namespace NODE.Core.Entities.Communication
 {
     /// <summary>
-    /// One-byte handshake packet carrying a HandshakeState.
+    /// Handshake packet carrying a HandshakeState; from the device it is followed by the firmware
+    /// version as three bytes, major, minor and patch.
     /// </summary>
     public class PkgHandshake : IPackage
     {
         public HandshakeState State { get; set; }
+
+        public byte Major { get; set; }
+        public byte Minor { get; set; }
+        public byte Patch { get; set; }
 
         /// <summary>
         /// To binary representation
@@ -29,10 +34,17 @@ namespace NODE.Core.Entities.Communication
             using var memoryStream = new MemoryStream(bytes);
             using var reader = new BinaryReader(memoryStream);
 
-            // Reads only the first byte and ignores the padding, so any payload of at least one
-            // byte parses.
+            // Reads the state byte and, when present, the three version bytes; the rest of the
+            // payload is padding, and a one-byte payload gives version 0.0.0.
             var state = (HandshakeState)reader.ReadByte();
-            return new PkgHandshake { State = state };
+            var handshake = new PkgHandshake { State = state };
+            if (bytes.Length >= 4)
+            {
+                handshake.Major = reader.ReadByte();
+                handshake.Minor = reader.ReadByte();
+                handshake.Patch = reader.ReadByte();
+            }
+            return handshake;
         }
     }
 }

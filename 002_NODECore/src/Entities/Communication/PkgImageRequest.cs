@@ -3,9 +3,14 @@ using NODE.Core.Enums;
 
 namespace NODE.Core.Entities.Communication
 {
+    /// <summary>
+    /// Image request packet: state byte, then the background image id as uint32 (little-endian).
+    /// </summary>
     public class PkgImageRequest : IPackage
     {
         public ImageRequestState State { get; set; }
+
+        public uint ImgId { get; set; }
 
         /// <summary>
         /// To binary representation
@@ -16,6 +21,7 @@ namespace NODE.Core.Entities.Communication
             using var memoryStream = new MemoryStream();
             using var writer = new BinaryWriter(memoryStream);
             writer.Write((byte)State);
+            writer.Write(ImgId);
             return memoryStream.ToArray();
         }
 
@@ -25,8 +31,9 @@ namespace NODE.Core.Entities.Communication
             using var reader = new BinaryReader(memoryStream);
 
             var state = (ImageRequestState)reader.ReadByte();
+            var imgId = reader.ReadUInt32();
 
-            return new PkgImageRequest { State = state };
+            return new PkgImageRequest { State = state, ImgId = imgId };
         }
     }
 }

@@ -148,6 +148,9 @@ namespace NODE.Core.Entities.Communication
                 case PackageType.EVENTS:
                     payload = PkgEvents.FromBytes(data.Skip(1).Take(payloadSize).ToArray());
                     break;
+                case PackageType.DEVICE_INFO:
+                    payload = PkgDeviceInfo.FromBytes(data.Skip(1).Take(payloadSize).ToArray());
+                    break;
                 default:
                     // Unparsed types come back as byte[], not List<byte>, so a parsed frame cannot
                     // be fed straight back to ToBytes.

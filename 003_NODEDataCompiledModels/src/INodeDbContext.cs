@@ -1,0 +1,8 @@
+namespace NODE.Data;
+
+/// <summary>
+/// Marker for the node database context, registered in the service collection.
+/// </summary>
+public interface INodeDbContext
+{
+}
