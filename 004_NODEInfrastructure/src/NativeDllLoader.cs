@@ -33,7 +33,7 @@ public static class NativeDllLoader
 
             if (string.Equals(name, LIBUSB_NAME, StringComparison.OrdinalIgnoreCase))
             {
-                var libFileName = RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? "libusb-1.0.0.dll" : "libusb-1.0.0.dylib";
+                var libFileName = RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? "libusb-1.0.0.dll" : RuntimeInformation.IsOSPlatform(OSPlatform.Linux) ? "libusb-1.0.so.0" : "libusb-1.0.0.dylib";
                 var path = Path.Combine(exeDir, libFileName);
 
                 // A missing file throws instead of returning zero, so the runtime does not go on
@@ -47,7 +47,7 @@ public static class NativeDllLoader
             }
             else if (string.Equals(name, RTMIDI_NAME, StringComparison.OrdinalIgnoreCase))
             {
-                var libFileName = RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? "rtmidi.dll" : "librtmidi.dylib";
+                var libFileName = RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? "rtmidi.dll" : RuntimeInformation.IsOSPlatform(OSPlatform.Linux) ? "librtmidi.so" : "librtmidi.dylib";
                 var path = Path.Combine(exeDir, libFileName);
 
                 if (!File.Exists(path))

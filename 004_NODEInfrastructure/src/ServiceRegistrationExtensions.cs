@@ -30,8 +30,8 @@ public static class ServiceRegistrationExtensions
                                                     ServiceLifetime.Singleton);
         services.AddDbContextFactory<ScannerDbContext>(options => options.UseSqlite(scannerDatabasePath),
                                                        ServiceLifetime.Singleton);
-        // Resolves NodeDbContext directly rather than through the factory; if no context is
-        // registered apart from the factory this yields null.
+        // Resolves NodeDbContext directly rather than through the factory; AddDbContextFactory
+        // registers the context itself as well.
         services.AddScoped<INodeDbContext>(provider => provider.GetService<NodeDbContext>());
         services.AddScoped<ISqliteNodeDatabaseService, SqliteNodeDatabaseService>();
         services.AddScoped<IScannerDatabaseService, ScannerDatabaseService>();
@@ -47,7 +47,7 @@ public static class ServiceRegistrationExtensions
         services.AddHttpClient<IWebImageService, WebImageService>(client          => { client.BaseAddress = new Uri(webAPIBaseUrl); }) ;
 
         // Add Services
-        services.AddSingleton<ILoggerService, LoggerService>(ILoggerService => new LoggerService(AppDataHelper.GetLogFile(), enableDebugLogging: false));
+        services.AddSingleton<ILoggerService, LoggerService>(ILoggerService => new LoggerService(AppDataHelper.GetLogFile(), isDebugMode: false));
         services.AddSingleton<MainLoopService>();
         services.AddSingleton<IFileSystemHelper, FileSystemHelper>();
         services.AddSingleton<ISettingsService, SettingsService>();

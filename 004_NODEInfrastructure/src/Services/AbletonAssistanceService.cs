@@ -358,7 +358,7 @@ namespace NODE.Infrastructure.Services
                         }
                     }
                 }
-				else if (format == NODE.Core.Enums.PluginFormat.AudioUnit)
+				else if (format == NODE.Core.Enums.PluginFormat.AU)
                {
                     // the device_id is not the same as the 'unique_id'
                     // we need to find it first from ableton live database
@@ -432,7 +432,7 @@ namespace NODE.Infrastructure.Services
                 case NODE.Core.Enums.PluginFormat.VST3:
                     pluginTypeSubfolder = "VST3";
                     break;
-                case NODE.Core.Enums.PluginFormat.AudioUnit:
+                case NODE.Core.Enums.PluginFormat.AU:
                     pluginTypeSubfolder = "Audio Unit";
                     break;
                 default:
@@ -451,8 +451,8 @@ namespace NODE.Infrastructure.Services
 
 		public ConfigurationFileResult CreateAPPCFile(string name, string vendor, string version, PluginFormat format, PluginType type, List<Parameter> parameters, string identifier, string appVersion, string appcFilePath)
 		{
-			// Only used for log messages here; any format other than AudioUnit is labelled VST3.
-			string pluginTypeSubfolder = format == PluginFormat.AudioUnit ? "Audio Unit" : "VST3";
+			// Only used for log messages here; any format other than AU is labelled VST3.
+			string pluginTypeSubfolder = format == PluginFormat.AU ? "Audio Unit" : "VST3";
 			AbletonPluginConfiguration configFile = new AbletonPluginConfiguration()
 			{
 				DeviceId = GenerateDeviceId(format, type, identifier),
@@ -528,10 +528,10 @@ namespace NODE.Infrastructure.Services
 
 		private string GenerateDeviceId(PluginFormat format, PluginType type, string identifier)
 		{
-			// With AudioUnit, Effect and identifier "abc" this gives "device:au:audiofx:abc";
+			// With AU, Effect and identifier "abc" this gives "device:au:audiofx:abc";
 			// every non-Effect type becomes "instr".
 			string deviceId = "device:";
-			deviceId += (format == PluginFormat.AudioUnit) ? "au:" : "vst3:";
+			deviceId += (format == PluginFormat.AU) ? "au:" : "vst3:";
 			deviceId += (type == PluginType.Effect) ? "audiofx:" : "instr:";
 			deviceId += identifier;
 

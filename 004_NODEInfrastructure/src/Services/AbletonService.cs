@@ -16,7 +16,7 @@ namespace NODE.Infrastructure.Services
         private int currentTrackIndex;
 
         public event Func<FeedbackMessage, Task>? FeedbackParsed;
-        public event EventHandler<(string title, string message)>? ErrorMessageHandler;
+        public event EventHandler<(string errorHeader, string errorMessage)>? ErrorMessageHandler;
         public event EventHandler? ActivityFromDaw;
 
         private readonly string _loggerPrefix = "ABLETON";
@@ -79,8 +79,8 @@ namespace NODE.Infrastructure.Services
 
 
         /// <summary>
-        /// Keeps exactly one MidiRemoteScript configuration record in step with the bundled script
-        /// version. The status is set to NotInstalled when the record is first created, when the
+        /// Keeps exactly one AbletonRemoteScriptsFile configuration record in step with the bundled script
+        /// version. The status is set to Pending when the record is first created, when the
         /// file is missing, or when the recorded version differs from the source version.
         /// </summary>
         public void SetupRemoteScript()
@@ -91,7 +91,7 @@ namespace NODE.Infrastructure.Services
             //NOW look for the installed Garrotia script
             //Check for Configuration File object
 
-            List<ConfigurationFile> configFiles = _nodeDatabaseService.GetConfigurationFilesByType(ConfigurationFileType.MidiRemoteScript);
+            List<ConfigurationFile> configFiles = _nodeDatabaseService.GetConfigurationFilesByType(ConfigurationFileType.AbletonRemoteScriptsFile);
             if (configFiles.Count == 0)
             {
                 //Create it
@@ -103,8 +103,8 @@ namespace NODE.Infrastructure.Services
 
                 ConfigurationFile configFile = new ConfigurationFile
                 {
-                    Type = ConfigurationFileType.MidiRemoteScript,
-                    Status = ConfigurationFileStatus.NotInstalled,
+                    Type = ConfigurationFileType.AbletonRemoteScriptsFile,
+                    Status = ConfigurationFileStatus.Pending,
                     Path = Path.Combine(abletonMidiScriptsFolderPath, "Garrotia", "__init__.py"),
                     Version = versionString
                 };
@@ -118,7 +118,7 @@ namespace NODE.Infrastructure.Services
                 if (configFile != null)
                 {
                     bool fileMissing = false;
-                    //If it exist compare version of file, if different - update version and set status to NotInstalled
+                    //If it exist compare version of file, if different - update version and set status to Pending
                     if (File.Exists(configFile.Path))
                     {
                         if (configFile.Version != versionString)
@@ -136,7 +136,7 @@ namespace NODE.Infrastructure.Services
                     if (fileMissing)
                     {
                         configFile.Version = versionString;
-                        configFile.Status = ConfigurationFileStatus.NotInstalled;
+                        configFile.Status = ConfigurationFileStatus.Pending;
 
                         _nodeDatabaseService.UpdateConfigurationFile(configFile);
                     }
@@ -160,7 +160,7 @@ namespace NODE.Infrastructure.Services
             }
         }
 
-        public List<(string title, string message)> GetWaitingErrorMessages()
+        public List<(string errorHeader, string errorMessage)> GetWaitingErrorMessages()
         {
             // The list is copied before it is cleared so the caller keeps the messages. A second
             // call then returns an empty list until a new error arrives.
@@ -196,11 +196,11 @@ namespace NODE.Infrastructure.Services
                     }
                     else if (deviceInfo.format == "AU")
                     {
-                        pluginFormat = PluginFormat.AUv3;
+                        pluginFormat = PluginFormat.AU;
                     }
                     else
                     {
-                        pluginFormat = PluginFormat.Internal;
+                        pluginFormat = PluginFormat.ABLETON_INTERNAL;
                         vendorType = "Ableton";
                     }
                     // The track index comes from the latest Track_info message, so device info
@@ -218,7 +218,7 @@ namespace NODE.Infrastructure.Services
                     };
                     return new FeedbackMessage
                     {
-                        Type = FeedbackType.DeviceCreated,
+                        Type = FeedbackType.PluginInfo,
                         Data = deviceInfoObject
                     };
                 case OSCAddress.Parameter_info:
@@ -236,7 +236,7 @@ namespace NODE.Infrastructure.Services
                     };
                     return new FeedbackMessage
                     {
-                        Type = FeedbackType.ControlChanged,
+                        Type = FeedbackType.ParameterInfo,
                         Data = parameterInfoObject
                     };
                 case OSCAddress.Parameter_info_simple:
@@ -251,7 +251,7 @@ namespace NODE.Infrastructure.Services
                     };
                     return new FeedbackMessage
                     {
-                        Type = FeedbackType.ControlChangedSimple,
+                        Type = FeedbackType.ParameterUpdate,
                         Data = parameterInfoSimpleObject
                     };
                 // Both completion addresses map to the same feedback type.
@@ -259,12 +259,12 @@ namespace NODE.Infrastructure.Services
                 case OSCAddress.Send_parameters_done:
                     return new FeedbackMessage
                     {
-                        Type = FeedbackType.DeviceParsingFinished
+                        Type = FeedbackType.PluginInfoDone
                     };
                 case OSCAddress.No_device:
                     return new FeedbackMessage
                     {
-                        Type = FeedbackType.NoDeviceFound
+                        Type = FeedbackType.NoPluginSelected
                     };
                 case OSCAddress.Track_info:
                     AbletonTrackInfo trackInfo = (AbletonTrackInfo)parsedObject;
@@ -280,14 +280,14 @@ namespace NODE.Infrastructure.Services
                     currentTrackIndex = trackInfo.index;
                     return new FeedbackMessage
                     {
-                        Type = FeedbackType.TrackSelected,
+                        Type = FeedbackType.TrackInfo,
                         Data = trackInfoObject
                     };
                 case OSCAddress.Disconnect:
                     _isConnected = false;
                     return new FeedbackMessage
                     {
-                        Type = FeedbackType.LinkingFinished
+                        Type = FeedbackType.DawDisconnected
                     };
                 case OSCAddress.Undo_redo_state:
                     AbletonUndoRedoState undoRedoState = (AbletonUndoRedoState)parsedObject;
@@ -298,7 +298,7 @@ namespace NODE.Infrastructure.Services
                     };
                     return new FeedbackMessage
                     {
-                        Type = FeedbackType.UndoRedoStateChanged,
+                        Type = FeedbackType.UndoRedoState,
                         Data = undoRedoStateObject
                     };
                 case OSCAddress.Preset_info:
@@ -310,7 +310,7 @@ namespace NODE.Infrastructure.Services
                     };
                     return new FeedbackMessage
                     {
-                        Type = FeedbackType.PresetSelected,
+                        Type = FeedbackType.PresetInfo,
                         Data = presetInfoObject
                     };
                 // Solo, Invalid and any unknown address are all returned as parsing errors, with
@@ -320,7 +320,7 @@ namespace NODE.Infrastructure.Services
                 default:
                     return new FeedbackMessage
                     {
-                        Type = FeedbackType.ParsingError,
+                        Type = FeedbackType.Other,
                         Data = parsedObject
                     };
             }
@@ -371,7 +371,7 @@ namespace NODE.Infrastructure.Services
                 parameterId = parameterMapping.Parameter.Index - GetParameterIdOffset(profile, plugin, parameterMapping.Parameter.Index);
             }
 
-            if (plugin.Format == PluginFormat.Internal)
+            if (plugin.Format == PluginFormat.ABLETON_INTERNAL)
             {
                 _logger.LogDebug($"ABLETON INTERNAL: {parameterMapping.Parameter.Name}, index: {parameterId}, value: {parameterMapping.DeviceValue.CurrentValue}", _loggerPrefix);
             }
@@ -391,6 +391,30 @@ namespace NODE.Infrastructure.Services
                 value = parameterMapping.DeviceValue.CurrentValue
             };
             await _oscCommunication.SendMessage(OSCAddress.Parameter_info_simple, parameterInfo);
+        }
+
+        /// <summary>
+        /// alternateDawId is the id Ableton itself gave the parameter, so it is sent unchanged.
+        /// </summary>
+        public async Task SendParameterChangeAsync(Profile profile, Plugin plugin, IParameterMapping parameterMapping, int alternateDawId)
+        {
+            var parameterInfo = new AbletonParameterInfoSimple
+            {
+                id = alternateDawId,
+                name = parameterMapping.Parameter.Name,
+                value = parameterMapping.DeviceValue.CurrentValue
+            };
+            await _oscCommunication.SendMessage(OSCAddress.Parameter_info_simple, parameterInfo);
+        }
+
+        /// <summary>
+        /// Tells the remote script the link is closing; the link counts as down until Ableton
+        /// sends again.
+        /// </summary>
+        public async Task DisconnectAsync()
+        {
+            await _oscCommunication.SendMessage(OSCAddress.Disconnect, null);
+            _isConnected = false;
         }
 
         public async Task SendGetParametersAsync()
@@ -428,6 +452,17 @@ namespace NODE.Infrastructure.Services
             await _oscCommunication.SendMessage(OSCAddress.Parameter_info_simple, parameterInfo);
         }
 
+        public async Task SendBypassMessageAsync(IParameterMapping bypassParameterMapping, int alternateDawId)
+        {
+            var parameterInfo = new AbletonParameterInfoSimple
+            {
+                id = alternateDawId,
+                name = bypassParameterMapping.Parameter.Name,
+                value = bypassParameterMapping.DeviceValue.GetBooleanValue() ? 1 : 0
+            };
+            await _oscCommunication.SendMessage(OSCAddress.Parameter_info_simple, parameterInfo);
+        }
+
         public async Task NextDevice(int steps)
         {
             await _oscCommunication.SendMessage(OSCAddress.Next_device, steps);
@@ -440,7 +475,7 @@ namespace NODE.Infrastructure.Services
 
         public DAW GetDawEnum()
         {
-            return DAW.Ableton;
+            return DAW.ABLETONLIVE;
         }
 
         /// <summary>
@@ -451,7 +486,7 @@ namespace NODE.Infrastructure.Services
         /// </summary>
         public int GetParameterIdOffset(Profile profile, Plugin plugin, int parameterIndex)
         {
-            if (plugin.Format == PluginFormat.Internal)
+            if (plugin.Format == PluginFormat.ABLETON_INTERNAL)
             {
                 return 0;
             }
@@ -503,7 +538,7 @@ namespace NODE.Infrastructure.Services
             if (parameterMapping.Parameter.Name == "Device On")
             {
                 parameterMapping.DeviceIndex = -1;
-                parameterMapping.ControlType = ControlType.ButtonToggle;
+                parameterMapping.ControlType = ControlType.Toggle;
             }
         }
 

@@ -73,7 +73,7 @@ namespace NODE.Infrastructure.Services
         public async Task StartCloudSyncLoop()
         {
             var settings = _settingsService.LoadPreferences();
-            // Images parked for retry are returned to NotSynced before any loop runs, so the first
+            // Images parked for retry are returned to NotChecked before any loop runs, so the first
             // pass of SyncUncheckedPlugins uploads them.
             await ResetStateOfTryAgainOnRestart();
 
@@ -97,13 +97,13 @@ namespace NODE.Infrastructure.Services
 
         public async Task SyncUncheckedPlugins(CancellationToken cancellationToken)
         {
-            // Plugins that failed to upload in an earlier run are reset to NotSynced once at start
+            // Plugins that failed to upload in an earlier run are reset to NotChecked once at start
             // so this loop retries them.
             var failedUploadPlugins = await _profilesDatabaseService.GetPluginsWithSyncStatus(SyncStatus.FailedUpload);
 
             foreach (var plugin in failedUploadPlugins)
             {
-                plugin.SyncStatus = SyncStatus.NotSynced;
+                plugin.SyncStatus = SyncStatus.NotChecked;
                 await _profilesDatabaseService.UpdatePluginAsync(plugin);
             }
 
@@ -119,7 +119,7 @@ namespace NODE.Infrastructure.Services
                         continue;
                     }
 
-                    var unsyncedPluginsCount = await _profilesDatabaseService.GetPluginsWithSyncStatusCount(SyncStatus.NotSynced);
+                    var unsyncedPluginsCount = await _profilesDatabaseService.GetPluginsWithSyncStatusCount(SyncStatus.NotChecked);
                     var page = 0;
 
                     // The count is read once per pass; plugins whose status changes during the
@@ -134,7 +134,7 @@ namespace NODE.Infrastructure.Services
 
                         try
                         {
-                            var batch = await _profilesDatabaseService.GetPluginsWithSyncStatusWithPagination(SyncStatus.NotSynced, page, 10);
+                            var batch = await _profilesDatabaseService.GetPluginsWithSyncStatusWithPagination(SyncStatus.NotChecked, page, 10);
 
                             var pluginIdsInBatch = batch.Select(p => p.Id).ToList();
                             var existingPluginSyncStatuses = await _profilesDatabaseService.GetPluginSyncStatusesWithGuidsByPluginIds(pluginIdsInBatch); 
@@ -146,7 +146,7 @@ namespace NODE.Infrastructure.Services
                                 var plugin = batch.Where(p => p.Id == pluginSyncStatus.PluginId).FirstOrDefault();
                                 if (plugin != null)
                                 {
-                                    plugin.SyncStatus = SyncStatus.IsSynced;
+                                    plugin.SyncStatus = SyncStatus.Checked;
                                     await _profilesDatabaseService.UpdatePluginAsync(plugin);
                                     // Plugins that already have a sync status are marked synced
                                     // and dropped from the batch, so they are not sent to the
@@ -280,7 +280,7 @@ namespace NODE.Infrastructure.Services
                                     catch (Exception ex)
                                     {
                                         _logger.LogError("Error syncing metadata for plugin: " + plugin.Name + " - " + ex.Message, _loggerPrefix);
-                                        localPluginSyncStatus.Status = SyncStatusEnum.ParseError;
+                                        localPluginSyncStatus.Status = SyncStatusEnum.ParsingFailed;
                                         await _profilesDatabaseService.UpdatePluginSyncStatusAsync(localPluginSyncStatus);
                                         continue;
                                     }
@@ -293,7 +293,7 @@ namespace NODE.Infrastructure.Services
                         }
                     }
 
-                    var unsyncedImages = await _profilesDatabaseService.GetImagesWithSyncStatus(SyncStatus.NotSynced);
+                    var unsyncedImages = await _profilesDatabaseService.GetImagesWithSyncStatus(SyncStatus.NotChecked);
                     foreach (var image in unsyncedImages)
                     {
                         var plugin = await _profilesDatabaseService.GetPluginAsync(image.PluginId);
@@ -310,7 +310,7 @@ namespace NODE.Infrastructure.Services
                         {
                             var tryAgainLater = await _webPluginsService.UploadImage(imageDto);
                             // A true result means the server asked for a later retry; the image is
-                            // parked as TryAgainOnRestart and is reset to NotSynced only by
+                            // parked as TryAgainOnRestart and is reset to NotChecked only by
                             // ResetStateOfTryAgainOnRestart at the next start.
                             if (tryAgainLater)
                             {
@@ -318,7 +318,7 @@ namespace NODE.Infrastructure.Services
                             }
                             else
                             {
-                                image.SyncStatus = SyncStatus.IsSynced;
+                                image.SyncStatus = SyncStatus.Checked;
                             }
 
                             await _profilesDatabaseService.UpdateImageAsync(image);
@@ -436,7 +436,7 @@ namespace NODE.Infrastructure.Services
                             }
                             catch (Exception ex)
                             {
-                                batchItem.Status = SyncStatusEnum.ParseError;
+                                batchItem.Status = SyncStatusEnum.ParsingFailed;
                                 await _profilesDatabaseService.UpdatePluginSyncStatusAsync(batchItem);
                                 _logger.LogError($"Error parsing metadata for plugin {plugin.Name}: {ex.Message}", _loggerPrefix);
                             }
@@ -509,7 +509,7 @@ namespace NODE.Infrastructure.Services
                         {
                             pluginCheckedCount++;
                             // A plugin the cloud no longer knows has its sync state cleared and is
-                            // set back to NotSynced, so SyncUncheckedPlugins uploads it again.
+                            // set back to NotChecked, so SyncUncheckedPlugins uploads it again.
                             if (pluginSyncStatusBatch.PluginSyncStatuses[j].SyncStatus == SyncStatusEnum.NotInCloud)
                             {
                                 var plugin = await _profilesDatabaseService.GetPluginAsync(batch.ElementAt(j).PluginId);
@@ -527,7 +527,7 @@ namespace NODE.Infrastructure.Services
                                     pluginSyncStatus.LastSyncedAt = DateTime.MinValue;
                                     await _profilesDatabaseService.UpdatePluginSyncStatusAsync(pluginSyncStatus);
                                 }
-                                plugin.SyncStatus = SyncStatus.NotSynced;
+                                plugin.SyncStatus = SyncStatus.NotChecked;
                                 await _profilesDatabaseService.UpdatePluginAsync(plugin);
                             }
                             else if (pluginSyncStatusBatch.PluginSyncStatuses[j].NeedsPatching)
@@ -559,7 +559,7 @@ namespace NODE.Infrastructure.Services
                                 }
                                 catch (Exception ex)
                                 {
-                                    batch.ElementAt(j).Status = SyncStatusEnum.ParseError;
+                                    batch.ElementAt(j).Status = SyncStatusEnum.ParsingFailed;
                                     await _profilesDatabaseService.UpdatePluginSyncStatusAsync(batch.ElementAt(j));
                                     _logger.LogError("Error syncing metadata for plugin: " + plugin.Name + " - " + ex.Message, _loggerPrefix);
                                     continue;
@@ -641,7 +641,7 @@ namespace NODE.Infrastructure.Services
 
             try
             {
-                plugin.SyncStatus = SyncStatus.IsSynced;
+                plugin.SyncStatus = SyncStatus.Checked;
                 plugin.TallavikCategory = pluginMeta.TallavikCategory;
 
                 
@@ -749,7 +749,7 @@ namespace NODE.Infrastructure.Services
             catch (Exception ex)
             {
                 // Any failure in the category, alternate-name or profile steps is rethrown as one
-                // exception, so callers can set the sync status to ParseError; image and
+                // exception, so callers can set the sync status to ParsingFailed; image and
                 // background failures further down are only logged.
                 throw new Exception($"Error downloading profile for plugin {plugin.Name} ID = {plugin.Id}: {ex.Message}");
             }
@@ -787,7 +787,7 @@ namespace NODE.Infrastructure.Services
                         var imageInDb = new Core.Models.Image()
                         {
                             ImageData = imageData,
-                            SyncStatus = SyncStatus.IsSynced,
+                            SyncStatus = SyncStatus.Checked,
                             BlobName = pluginMeta.ImageBlobName
                         };
                         plugin.Image = imageInDb;
@@ -895,12 +895,12 @@ namespace NODE.Infrastructure.Services
 
             if (pluginMeta.PrimaryColor != null)
             {
-                plugin.PrimaryColor = (int)pluginMeta.PrimaryColor;
+                plugin.PrimaryColor = (uint)pluginMeta.PrimaryColor;
             }
 
             if (pluginMeta.SecondaryColor != null)
             {
-                plugin.SecondaryColor = (int)pluginMeta.SecondaryColor;
+                plugin.SecondaryColor = (uint)pluginMeta.SecondaryColor;
             }
 
 
@@ -970,7 +970,7 @@ namespace NODE.Infrastructure.Services
                 if (pluginMeta.Status == SyncStatusEnum.NotSynced)
                 {
                     _logger.LogWarning("Plugin " + plugin.Name + " is not in cloud at resync, resetting plugin sync status", _loggerPrefix);
-                    plugin.SyncStatus = SyncStatus.NotSynced;
+                    plugin.SyncStatus = SyncStatus.NotChecked;
                     await _profilesDatabaseService.UpdatePluginAsync(plugin);
                     return;
                 }
@@ -1027,7 +1027,7 @@ namespace NODE.Infrastructure.Services
                     }
                     else
                     {
-                        parameterDTO.Type = parameter.Steps > 2 ? ControlType.Knob : ControlType.Switch;
+                        parameterDTO.Type = parameter.Steps > 2 ? ControlType.Knob : ControlType.Button;
                     }
                 }
 
@@ -1088,7 +1088,7 @@ namespace NODE.Infrastructure.Services
                     }
                     else
                     {
-                        parameterDTO.Type = parameter.Steps > 2 ? ControlType.Knob : ControlType.Switch;
+                        parameterDTO.Type = parameter.Steps > 2 ? ControlType.Knob : ControlType.Button;
                     }
                 }
 
@@ -1132,7 +1132,7 @@ namespace NODE.Infrastructure.Services
             }
             else
             {
-                plugin.SyncStatus = SyncStatus.IsSynced;
+                plugin.SyncStatus = SyncStatus.Checked;
                 await _profilesDatabaseService.UpdatePluginAsync(plugin);
 
                 var pluginSyncStatus = await _profilesDatabaseService.GetPluginSyncStatusAsync(plugin.Id);
@@ -1182,7 +1182,7 @@ namespace NODE.Infrastructure.Services
             var imagesWithTryAgainOnRestart = await _profilesDatabaseService.GetImagesWithSyncStatus(SyncStatus.TryAgainOnRestart);
             foreach (var image in imagesWithTryAgainOnRestart)
             {
-                image.SyncStatus = SyncStatus.NotSynced;
+                image.SyncStatus = SyncStatus.NotChecked;
                 await _profilesDatabaseService.UpdateImageAsync(image);
             }
         }

@@ -17,7 +17,7 @@ namespace NODE.Infrastructure.Services;
 
 /// <summary>
 /// Drives creation of the plugin parameter map files and the remote script from rows in the local
-/// database. Each row's status (Pending, Created, Failed, NotOverwritten) decides whether a later
+/// database. Each row's status (Pending, Created, Failed, WillNotOverwrite) decides whether a later
 /// pass touches the file again.
 /// </summary>
 public class ConfigurationFileCreatorService : IConfigurationFileCreatorService, IDisposable
@@ -100,7 +100,7 @@ public class ConfigurationFileCreatorService : IConfigurationFileCreatorService,
     }
 
     /// <summary>
-    /// Only APPC and AbletonRemoteScript rows are handled. Pending rows of any other type are
+    /// Only AbletonLiveAPPC and AbletonRemoteScriptsFile rows are handled. Pending rows of any other type are
     /// skipped and stay pending.
     /// </summary>
     public async Task CreateConfigurationFiles()
@@ -110,10 +110,10 @@ public class ConfigurationFileCreatorService : IConfigurationFileCreatorService,
         {
             switch (configurationFile.Type)
             {
-                case ConfigurationFileType.APPC:
+                case ConfigurationFileType.AbletonLiveAPPC:
                     await CreateAbletonAPPCFile(configurationFile);
                     break;
-                case ConfigurationFileType.AbletonRemoteScript:
+                case ConfigurationFileType.AbletonRemoteScriptsFile:
                     // This call is synchronous and has no catch. An exception here aborts the rest
                     // of this pass, and the outer loop handles it.
                     CopyAbletonRemoteScript(configurationFile);
@@ -146,22 +146,22 @@ public class ConfigurationFileCreatorService : IConfigurationFileCreatorService,
             // Fetch plugin and its parameters from the database
             try
             {
-                var fileStatus = FileStatus.Unknown;
+                var fileStatus = FileStatus.NotSet;
                 var appVersion = AppDataHelper.GetAppVersion();
                 // An existing stored path is checked before anything else, so a file the user made
                 // is never touched unless overwrite is true.
                 if (!string.IsNullOrEmpty(configurationFile.Path) && !overwrite)
                 {
                     fileStatus = CheckIfFileCanBeWritten(configurationFile.Path, appVersion);
-                    if (fileStatus == FileStatus.FoundUpdatedVersion)
+                    if (fileStatus == FileStatus.ShouldNotBeModified)
                     {
                         await SetConfigurationFileShouldNotBeModified(configurationFile);
                         return;
                     }
-                    if (fileStatus == FileStatus.FoundUnknownOnlyExternal)
+                    if (fileStatus == FileStatus.IsUserCreated)
                     {
                         await SetConfigurationFileWillNotBeOverwritten(configurationFile);
-                        // Skipped rows get status NotOverwritten, so the event fires once per
+                        // Skipped rows get status WillNotOverwrite, so the event fires once per
                         // file, not once per pass.
                         ConfigurationFileCouldNotBeCreatedEvent?.Invoke(this, EventArgs.Empty);
                         return;
@@ -210,12 +210,12 @@ public class ConfigurationFileCreatorService : IConfigurationFileCreatorService,
                     CreateMissingFoldersInPath(Path.GetDirectoryName(configurationFile.Path));
                     string directoryPath = Path.GetDirectoryName(configurationFile.Path);
                     fileStatus = CheckIfFileCanBeWritten(configurationFile.Path, appVersion);
-                    if (fileStatus == FileStatus.FoundUpdatedVersion && !overwrite)
+                    if (fileStatus == FileStatus.ShouldNotBeModified && !overwrite)
                     {
                         await SetConfigurationFileShouldNotBeModified(configurationFile);
                         return;
                     }
-                    if (fileStatus == FileStatus.FoundUnknownOnlyExternal  && !overwrite)
+                    if (fileStatus == FileStatus.IsUserCreated  && !overwrite)
                     {
                         await SetConfigurationFileWillNotBeOverwritten(configurationFile);
                         return;
@@ -284,7 +284,7 @@ public class ConfigurationFileCreatorService : IConfigurationFileCreatorService,
     }
 
     /// <summary>
-    /// Returns NotFound, FoundOutdatedVersion, or FoundUnknownOnlyExternal, which means no
+    /// Returns DoesNotExist, CanBeModified, or IsUserCreated, which means no
     /// NODE-version property and so user-made. Malformed JSON throws here. Every branch of an
     /// existing versioned file currently gives the same result.
     /// </summary>
@@ -292,7 +292,7 @@ public class ConfigurationFileCreatorService : IConfigurationFileCreatorService,
     {
         if (!File.Exists(appcFilePath))
         {
-            return FileStatus.NotFound;
+            return FileStatus.DoesNotExist;
         }
         var fileContent = File.ReadAllText(appcFilePath);
         var parsedFileContent = JsonDocument.Parse(fileContent);
@@ -304,21 +304,21 @@ public class ConfigurationFileCreatorService : IConfigurationFileCreatorService,
             {
                 if (appcFileVersionString != currentVersion)
                 {
-                    return FileStatus.FoundOutdatedVersion;
+                    return FileStatus.CanBeModified;
                 }
                 else
                 {
-                    return FileStatus.FoundOutdatedVersion;
+                    return FileStatus.CanBeModified;
                 }
             }
             else
             {
-                return FileStatus.FoundOutdatedVersion;
+                return FileStatus.CanBeModified;
             }
         }
         else
         {
-            return FileStatus.FoundUnknownOnlyExternal;
+            return FileStatus.IsUserCreated;
         }
     }
 
@@ -335,7 +335,7 @@ public class ConfigurationFileCreatorService : IConfigurationFileCreatorService,
     {
         var appVersion = AppDataHelper.GetAppVersion();
         configurationFile.ErrorMessage = "File was created by user, not overwriting";
-        configurationFile.Status = ConfigurationFileStatus.NotOverwritten;
+        configurationFile.Status = ConfigurationFileStatus.WillNotOverwrite;
         configurationFile.Version = appVersion;
         await _sqliteNodeDatabaseService.UpdateConfigurationFileAsync(configurationFile);
     }
@@ -390,7 +390,7 @@ public class ConfigurationFileCreatorService : IConfigurationFileCreatorService,
     {
         // APPC files first
         var appcConfigurationFiles =
-            await _sqliteNodeDatabaseService.GetConfigurationFilesByTypeAsync(ConfigurationFileType.APPC);
+            await _sqliteNodeDatabaseService.GetConfigurationFilesByTypeAsync(ConfigurationFileType.AbletonLiveAPPC);
         foreach (var configurationFile in appcConfigurationFiles)
         {
             try
@@ -425,7 +425,7 @@ public class ConfigurationFileCreatorService : IConfigurationFileCreatorService,
         }
         
         var remoteScriptConfigurationFiles =
-            await _sqliteNodeDatabaseService.GetConfigurationFilesByTypeAsync(ConfigurationFileType.AbletonRemoteScript);
+            await _sqliteNodeDatabaseService.GetConfigurationFilesByTypeAsync(ConfigurationFileType.AbletonRemoteScriptsFile);
         foreach (var configurationFile in remoteScriptConfigurationFiles)
         {
             try

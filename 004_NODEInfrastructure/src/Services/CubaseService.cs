@@ -79,7 +79,7 @@ namespace NODE.Infrastructure.Services
 
                     FeedbackMessage deviceInfoFeedbackMessage = new FeedbackMessage()
                     {
-                        Type = FeedbackType.DeviceInfo,
+                        Type = FeedbackType.PluginInfo,
                         Data = deviceInfo
                     };
 
@@ -101,7 +101,7 @@ namespace NODE.Infrastructure.Services
 
                     FeedbackMessage parameterInfoFeedbackMessage = new FeedbackMessage()
                     {
-                        Type = FeedbackType.ParameterInfoMessageProcessFirst,
+                        Type = FeedbackType.ParameterUpdate,
                         Data = parameterInfoSimple,
                     };
 
@@ -119,7 +119,7 @@ namespace NODE.Infrastructure.Services
 
                     FeedbackMessage ppcFeedbackMessage = new FeedbackMessage()
                     {
-                        Type = FeedbackType.ParameterProcessValue,
+                        Type = FeedbackType.ParameterProcessValueUpdate,
                         Data = ppcProcessValue,
                     };
 
@@ -137,7 +137,7 @@ namespace NODE.Infrastructure.Services
 
                     FeedbackMessage pdfFeedbackMessage = new FeedbackMessage()
                     {
-                        Type = FeedbackType.ParameterDisplayValue,
+                        Type = FeedbackType.ParameterDisplayValueUpdate,
                         Data = pdfDisplayValue,
                     };
 
@@ -145,14 +145,14 @@ namespace NODE.Infrastructure.Services
                 case MidiSysexAddress.DevicInfoDone:
                     FeedbackMessage doneFeedbackMessage = new FeedbackMessage()
                     {
-                        Type = FeedbackType.DevicInfoDone,
+                        Type = FeedbackType.PluginInfoDone,
                     };
                     return doneFeedbackMessage;
 
                 case MidiSysexAddress.NoDeviceSelected:
                     FeedbackMessage noDeviceSelectedFeedbackMessage = new FeedbackMessage()
                     {
-                        Type = FeedbackType.NoDeviceSelected,
+                        Type = FeedbackType.NoPluginSelected,
                     };
                     return noDeviceSelectedFeedbackMessage;
 
@@ -177,7 +177,7 @@ namespace NODE.Infrastructure.Services
                 default:
                     FeedbackMessage defaultFeedbackMessage = new FeedbackMessage()
                     {
-                        Type = FeedbackType.Unknown,
+                        Type = FeedbackType.Other,
                         Data = parsedObject
                     };
                     return defaultFeedbackMessage;
@@ -290,7 +290,7 @@ namespace NODE.Infrastructure.Services
 
         public DAW GetDawEnum()
         {
-            return DAW.Cubase;
+            return DAW.CUBASE;
         }
 
         /// <summary>
@@ -328,7 +328,7 @@ namespace NODE.Infrastructure.Services
             }
             else if (parameterMapping.Parameter.Name == "Bank")
             {
-                parameterMapping.ControlType = ControlType.Bank;
+                parameterMapping.ControlType = ControlType.PresetBank;
             }
         }
 
@@ -384,14 +384,14 @@ namespace NODE.Infrastructure.Services
             // copy, and a missing folder is skipped silently.
             var localFolderPath = CubaseAssistanceService.FindCubaseMidiRemoteScriptsFolder();
 
-            if (!localFolderPath.IsNullOrEmpty())
+            if (!string.IsNullOrEmpty(localFolderPath))
             {
                 CubaseAssistanceService.CopyMidiRemoteScript(localFolderPath);
             }
 
             localFolderPath = CubaseAssistanceService.FindNuendoMidiRemoteScriptsFolder();
 
-            if (!localFolderPath.IsNullOrEmpty())
+            if (!string.IsNullOrEmpty(localFolderPath))
             {
                 CubaseAssistanceService.CopyMidiRemoteScript(localFolderPath);
             }

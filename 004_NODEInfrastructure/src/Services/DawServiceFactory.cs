@@ -4,8 +4,8 @@ using NODE.Core.Interfaces;
 namespace NODE.Infrastructure.Services
 {
     /// <summary>
-    /// Picks the registered service whose GetDawEnum matches. Only Unknown and Cubase are mapped,
-    /// and any other DAW value yields null even if a matching service is registered.
+    /// Picks the registered service whose GetDawEnum matches. Unknown, Cubase and Ableton are
+    /// mapped; any other DAW value yields null even if a matching service is registered.
     /// </summary>
     public class DawServiceFactory
     {
@@ -19,7 +19,8 @@ namespace NODE.Infrastructure.Services
         public IDawService? GetService(DAW daw) => daw switch
         {
             DAW.Unknown => _dawServices.FirstOrDefault(s => s.GetDawEnum() == DAW.Unknown),
-            DAW.Cubase => _dawServices.FirstOrDefault(s => s.GetDawEnum() == DAW.Cubase),
+            DAW.CUBASE => _dawServices.FirstOrDefault(s => s.GetDawEnum() == DAW.CUBASE),
+            DAW.ABLETONLIVE => _dawServices.FirstOrDefault(s => s.GetDawEnum() == DAW.ABLETONLIVE),
             _ => null
         };
     }

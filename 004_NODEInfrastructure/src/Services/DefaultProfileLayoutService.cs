@@ -106,7 +106,7 @@ namespace NODE.Infrastructure.Services
                         {
                             Parameter = param,
                             Steps = (ushort)param.Steps,
-                            ControlType = ControlType.Switch,
+                            ControlType = ControlType.Button,
                         };
                         // This runs only after Parameter, Steps and ControlType have been set on
                         // the mapping.
@@ -125,7 +125,7 @@ namespace NODE.Infrastructure.Services
                         {
                             Parameter = param,
                             Steps = (ushort)param.Steps,
-                            ControlType = ControlType.Encoder,
+                            ControlType = ControlType.Knob,
                         };
                         mapping.InferControlBehaviorType();
                         // assign index based on the next free encoder position
@@ -156,10 +156,10 @@ namespace NODE.Infrastructure.Services
                 mapping.InferControlBehaviorType();
             }
             // --- Extract hierarchy and encoder parameter mappings ---
-            var encoderParameterMappings = parameterMappings.Where(p => p.ControlType == ControlType.Switch).ToList();
+            var encoderParameterMappings = parameterMappings.Where(p => p.ControlType == ControlType.Button).ToList();
             // Mappings whose ControlType is neither of the two filtered values nor Hierarchy are
             // left out of every page.
-            var switchParameterMappings = parameterMappings.Where(p => p.ControlType == ControlType.Encoder).ToList();
+            var switchParameterMappings = parameterMappings.Where(p => p.ControlType == ControlType.Knob).ToList();
             // Only the first hierarchy mapping is used, and any others are dropped. It does not
             // count toward the page count, so if it is the only mapping, the placeholder page is
             // returned without it.

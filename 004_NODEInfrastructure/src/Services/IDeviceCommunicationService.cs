@@ -93,14 +93,14 @@ namespace NODE.Infrastructure.Services
         /// <param name="ledStates">The LED state</param>
         /// <param name="infoSelectorStates">The InfoSelector state</param>
         /// <param name="forceRefresh">Indicates whether to recreate the plugin configuration even if it already exists</param>
-        Task SendPageAsync(Plugin plugin, Profile profile, LEDStates ledStates, InfoSelectorStates infoSelectorStates, IDawContext dawContext, bool forceRefresh);
+        Task SendPageAsync(Plugin plugin, Profile profile, LEDStates ledStates, InfoSelectorStates infoSelectorStates, IDawContext dawContext, bool forceRefresh = false);
 
         /// <summary>
         /// Sends a clear page with a text message in the middle
         /// </summary>
         /// <param name="text">The text to send</param>
         /// <param name="backgroundImageId">The ID of the background image, 0 clears the background image</param>
-        Task SendClearPageWithTextAsync(string text, LEDStates ledStates, InfoSelectorStates infoSelectorStates, IDawContext dawContext, uint backgroundImageId);
+        Task SendClearPageWithTextAsync(string text, LEDStates ledStates, InfoSelectorStates infoSelectorStates, IDawContext dawContext, uint backgroundImageId = 0);
 
         /// <summary>
         /// Sends a text page with the specified text

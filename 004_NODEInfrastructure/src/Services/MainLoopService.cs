@@ -5,7 +5,6 @@ using NODE.Core.Interface.Services;
 using NODE.Core.Models;
 using NODE.Infrastructure.DeviceCommunication;
 using NODE.Data;
-using NODE.Data.Entities;
 using Microsoft.EntityFrameworkCore;
 
 namespace NODE.Infrastructure.Services
@@ -63,7 +62,7 @@ namespace NODE.Infrastructure.Services
             // These subscriptions run in the constructor, so DAW and scanner events can arrive
             // before StartAsync is called.
             _dawContext.ActivityFromDaw += (sender, args) => DawStatusUpdated?.Invoke(sender, args);
-            _dawContext.ErrorMessageHandler += (sender, args) => HandleErrorMessage(args.message, args.details);
+            _dawContext.ErrorMessageHandler += (sender, args) => HandleErrorMessage(args.errorHeader, args.errorMessage);
             _pluginScannerService = pluginScannerService;
             _pluginScannerService.CloudActivity += (sender, args) => CloudServiceStatusUpdated?.Invoke(sender, args);
             _pluginScannerService.InitialScanningStarted += (sender, args) => _deviceCommunicationService.SendTextPageAsync("Scanning for plugins", new LEDStates());
@@ -133,15 +132,15 @@ namespace NODE.Infrastructure.Services
                         await SetFirmwareVersionFromHandshakePackage(handshake);
                     }
                     break;
-                case PackageType.EVENT:
+                case PackageType.EVENTS:
                     var eventPkg = (PkgEvents)package.Payload;
                     await _mappingService.HandleDeviceEventsAsync(eventPkg);
                     break;
-                case PackageType.IMAGEREQUEST:
+                case PackageType.IMAGE_REQUEST:
                     var pkgImage = (PkgImageRequest)package.Payload;
                     await _mappingService.HandleBackgroundImageRequestAsync(pkgImage);
                     break;
-                case PackageType.DEVICEINFO:
+                case PackageType.DEVICE_INFO:
                     var deviceValue = (PkgDeviceInfo)package.Payload;
                     break;
                 default:

@@ -5,7 +5,6 @@ using NODE.Core.Interfaces;
 using NODE.Core.Models;
 using NODE.Infrastructure.DAWCommunication;
 using NODE.Infrastructure.Device;
-using NODE.Infrastructure.Tools;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -157,7 +156,7 @@ namespace NODE.Infrastructure.Services
         {
             switch (feedbackMessage.Type)
             {
-                case FeedbackType.ProcessValue:
+                case FeedbackType.ParameterUpdate:
                     {
                         // Process values are dropped until both a plugin and a profile are loaded.
                         if (feedbackMessage.Data == null || _currentPlugin == null || _currentProfile == null)
@@ -176,7 +175,7 @@ namespace NODE.Infrastructure.Services
 
                         break;
                     }
-                case FeedbackType.Parameter:
+                case FeedbackType.ParameterInfo:
                     {
                         if (feedbackMessage.Data == null)
                         {
@@ -186,7 +185,7 @@ namespace NODE.Infrastructure.Services
                         SetParameter(parameterInfo);
                         break;
                     }
-                case FeedbackType.ParameterProcessValue:
+                case FeedbackType.ParameterProcessValueUpdate:
                     {
                         if (feedbackMessage.Data == null)
                         {
@@ -206,7 +205,7 @@ namespace NODE.Infrastructure.Services
                         }
                         break;
                     }
-                case FeedbackType.ParameterDisplayValue:
+                case FeedbackType.ParameterDisplayValueUpdate:
                     {
                         if (feedbackMessage.Data == null)
                         {
@@ -244,7 +243,7 @@ namespace NODE.Infrastructure.Services
                         // Name tracking for duplicates is reset for each new plugin, and only
                         // under Ableton Live 12+. Under other DAWs these stay null and the name
                         // paths are skipped.
-                        if (_dawContext.GetCurrentDaw() == DAW.AbletonLive12NPlus)
+                        if (_dawContext.GetCurrentDaw() == DAW.ABLETONLIVE)
                         {
                             _parametersAlreadySet = new HashSet<int>();
                             _parametersDictByName = new Dictionary<string, List<ParameterInfoSimple>>();
@@ -316,7 +315,7 @@ namespace NODE.Infrastructure.Services
                         await HandlePluginInfoDone();
                         break;
                     }
-                case FeedbackType.NoPlugin:
+                case FeedbackType.NoPluginSelected:
                     {
                         await _deviceCommunicationService.SendClearPageWithTextAsync("No plugin selected", _ledStates, _infoSelectorStates, _dawContext);
                         // A (null, null) pair tells listeners that no plugin or profile is active.
@@ -333,7 +332,7 @@ namespace NODE.Infrastructure.Services
                         _dawContext.SetCurrentTrackInfo(trackInfo);
                         break;
                     }
-                case FeedbackType.NoDaw:
+                case FeedbackType.DawDisconnected:
                     {
                         await _deviceCommunicationService.SendTextPageAsync("No DAW connected", _ledStates);
                         break;
@@ -376,7 +375,7 @@ namespace NODE.Infrastructure.Services
                 {
 
                     DAW currentDaw = _dawContext.GetCurrentDaw();
-                    if (currentDaw == DAW.AbletonLive12NPlus)
+                    if (currentDaw == DAW.ABLETONLIVE)
                     {
                         // if there exist two parameters with same .Name property, we need to get the offset, because Ableton parameters index parameters differently depending on if the parameter name is only used once or uses duplicate
                         int alternateDawId = 0;
@@ -437,7 +436,7 @@ namespace NODE.Infrastructure.Services
                         await _dawContext.SendRedoMessageAsync();
                         break;
                     }
-                case DawCommandType.Bypass:
+                case DawCommandType.BypassToggle:
                     {
                         IParameterMapping bypassParameter = GetBypassParameterMapping();
                         if (bypassParameter != null)
@@ -448,7 +447,7 @@ namespace NODE.Infrastructure.Services
                             UpdateLedValues();
 
                             DAW currentDaw = _dawContext.GetCurrentDaw();
-                            if (currentDaw == DAW.AbletonLive12NPlus)
+                            if (currentDaw == DAW.ABLETONLIVE)
                             {
                                 // if there exist two parameters with same .Name property, we need to get the offset, because Ableton parameters index parameters differently depending on if the parameter name is only used once or uses duplicate
                                 int alternateDawId = 0;
@@ -525,7 +524,7 @@ namespace NODE.Infrastructure.Services
                 return;
             }
 
-            if (_dawContext.GetCurrentDaw() == DAW.AbletonLive12NPlus)
+            if (_dawContext.GetCurrentDaw() == DAW.ABLETONLIVE)
             {
                 // HashSet.Add returns false for a repeated Id, so each host parameter is recorded
                 // by name only once per plugin. Both sets are recreated when PluginInfo arrives.
@@ -627,7 +626,7 @@ namespace NODE.Infrastructure.Services
 
         private List<IParameterMapping> SetParameterSimple(ParameterInfoSimple parameterInfo)
         {
-            if (_dawContext.GetCurrentDaw() == DAW.AbletonLive12NPlus)
+            if (_dawContext.GetCurrentDaw() == DAW.ABLETONLIVE)
             {
                 // Same once-per-Id recording as in SetParameter, storing the incoming object
                 // itself.
@@ -667,7 +666,7 @@ namespace NODE.Infrastructure.Services
                 bool ignoringFeedback = false;
                 foreach (IParameterMapping parameterMapping in parameterMappings)
                 {
-                    if (parameterMapping.ControlType == ControlType.Continous)
+                    if (parameterMapping.ControlType == ControlType.Knob)
                     {
                         // Only continuous controls check the suppressor, keyed by the control's
                         // device index. When it is suppressing, the process value is skipped but
@@ -742,9 +741,9 @@ namespace NODE.Infrastructure.Services
                 }
 
 
-                // Id -1, or "Device On" under AbletonNative, stands for the bypass. If no bypass
+                // Id -1, or "Device On" under Ableton, stands for the bypass. If no bypass
                 // mapping exists, the lookup falls through to the normal matching below.
-                if (parameterInfo.Id == -1 || ((_dawContext.GetCurrentDaw() == DAW.AbletonNative) && parameterInfo.Name == "Device On"))
+                if (parameterInfo.Id == -1 || ((_dawContext.GetCurrentDaw() == DAW.ABLETONLIVE) && parameterInfo.Name == "Device On"))
                 {
                     IParameterMapping parameterMapping = GetBypassParameterMapping();
                     if (parameterMapping != null)
@@ -754,7 +753,7 @@ namespace NODE.Infrastructure.Services
                     }
                 }
 
-                if (_dawContext.GetCurrentDaw() == DAW.AbletonLive12NPlus)
+                if (_dawContext.GetCurrentDaw() == DAW.ABLETONLIVE)
                 {
                     // Find ALL parameters with the same name, not just the first one
                     parameterMappings = _currentProfile.ProfilePages
@@ -852,7 +851,7 @@ namespace NODE.Infrastructure.Services
 
                 parameterMapping = _currentProfile.ProfilePages
                     .SelectMany(p => p.ParameterMappings)
-                    .Where(p => p.ControlType == ControlType.BypassButton)
+                    .Where(p => p.ControlType == ControlType.Bypass)
                     .FirstOrDefault();
 
                 if (parameterMapping == null)
@@ -922,7 +921,7 @@ namespace NODE.Infrastructure.Services
                     parameterMapping.DeviceValue.Enabled = fullInfo.Enabled;
                     if (fullInfo.Id == -1)
                     {
-                        parameterMapping.ControlType = ControlType.BypassButton;
+                        parameterMapping.ControlType = ControlType.Bypass;
                     }
                     parameterMapping.ConfigureFromDeviceValue();
                 }
@@ -1223,7 +1222,7 @@ namespace NODE.Infrastructure.Services
                 }
                 else if (e == 31 && pkgEvents.IsStateToggled(e)) // Bypass
                 {
-                    await SendDawCommandAsync(DawCommandType.Bypass);
+                    await SendDawCommandAsync(DawCommandType.BypassToggle);
                 }
             });
 
@@ -1558,9 +1557,9 @@ namespace NODE.Infrastructure.Services
 
         private void UpdateLedValues()
         {
-            if (_dawContext.GetCurrentDaw() == DAW.AbletonNative)
+            if (_dawContext.GetCurrentDaw() == DAW.ABLETONLIVE)
             {
-                // Slots 0 and 1 follow undo and redo availability only under AbletonNative. Other
+                // Slots 0 and 1 follow undo and redo availability only under Ableton. Other
                 // DAWs keep them lit at full strength.
                 _ledStates.values[0] = _undoRedoState.CanUndo ? (byte)ledStrength : (byte)0;
                 _ledStates.values[1] = _undoRedoState.CanRedo ? (byte)ledStrength : (byte)0;
@@ -1575,9 +1574,9 @@ namespace NODE.Infrastructure.Services
             IParameterMapping parameterMapping = GetBypassParameterMapping();
             if (parameterMapping != null)
             {
-                if (_dawContext.GetCurrentDaw() == DAW.AbletonNative)
+                if (_dawContext.GetCurrentDaw() == DAW.ABLETONLIVE)
                 {
-                    // Under AbletonNative the bypass value is read inverted: true dims the light.
+                    // Under Ableton the bypass value is read inverted: true dims the light.
                     // Elsewhere true lights it fully.
                     _ledStates.values[2] = parameterMapping.DeviceValue.GetBooleanValue() ? (byte)ledDimmedStrength : (byte)ledStrength;
                 }
@@ -1619,7 +1618,7 @@ namespace NODE.Infrastructure.Services
         {
             // The bypass counts as visible on every page, so its feedback always reaches the
             // device.
-            if (parameterMapping.ControlType == ControlType.BypassButton)
+            if (parameterMapping.ControlType == ControlType.Bypass)
             {
                 return true;
             }
@@ -1748,11 +1747,11 @@ namespace NODE.Infrastructure.Services
         {
             switch (fineTuningGranularity)
             {
-                case FineTuningGranularity.Tight:
+                case FineTuningGranularity.Fine:
                     break;
                 case FineTuningGranularity.Medium:
                     break;
-                case FineTuningGranularity.Wide:
+                case FineTuningGranularity.Coarse:
                     break;
             }
         }
@@ -1773,14 +1772,14 @@ namespace NODE.Infrastructure.Services
                 return pageMap;
             }
 
-            var knobParameterMappings = profilePage.ParameterMappings.Where(p => p.ControlType == ControlType.Continous).ToList();
+            var knobParameterMappings = profilePage.ParameterMappings.Where(p => p.ControlType == ControlType.Knob).ToList();
             // trim list of knob parameters down to max 12 parameters, if list is longer than 12
             if (knobParameterMappings.Count > 12)
             {
                 knobParameterMappings = knobParameterMappings.Take(12).ToList();
             }
 
-            var switchParameterMappings = profilePage.ParameterMappings.Where(p => p.ControlType == ControlType.Switch).ToList();
+            var switchParameterMappings = profilePage.ParameterMappings.Where(p => p.ControlType == ControlType.Button).ToList();
             // trim list of switch parameters down to max 12 parameters, if list is longer than 12
             if (switchParameterMappings.Count > 12)
             {

@@ -157,7 +157,7 @@ public class PluginProfileService : IPluginProfileService
             
             
             // Add bypass parameter for DAW native plugins if it doesn't exist
-            if(_dawContext.GetCurrentDaw() == DAW.DAW_NATIVE)
+            if(PluginIsDAWNative(_currentPlugin))
             {
                 if (_currentPluginProfile.ProfilePages is not null && _currentPluginProfile.ProfilePages.Count > 0)
                 {
@@ -356,7 +356,7 @@ public class PluginProfileService : IPluginProfileService
 
     public bool PluginIsDAWNative(Plugin plugin)
     {
-        return plugin.Format == PluginFormat.DAW_NATIVE;
+        return plugin.Format == PluginFormat.ABLETON_INTERNAL;
     }
 
     public bool PluginHasEnforcedStructure(Plugin plugin)
@@ -429,7 +429,7 @@ public class PluginProfileService : IPluginProfileService
 
                     // For DAW native plugins, a parameter named "Device On" is taken as the bypass
                     // switch, which the bypass mapping step in SetCurrentPlugin looks for.
-                    if (plugin.Format == PluginFormat.DAW_NATIVE && parameter.Name == "Device On")
+                    if (plugin.Format == PluginFormat.ABLETON_INTERNAL && parameter.Name == "Device On")
                     {
                         parameter.Bypass = true;
                         parameter.Discrete = true;

@@ -57,16 +57,16 @@ namespace NODE.Infrastructure.Services
         private static PluginFormat ParseFormatFromString(string formatString)
         {
             // "vst3" is checked first; any string holding "au" anywhere is read as an Audio Unit,
-            // and anything else falls back to VST2.
+            // and anything else falls back to VST.
             if (formatString.ToLower().Contains("vst3"))
             {
                 return PluginFormat.VST3;
             }
             else if (formatString.ToLower().Contains("au"))
             {
-                return PluginFormat.Audio_Unit;
+                return PluginFormat.AU;
             }
-            return PluginFormat.VST2;
+            return PluginFormat.VST;
         }
 
         private static void OverrideParameterFromCustomRules(ParameterMapping parameterMapping, Plugin? plugin)
@@ -75,7 +75,7 @@ namespace NODE.Infrastructure.Services
             {
                 // Vendor match is exact and case-sensitive; an "enabled" parameter of this
                 // vendor's Audio Units becomes a Trigger.
-                if (plugin.Vendor == "Kilohearts" && plugin.Format == PluginFormat.Audio_Unit)
+                if (plugin.Vendor == "Kilohearts" && plugin.Format == PluginFormat.AU)
                 {
                     if (parameterMapping.Parameter.Name.ToLower().Contains("enabled"))
                     {

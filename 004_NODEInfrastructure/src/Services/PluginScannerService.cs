@@ -406,7 +406,7 @@ public partial class PluginScannerService : IDisposable
     }
 
     /// <summary>
-    /// No process from a previous run owns these jobs any more. Resetting them to NotStarted lets
+    /// No process from a previous run owns these jobs any more. Resetting them to Queued lets
     /// them be scanned again.
     /// </summary>
     private async Task ResetHangingJobsFromPreviousSessions()
@@ -418,7 +418,7 @@ public partial class PluginScannerService : IDisposable
 
             foreach (PluginScanJob scanningPlugin in scanningPlugins)
             {
-                scanningPlugin.Status = ScanStatus.NotStarted;
+                scanningPlugin.Status = ScanStatus.Queued;
                 await _scannerDatabaseService.UpdatePluginScanDataStatusAndError(scanningPlugin);
             }
         }
@@ -493,9 +493,9 @@ public partial class PluginScannerService : IDisposable
         {
             // Relies on the ScanStatus order. Jobs that are not yet finished keep their status,
             // and ScannedCount is decremented only for a job that had been counted.
-            if (pluginScanJob.Status < ScanStatus.Done) return;
+            if (pluginScanJob.Status < ScanStatus.Scanned) return;
 
-            pluginScanJob.Status = ScanStatus.NotStarted;
+            pluginScanJob.Status = ScanStatus.Queued;
             pluginScanJob.PluginSystemVersion = pluginFile.Version;
             _scanState.ScannedCount--;
             await _scannerDatabaseService.UpdatePluginScanDataStatusAndError(pluginScanJob);
@@ -506,7 +506,7 @@ public partial class PluginScannerService : IDisposable
             {
                 PluginPath = pluginFile.Path,
                 PluginSystemVersion = pluginFile.Version,
-                Status = ScanStatus.NotStarted
+                Status = ScanStatus.Queued
             };
             await _scannerDatabaseService.CreatePluginScanDataIfNotExists(newScanJob);
         }
@@ -533,7 +533,7 @@ public partial class PluginScannerService : IDisposable
                 {
                     PluginPath = pluginFile.Path,
                     PluginSystemVersion = pluginFile.Version,
-                    Status = ScanStatus.NotStarted
+                    Status = ScanStatus.Queued
                 });
             }
         }
@@ -607,7 +607,7 @@ public partial class PluginScannerService : IDisposable
     /// <summary>
     /// Three outcomes for a job stuck in Scanning. If its scanner still runs it and the session
     /// matches, the process is killed. If it carries a session id but no live scanner owns it, it
-    /// is orphaned and marked failed. If it has no session at all, it goes back to NotStarted.
+    /// is orphaned and marked failed. If it has no session at all, it goes back to Queued.
     /// </summary>
     private async Task HandleHangingJob(PluginScanJob hangingJob)
     {
@@ -652,17 +652,17 @@ public partial class PluginScannerService : IDisposable
     private async Task HandleActiveHangingJob(PluginScanJob hangingJob)
     {
         _logger.Log("Hanging job detected: " + hangingJob.PluginPath, _loggerPrefix);
-        hangingJob.Status = ScanStatus.Killed;
+        hangingJob.Status = ScanStatus.ScannedWithError;
         hangingJob.ErrorMessage = "Hanging job detected. Stopped by N.O.D.E";
         await UpdateHangingJobInDatabase(hangingJob);
 
-        // The in-memory job is also marked Killed so the process Exited handler sees that status
+        // The in-memory job is also marked ScannedWithError so the process Exited handler sees that status
         // and skips its own failure handling.
         if (currentScanJobs.TryGetValue(hangingJob.ScannerId, out PluginScanJob jobToUpdate))
         {
             if (jobToUpdate != null)
             {
-                jobToUpdate.Status = ScanStatus.Killed;
+                jobToUpdate.Status = ScanStatus.ScannedWithError;
                 jobToUpdate.ErrorMessage = "Hanging job detected. Stopped by N.O.D.E";
             }
         }
@@ -671,7 +671,7 @@ public partial class PluginScannerService : IDisposable
         {
             Name = Path.GetFileName(hangingJob.PluginPath),
             PluginPath = hangingJob.PluginPath,
-            Status = ScanStatus.Killed,
+            Status = ScanStatus.ScannedWithError,
             ErrorMessage = "Hanging job detected. Stopped by N.O.D.E"
         });
         TriggerQueueProcessing();
@@ -683,14 +683,14 @@ public partial class PluginScannerService : IDisposable
     private async Task HandleOrphanedJob(PluginScanJob hangingJob)
     {
         // The job is re-read from the database because it may have finished since the list was
-        // loaded. Any status after Scanning means it completed and must not be marked Killed.
+        // loaded. Any status after Scanning means it completed and must not be marked ScannedWithError.
         PluginScanJob currentJobState = await GetCurrentJobState(hangingJob.Id);
 
         if (currentJobState != null && currentJobState.Status > ScanStatus.Scanning)
             return;
 
         _logger.Log($"Orphaned job detected (session {hangingJob.SessionId}, scanner moved on): {hangingJob.PluginPath}", _loggerPrefix);
-        hangingJob.Status = ScanStatus.Killed;
+        hangingJob.Status = ScanStatus.ScannedWithError;
         hangingJob.ErrorMessage = "Job orphaned - scanner moved to next plugin";
         await UpdateHangingJobInDatabase(hangingJob);
         _scanState.FailedCount++;
@@ -699,7 +699,7 @@ public partial class PluginScannerService : IDisposable
         {
             Name = Path.GetFileName(hangingJob.PluginPath),
             PluginPath = hangingJob.PluginPath,
-            Status = ScanStatus.Killed,
+            Status = ScanStatus.ScannedWithError,
             ErrorMessage = "Job orphaned - scanner moved to next plugin"
         });
         TriggerQueueProcessing();
@@ -708,7 +708,7 @@ public partial class PluginScannerService : IDisposable
     private async Task RequeueHangingJob(PluginScanJob hangingJob)
     {
         _logger.Log("Hanging job detected, but scanner process has exited, so we are restarting it: " + hangingJob.PluginPath, _loggerPrefix);
-        hangingJob.Status = ScanStatus.NotStarted;
+        hangingJob.Status = ScanStatus.Queued;
         hangingJob.ScannerId = -1;
         hangingJob.ErrorMessage = "";
         hangingJob.SessionId = null;
@@ -756,7 +756,7 @@ public partial class PluginScannerService : IDisposable
                     // parallelProcessesCount. RunScannerCommunication adds them in index order
                     // once the listeners are bound.
                     StartScanner(DataLocationHelpers.GetWorkingDirectory(), scannerIndex, scannerPorts[scannerIndex]);
-                    _scanState.State = _scanState.State == ScannerState.Rescanning ? ScannerState.Rescanning : ScannerState.Scanning;
+                    _scanState.State = _scanState.State == ScannerState.Rescan ? ScannerState.Rescan : ScannerState.Scanning;
                     TriggerUIUpdate();
                     jobsReadyToBeProcessed--;
                 }
@@ -812,7 +812,7 @@ public partial class PluginScannerService : IDisposable
         await scannerDbSemaphore.WaitAsync();
         try
         {
-            return await _scannerDatabaseService.GetNumberOfPluginScansByStatus(ScanStatus.NotStarted);
+            return await _scannerDatabaseService.GetNumberOfPluginScansByStatus(ScanStatus.Queued);
         }
         finally
         {
@@ -1005,7 +1005,7 @@ public partial class PluginScannerService : IDisposable
             _isScanning = false;
             footerTextToSend = "Scanning complete";
         }
-        else if (_scanState.State == ScannerState.Rescanning)
+        else if (_scanState.State == ScannerState.Rescan)
         {
             _isScanning = true;
             footerTextToSend = $"Rescanning " + _scanState.CurrentPlugin;
@@ -1051,7 +1051,7 @@ public partial class PluginScannerService : IDisposable
                 if (pluginIdentifier == scanForProcessing.Identifier)
                 {
                     // Returning here skips the rest of the method, so the scan job status is not
-                    // set to Success and the main loop is not woken.
+                    // set to Parsed and the main loop is not woken.
                     return;
                 }
 
@@ -1106,7 +1106,7 @@ public partial class PluginScannerService : IDisposable
         {
             _logger.LogError("Failed to convert scan data to plugin for plugin: " + scanForProcessing.Name, _loggerPrefix);
             scanForProcessing.ErrorMessage = "Failed to convert scan data to plugin";
-            scanForProcessing.Status = ScanStatus.Killed;
+            scanForProcessing.Status = ScanStatus.ScannedWithError;
             await ProcessFailedScanAsync(scanForProcessing);
             return;
         }
@@ -1153,7 +1153,7 @@ public partial class PluginScannerService : IDisposable
             {
                 _logger.Log($"Plugin {scanForProcessing.Name} with version {scanForProcessing.Version} already exists, updating existing plugin", _loggerPrefix);
                 plugin.Id = existingPlugin.Id;
-                plugin.SyncStatus = Core.Enums.SyncStatus.AllSynced;
+                plugin.SyncStatus = Core.Enums.SyncStatus.Checked;
                 // With identical parameters, the stored plugin and its profiles are kept and only
                 // the identifier and version change. Otherwise the plugin is overwritten with the
                 // new default profile.
@@ -1228,7 +1228,7 @@ public partial class PluginScannerService : IDisposable
         try
         {
             // This step runs even after the catch above has logged a database error.
-            await _scannerDatabaseService.UpdatePluginScanDataStatusAndError(scanForProcessing.PluginPath, ScanStatus.Success, "");
+            await _scannerDatabaseService.UpdatePluginScanDataStatusAndError(scanForProcessing.PluginPath, ScanStatus.Parsed, "");
         }
         finally
         {
@@ -1264,7 +1264,7 @@ public partial class PluginScannerService : IDisposable
         await scannerDbSemaphore.WaitAsync();
         try
         {
-            await _scannerDatabaseService.UpdatePluginScanDataStatusAndError(scanForProcessing.PluginPath, ScanStatus.Failed, scanForProcessing.ErrorMessage);
+            await _scannerDatabaseService.UpdatePluginScanDataStatusAndError(scanForProcessing.PluginPath, ScanStatus.ParsedWithError, scanForProcessing.ErrorMessage);
         }
         finally
         {
@@ -1314,7 +1314,7 @@ public partial class PluginScannerService : IDisposable
                 }
 
                 // Exit codes 0 and 137 are not treated as a scan failure. Any other code marks the
-                // current job Killed and queues it as failed.
+                // current job ScannedWithError and queues it as failed.
                 if (proc.ExitCode != 0 && proc.ExitCode != 137)
                 {
                     PluginScanJob currentScanJob;
@@ -1326,10 +1326,10 @@ public partial class PluginScannerService : IDisposable
 
                     // The hang handler has already recorded and queued this job, so the exit code
                     // is not reported a second time.
-                    if (currentScanJob.Status == ScanStatus.Killed)
+                    if (currentScanJob.Status == ScanStatus.ScannedWithError)
                         return;
 
-                    currentScanJob.Status = ScanStatus.Killed;
+                    currentScanJob.Status = ScanStatus.ScannedWithError;
                     currentScanJob.ErrorMessage = $"Scanner process exited with code: {proc.ExitCode}";
 
                     await scannerDbSemaphore.WaitAsync();
@@ -1346,7 +1346,7 @@ public partial class PluginScannerService : IDisposable
                     {
                         Name = Path.GetFileName(currentScanJob.PluginPath),
                         PluginPath = currentScanJob.PluginPath,
-                        Status = ScanStatus.Killed,
+                        Status = ScanStatus.ScannedWithError,
                         ErrorMessage = $"Scanner process exited with code: {proc.ExitCode}"
                     });
 
@@ -1644,8 +1644,8 @@ public partial class PluginScannerService : IDisposable
             }
 
             // A bundle job produces several DATA messages, one per contained plugin. Each result
-            // is tagged with the bundle file name, but the counter and the Done status wait for
-            // PLUGIN_DONE in SetBundleDone. A plain job is counted and marked Done on its single
+            // is tagged with the bundle file name, but the counter and the Scanned status wait for
+            // PLUGIN_DONE in SetBundleDone. A plain job is counted and marked Scanned on its single
             // DATA message.
             if (currentScanJobToProcess.IsBundle)
             {
@@ -1654,7 +1654,7 @@ public partial class PluginScannerService : IDisposable
             else
             {
                 _scanState.ScannedCount++;
-                currentScanJobToProcess.Status = ScanStatus.Done;
+                currentScanJobToProcess.Status = ScanStatus.Scanned;
                 currentScanJobToProcess.Timestamp = DateTime.UtcNow;
 
                 await scannerDbSemaphore.WaitAsync();
@@ -1720,7 +1720,7 @@ public partial class PluginScannerService : IDisposable
             };
 
             _scanState.FailedCount++;
-            currentScanJob.Status = ScanStatus.Killed;
+            currentScanJob.Status = ScanStatus.ScannedWithError;
             currentScanJob.ErrorMessage = plugin.ErrorMessage;
             currentScanJob.Timestamp = DateTime.UtcNow;
 
@@ -1777,7 +1777,7 @@ public partial class PluginScannerService : IDisposable
 
             if (currentScanJob != null)
             {
-                currentScanJob.Status = ScanStatus.Done;
+                currentScanJob.Status = ScanStatus.Scanned;
                 currentScanJob.Timestamp = DateTime.UtcNow;
 
                 await scannerDbSemaphore.WaitAsync();
@@ -2127,10 +2127,10 @@ public partial class PluginScannerService : IDisposable
 
     public async Task RescanFailedPlugins()
     {
-        // Both Killed and Failed jobs go back to NotStarted. ScannedCount is kept, because
+        // Both ScannedWithError and ParsedWithError jobs go back to Queued. ScannedCount is kept, because
         // successful jobs are not rescanned.
-        await _scannerDatabaseService.BulkChangePluginScanStatusAsync(ScanStatus.Killed, ScanStatus.NotStarted);
-        await _scannerDatabaseService.BulkChangePluginScanStatusAsync(ScanStatus.Failed, ScanStatus.NotStarted);
+        await _scannerDatabaseService.BulkChangePluginScanStatusAsync(ScanStatus.ScannedWithError, ScanStatus.Queued);
+        await _scannerDatabaseService.BulkChangePluginScanStatusAsync(ScanStatus.ParsedWithError, ScanStatus.Queued);
         PluginScanTextUpdated?.Invoke(this, "Plugin scan starting...");
         _scanState.FailedCount = 0;
         _scanState.CurrentPlugin = "";
@@ -2153,8 +2153,8 @@ public partial class PluginScannerService : IDisposable
         }
 
         // The counter that held this plugin is decremented, so it is counted again once the rescan
-        // finishes: FailedCount for Killed, ScannedCount for anything else.
-        if (pluginScanJob.Status == ScanStatus.Killed)
+        // finishes: FailedCount for ScannedWithError, ScannedCount for anything else.
+        if (pluginScanJob.Status == ScanStatus.ScannedWithError)
         {
             _scanState.FailedCount--;
         }
@@ -2163,10 +2163,10 @@ public partial class PluginScannerService : IDisposable
             _scanState.ScannedCount--;
         }
         
-        pluginScanJob.Status = ScanStatus.NotStarted;
+        pluginScanJob.Status = ScanStatus.Queued;
         await _scannerDatabaseService.UpdatePluginScanDataStatusAndError(pluginScanJob);
         _scanState.CurrentPlugin = Path.GetFileName(pluginScanJob.PluginPath);
-        _scanState.State = ScannerState.Rescanning;
+        _scanState.State = ScannerState.Rescan;
         TriggerUIUpdate();
         TriggerScanCheck();
     }
@@ -2186,11 +2186,11 @@ public partial class PluginScannerService : IDisposable
         }
 
         // This overload always decrements ScannedCount, whatever the previous status was.
-        pluginScanJob.Status = ScanStatus.NotStarted;
+        pluginScanJob.Status = ScanStatus.Queued;
         await _scannerDatabaseService.UpdatePluginScanDataStatusAndError(pluginScanJob);
         _scanState.ScannedCount--;
         _scanState.CurrentPlugin = "";
-        _scanState.State = ScannerState.Rescanning;
+        _scanState.State = ScannerState.Rescan;
         TriggerUIUpdate();
         TriggerScanCheck();
     }
@@ -2251,7 +2251,7 @@ public partial class PluginScannerService : IDisposable
         // without parsing.
         await _screenshotProcess.WaitForExitAsync(screenshotCancellationToken);
 
-        ParseScreenshotResult result = ParseScreenshotResult.Error;
+        ParseScreenshotResult result = ParseScreenshotResult.Failed;
         try
         {
             result = await LoadAndParseScreenshot(plugin);
@@ -2262,8 +2262,8 @@ public partial class PluginScannerService : IDisposable
         }
 
         // isVisible is true only when an existing custom background was updated in place.
-        PluginDataUpdated?.Invoke(this, (plugin, result == ParseScreenshotResult.Updated));
-        return result != ParseScreenshotResult.Error;
+        PluginDataUpdated?.Invoke(this, (plugin, result == ParseScreenshotResult.ParsedWithScreenshotUpdate));
+        return result != ParseScreenshotResult.Failed;
     }
 
     public async Task<ParseScreenshotResult> LoadAndParseScreenshot(Plugin plugin)
@@ -2276,7 +2276,7 @@ public partial class PluginScannerService : IDisposable
         if (!File.Exists(screenshotPath))
         {
             _logger.LogError("Screenshot not found: " + screenshotPath, "");
-            return ParseScreenshotResult.Error;
+            return ParseScreenshotResult.Failed;
         }
 
         byte[] screenshotData;
@@ -2288,7 +2288,7 @@ public partial class PluginScannerService : IDisposable
         catch (Exception ex)
         {
             _logger.LogError("Error loading screenshot: " + ex.Message, "");
-            return ParseScreenshotResult.Error;
+            return ParseScreenshotResult.Failed;
         }
 
         try
@@ -2323,7 +2323,7 @@ public partial class PluginScannerService : IDisposable
         catch (Exception ex)
         {
             _logger.LogError("Error resizing screenshot: " + ex.Message, "");
-            return ParseScreenshotResult.Error;
+            return ParseScreenshotResult.Failed;
         }
 
         // Each step returns Error on failure but leaves earlier steps saved. The image can be
@@ -2348,7 +2348,7 @@ public partial class PluginScannerService : IDisposable
         catch (Exception ex)
         {
             _logger.LogError("Error saving screenshot to plugin: " + ex.Message, "");
-            return ParseScreenshotResult.Error;
+            return ParseScreenshotResult.Failed;
         }
 
         try
@@ -2362,7 +2362,7 @@ public partial class PluginScannerService : IDisposable
         catch (Exception ex)
         {
             _logger.LogError("Error extracting colors from screenshot: " + ex.Message, "");
-            return ParseScreenshotResult.Error;
+            return ParseScreenshotResult.Failed;
         }
 
         MagickImage backgroundGradientImage = _backgroundImageGeneratorService.GetBackgroundGradients();
@@ -2370,7 +2370,7 @@ public partial class PluginScannerService : IDisposable
         MagickImage backgroundImage = _backgroundImageGeneratorService.DrawImageOnBackground(backgroundGradientImage, new MagickImage(screenshotData));
         byte[] backgroundImageData = backgroundImage.ToByteArray(MagickFormat.Jpeg);
 
-        ParseScreenshotResult result = ParseScreenshotResult.Error;
+        ParseScreenshotResult result = ParseScreenshotResult.Failed;
         BackgroundImage existingBackgroundImage = null;
 
         // Ids at or below NUMBER_OF_DEFAULT_BACKGROUND_IMAGES are shared defaults and are never
@@ -2384,7 +2384,7 @@ public partial class PluginScannerService : IDisposable
         {
             existingBackgroundImage.ImageData = backgroundImageData;
             await _profilesDatabaseService.UpdateBackgroundImageAsync(existingBackgroundImage);
-            result = ParseScreenshotResult.Updated;
+            result = ParseScreenshotResult.ParsedWithScreenshotUpdate;
         }
         else
         {
@@ -2397,7 +2397,7 @@ public partial class PluginScannerService : IDisposable
 
             plugin.BackgroundImageId = (uint)backgroundImageObject.Id;
             await _profilesDatabaseService.UpdatePluginAsync(plugin);
-            result = ParseScreenshotResult.New;
+            result = ParseScreenshotResult.Parsed;
         }
 
         // Other formats of the same plugin share the screenshot, the colours and the background,

@@ -61,20 +61,20 @@ namespace NODE.Infrastructure.Services
         public async Task<int> GetNumberOfProcessedScans()
         {
             using var _context = _contextFactory.CreateDbContext();
-            // Counts every non-Pending status, including Scanning and Canceled.
-            return await _context.PluginScanJobs.CountAsync(p => p.Status != ScanStatus.Pending);
+            // Counts every non-Queued status, including Scanning and Deleted.
+            return await _context.PluginScanJobs.CountAsync(p => p.Status != ScanStatus.Queued);
         }
 
         public async Task<int> GetNumberOfSucceededScans()
         {
             using var _context = _contextFactory.CreateDbContext();
-            return await _context.PluginScanJobs.CountAsync(p => p.Status == ScanStatus.ScanningSucceeded || p.Status == ScanStatus.ParsingSucceeded);
+            return await _context.PluginScanJobs.CountAsync(p => p.Status == ScanStatus.Scanned || p.Status == ScanStatus.Parsed);
         }
 
         public async Task<int> GetNumberOfFailedScans()
         {
             using var _context = _contextFactory.CreateDbContext();
-            return await _context.PluginScanJobs.CountAsync(p => p.Status == ScanStatus.ScanningFailed || p.Status == ScanStatus.ParsingFailed);
+            return await _context.PluginScanJobs.CountAsync(p => p.Status == ScanStatus.ScannedWithError || p.Status == ScanStatus.ParsedWithError);
         }
 
         public async Task<List<PluginScanJob>> GetPluginScansByStatus(ScanStatus status)
@@ -90,13 +90,13 @@ namespace NODE.Infrastructure.Services
         }
 
         /// <summary>
-        /// Marks the first Pending job as Scanning and timestamps it. The read and the save are
+        /// Marks the first Queued job as Scanning and timestamps it. The read and the save are
         /// separate steps, so two callers at the same time may both get the same job.
         /// </summary>
         public async Task<PluginScanJob?> PopNextPluginToScan()
         {
             using var context = _contextFactory.CreateDbContext();
-            var nextPlugin = await context.PluginScanJobs.FirstOrDefaultAsync(p => p.Status == ScanStatus.Pending);
+            var nextPlugin = await context.PluginScanJobs.FirstOrDefaultAsync(p => p.Status == ScanStatus.Queued);
             if(nextPlugin != null)
             {
                 nextPlugin.Status = ScanStatus.Scanning;
@@ -211,7 +211,7 @@ namespace NODE.Infrastructure.Services
         {
             using var _context = _contextFactory.CreateDbContext();
             // Returns true when the table is empty.
-            return await _context.PluginScanJobs.AllAsync(p => p.Status == ScanStatus.ParsingSucceeded || p.Status == ScanStatus.ParsingFailed);
+            return await _context.PluginScanJobs.AllAsync(p => p.Status == ScanStatus.Parsed || p.Status == ScanStatus.ParsedWithError);
         }
 
         public async Task<PluginScanJob?> GetPluginScanJobById(int id)
@@ -228,17 +228,17 @@ namespace NODE.Infrastructure.Services
         }
 
         /// <summary>
-        /// Scanning, Pending and Canceled jobs are excluded.
+        /// Scanning, Queued and Deleted jobs are excluded.
         /// </summary>
         public async Task<List<string>> GetAllScannedPluginPaths()
         {
             using var _context = _contextFactory.CreateDbContext();
-            // Get paths for all plugins that are not in Pending status
+            // Get paths for all plugins that are not in Queued status
             var paths = await _context.PluginScanJobs
-                .Where(p => p.Status == ScanStatus.ScanningSucceeded || 
-                           p.Status == ScanStatus.ScanningFailed || 
-                           p.Status == ScanStatus.ParsingSucceeded || 
-                           p.Status == ScanStatus.ParsingFailed)
+                .Where(p => p.Status == ScanStatus.Scanned || 
+                           p.Status == ScanStatus.ScannedWithError || 
+                           p.Status == ScanStatus.Parsed || 
+                           p.Status == ScanStatus.ParsedWithError)
                 .Select(p => p.PluginPath)
                 .ToListAsync();
             return paths;
@@ -249,9 +249,9 @@ namespace NODE.Infrastructure.Services
             using var context = _contextFactory.CreateDbContext();
             try
             {
-                int status = (int)ScanStatus.Pending;
+                int status = (int)ScanStatus.Queued;
                 // The status is an int built in code and goes straight into the raw SQL. Every job
-                // is reset to Pending, error text is cleared and ScannerId is set to 0.
+                // is reset to Queued, error text is cleared and ScannerId is set to 0.
                 await context.Database.ExecuteSqlRawAsync($"UPDATE [PluginScanJobs] SET [Status] = {status}, [ErrorMessage] = \"\", [ScannerId] = 0");
             }
             catch (Exception e)
@@ -287,7 +287,7 @@ namespace NODE.Infrastructure.Services
                 // empty one. Paths that appear twice make ToDictionaryAsync throw, which is caught
                 // and returns an empty dictionary.
                 var plugins = await _context.PluginScanJobs
-                    .Where(p => p.Status != ScanStatus.Canceled)
+                    .Where(p => p.Status != ScanStatus.Deleted)
                     .Select(p => new { p.PluginPath, p.PluginSystemVersion })
                     .ToDictionaryAsync(p => p.PluginPath, p => p.PluginSystemVersion ?? "");
                     

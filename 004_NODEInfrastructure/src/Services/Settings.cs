@@ -29,8 +29,13 @@ public class Settings
     /// </summary>
     public string GarrotiaSerialNumber { get; set; } = string.Empty;
     
-    public LEDIntensity LedIntensity { get; set; } = LEDIntensity.Full;
+    public LEDIntensity LedIntensity { get; set; } = LEDIntensity.High;
     public FineTuningGranularity TuningGranularity { get; set; } = FineTuningGranularity.Medium;
+    /// <summary>
+    /// Empty means the USB HID device; "host:port" makes the device service open that TCP
+    /// stand-in device instead.
+    /// </summary>
+    public string GarrotiaDeviceAddress { get; set; } = string.Empty;
     #endregion
     
     

@@ -1167,12 +1167,12 @@ public class SqliteNodeDatabaseService : ISqliteNodeDatabaseService
     }
 
     /// <summary>
-    /// Delegates to CompareVersions with the existing version first. True means the existing
-    /// version is the lesser one.
+    /// Delegates to CompareVersions (true when its first version is newer) with the incoming
+    /// version first. True means the existing version is the lesser one.
     /// </summary>
     private static bool IsExistingVersionLess(string existingVersion, string inVersion)
     {
-        return PluginVersionsHelper.CompareVersions(existingVersion, inVersion);
+        return PluginVersionsHelper.CompareVersions(inVersion, existingVersion);
     }
 
     /// <summary>
@@ -1609,7 +1609,7 @@ public class SqliteNodeDatabaseService : ISqliteNodeDatabaseService
         try
         {
             var configsFilesThatNeedsToBeOverwritten = context.ConfigurationFiles.Where(
-                p => p.Status == ConfigurationFileStatus.Overwrite).Select(p => p.Path).ToListAsync();
+                p => p.Status == ConfigurationFileStatus.WillNotOverwrite).Select(p => p.Path).ToListAsync();
 
             return configsFilesThatNeedsToBeOverwritten;
         }

@@ -127,7 +127,7 @@ public class AbletonPluginCreationStrategy : IPluginCreationStrategy
                     // default control type.
                     if (parameter.Bypass == true)
                     {
-                        mapping.ControlType = ControlType.ButtonToggle;
+                        mapping.ControlType = ControlType.Toggle;
                     }
 
                     // Runs after the control type is set, so the toggle choice is taken into

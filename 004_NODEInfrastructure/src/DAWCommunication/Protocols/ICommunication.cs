@@ -29,7 +29,9 @@ namespace NODE.Infrastructure.DAWCommunication.Protocols
         Previous_device,
         Next_track,
         Previous_track,
-        Set_preset
+        Set_preset,
+        Solo,
+        Invalid
     };
 
     /// <summary>
