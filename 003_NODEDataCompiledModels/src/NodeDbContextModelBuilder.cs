@@ -534,8 +534,6 @@ namespace NODE.Data.CompiledModels
             nODECoreModelsPluginTableBase.Columns.Add("BundleName", bundleNameColumnBase);
             var categoryColumnBase = new ColumnBase<ColumnMappingBase>("Category", "TEXT", nODECoreModelsPluginTableBase);
             nODECoreModelsPluginTableBase.Columns.Add("Category", categoryColumnBase);
-            var createdAtColumnBase = new ColumnBase<ColumnMappingBase>("CreatedAt", "TEXT", nODECoreModelsPluginTableBase);
-            nODECoreModelsPluginTableBase.Columns.Add("CreatedAt", createdAtColumnBase);
             var formatColumnBase = new ColumnBase<ColumnMappingBase>("Format", "INTEGER", nODECoreModelsPluginTableBase);
             nODECoreModelsPluginTableBase.Columns.Add("Format", formatColumnBase);
             var idColumnBase5 = new ColumnBase<ColumnMappingBase>("Id", "INTEGER", nODECoreModelsPluginTableBase);
@@ -580,7 +578,6 @@ namespace NODE.Data.CompiledModels
             RelationalModel.CreateColumnMapping((ColumnBase<ColumnMappingBase>)backgroundImageIdColumnBase, plugin.FindProperty("BackgroundImageId")!, nODECoreModelsPluginMappingBase);
             RelationalModel.CreateColumnMapping((ColumnBase<ColumnMappingBase>)bundleNameColumnBase, plugin.FindProperty("BundleName")!, nODECoreModelsPluginMappingBase);
             RelationalModel.CreateColumnMapping((ColumnBase<ColumnMappingBase>)categoryColumnBase, plugin.FindProperty("Category")!, nODECoreModelsPluginMappingBase);
-            RelationalModel.CreateColumnMapping((ColumnBase<ColumnMappingBase>)createdAtColumnBase, plugin.FindProperty("CreatedAt")!, nODECoreModelsPluginMappingBase);
             RelationalModel.CreateColumnMapping((ColumnBase<ColumnMappingBase>)formatColumnBase, plugin.FindProperty("Format")!, nODECoreModelsPluginMappingBase);
             RelationalModel.CreateColumnMapping((ColumnBase<ColumnMappingBase>)identifierColumnBase, plugin.FindProperty("Identifier")!, nODECoreModelsPluginMappingBase);
             RelationalModel.CreateColumnMapping((ColumnBase<ColumnMappingBase>)nameColumnBase1, plugin.FindProperty("Name")!, nODECoreModelsPluginMappingBase);
@@ -610,8 +607,6 @@ namespace NODE.Data.CompiledModels
             pluginsTable.Columns.Add("BundleName", bundleNameColumn);
             var categoryColumn = new Column("Category", "TEXT", pluginsTable);
             pluginsTable.Columns.Add("Category", categoryColumn);
-            var createdAtColumn = new Column("CreatedAt", "TEXT", pluginsTable);
-            pluginsTable.Columns.Add("CreatedAt", createdAtColumn);
             var formatColumn = new Column("Format", "INTEGER", pluginsTable);
             pluginsTable.Columns.Add("Format", formatColumn);
             var identifierColumn = new Column("Identifier", "TEXT", pluginsTable);
@@ -662,7 +657,6 @@ namespace NODE.Data.CompiledModels
             RelationalModel.CreateColumnMapping(backgroundImageIdColumn, plugin.FindProperty("BackgroundImageId")!, pluginsTableMapping);
             RelationalModel.CreateColumnMapping(bundleNameColumn, plugin.FindProperty("BundleName")!, pluginsTableMapping);
             RelationalModel.CreateColumnMapping(categoryColumn, plugin.FindProperty("Category")!, pluginsTableMapping);
-            RelationalModel.CreateColumnMapping(createdAtColumn, plugin.FindProperty("CreatedAt")!, pluginsTableMapping);
             RelationalModel.CreateColumnMapping(formatColumn, plugin.FindProperty("Format")!, pluginsTableMapping);
             RelationalModel.CreateColumnMapping(identifierColumn, plugin.FindProperty("Identifier")!, pluginsTableMapping);
             RelationalModel.CreateColumnMapping(nameColumn1, plugin.FindProperty("Name")!, pluginsTableMapping);

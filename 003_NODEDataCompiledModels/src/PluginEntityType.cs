@@ -85,14 +85,6 @@ namespace NODE.Data.CompiledModels
                 fieldInfo: typeof(Plugin).GetField("<Category>k__BackingField", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly));
             category.TypeMapping = SqliteStringTypeMapping.Default;
 
-            var createdAt = runtimeEntityType.AddProperty(
-                "CreatedAt",
-                typeof(DateTime),
-                propertyInfo: typeof(Plugin).GetProperty("CreatedAt", BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly),
-                fieldInfo: typeof(Plugin).GetField("<CreatedAt>k__BackingField", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly),
-                sentinel: new DateTime(1, 1, 1, 0, 0, 0, 0, DateTimeKind.Unspecified));
-            createdAt.TypeMapping = SqliteDateTimeTypeMapping.Default;
-
             var format = runtimeEntityType.AddProperty(
                 "Format",
                 typeof(PluginFormat),
