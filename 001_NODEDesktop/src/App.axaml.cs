@@ -31,9 +31,13 @@ public partial class App : Application
     {
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
-            // Avoid duplicate validations from both Avalonia and the CommunityToolkit. 
-            // More info: https://docs.avaloniaui.net/docs/guides/development-guides/data-validation#manage-validationplugins
-            BindingPlugins.DataValidators.RemoveAt(0);
+            // A second start shows only AlreadyRunningWindow and exits when it is closed.
+            if (Program.IsAlreadyRunning)
+            {
+                desktop.MainWindow = new AlreadyRunningWindow();
+                base.OnFrameworkInitializationCompleted();
+                return;
+            }
             _settingsService = Program.ServiceProvider.GetRequiredService<ISettingsService>();
             _mainWindowViewModel = Program.ServiceProvider.GetRequiredService<MainWindowViewModel>();
             _pluginScannerService = Program.ServiceProvider.GetRequiredService<PluginScannerService>();

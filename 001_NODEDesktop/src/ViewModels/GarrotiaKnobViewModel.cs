@@ -40,7 +40,7 @@ public partial class GarrotiaKnobViewModel : ViewModelBase, IParameterViewModelB
 
     #region Constructor
 
-    public GarrotiaKnobViewModel(int deviceIndex, bool selectable = false)
+    public GarrotiaKnobViewModel(int index, bool selectable = false)
     {
         ParameterName = "";
         ParameterValue = "";
@@ -49,7 +49,7 @@ public partial class GarrotiaKnobViewModel : ViewModelBase, IParameterViewModelB
         BarColor = Brushes.DimGray;
         isVisible = true;
 
-        this.deviceIndex = deviceIndex;
+        this.deviceIndex = index;
     }
 
     #endregion

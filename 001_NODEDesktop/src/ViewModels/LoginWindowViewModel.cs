@@ -191,14 +191,14 @@ public partial class LoginWindowViewModel : ViewModelBase
             return;
         }
 
-        // CustomerType is always RegularUser; the bound RegisterCustomerType and RegisterUsername
+        // CustomerType is always Individual; the bound RegisterCustomerType and RegisterUsername
         // are not sent.
         RegisterModel registerRequest = new RegisterModel()
         {
             Email = RegisterEmail,
             Password = RegisterPassword,
             SubscribeToNewsLetter = registerSubscribeToNewsletter,
-            CustomerType = CustomerType.RegularUser
+            CustomerType = CustomerType.Individual
         };
         
         try

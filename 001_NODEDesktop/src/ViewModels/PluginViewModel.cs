@@ -208,7 +208,7 @@ public partial class PluginViewModel : ViewModelBase, IDisposable
                         CloudStatusTooltip = "Parsing in cloud failed";
                     });
                     break;
-                case SyncStatusEnum.FetchingFailed:
+                case SyncStatusEnum.FailedFetching:
                     Dispatcher.UIThread.Post(() =>
                     {
                         CloudStatusColor = Brushes.Red;

@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Runtime.InteropServices;
+using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using NODE.Core.Enums;
@@ -63,8 +64,8 @@ public partial class PluginsViewModel : TabViewModelBase
         _profilesDatabaseService = profilesDatabaseService;
         _pluginScannerService = pluginScannerService;
         // Runs when the initial scan finishes; LoadPlugins still skips the reload if the count is
-        // unchanged.
-        _pluginScannerService.InitialScanningDone += async (s, plugin) => await LoadPlugins();
+        // unchanged. The scanner raises it on its own thread, so the reload runs on the UI thread.
+        _pluginScannerService.InitialScanningDone += async (s, plugin) => await Dispatcher.UIThread.InvokeAsync(LoadPlugins);
         _pluginScannerService.PluginDataUpdated += (s, eventArgs) =>
         {
             // Scanner updates are forwarded unchanged, with this view model as the sender.
@@ -151,6 +152,8 @@ public partial class PluginsViewModel : TabViewModelBase
         
         SortOptionsVendor = new ObservableCollection<string>(vendorsOrdered);
         SortOptionsCategory = new ObservableCollection<string>(categoriesOrdered);
+        OnPropertyChanged(nameof(SortOptionsVendor));
+        OnPropertyChanged(nameof(SortOptionsCategory));
         
         var values = await _profilesDatabaseService.GetPluginCardsAsync();
         _plugins.Clear();
@@ -246,9 +249,9 @@ public partial class PluginsViewModel : TabViewModelBase
             return false;
         if (!ShowFailedPlugins && plugin.FailedPlugin)
             return false;
-        if (!ShowDAWNativePlugins && plugin.Format == PluginFormat.DAWNative)
+        if (!ShowDAWNativePlugins && plugin.Format == PluginFormat.ABLETON_INTERNAL)
             return false;
-        if (!ShowAUPlugins && plugin.Format == PluginFormat.AudioUnit)
+        if (!ShowAUPlugins && plugin.Format == PluginFormat.AU)
             return false;
         if (!ShowVST3Plugins && plugin.Format == PluginFormat.VST3)
             return false;

@@ -234,7 +234,7 @@ public partial class ProfilesViewModel : TabViewModelBase
         _parameters.Add(new Parameter { Name = "None" });
         // When the plugin arrives without parameters they are fetched separately and only
         // automatable ones are kept; parameters already on the plugin are taken unfiltered.
-        if (plugin.Parameters == null)
+        if (plugin.Parameters == null || plugin.Parameters.Count == 0)
         {
             var parameters = await _profilesDatabaseService.GetParametersFromPlugin(pluginProfile.PluginId);
             _parameters.AddRange(parameters.Where(p => p.Automatable).ToList());
@@ -568,7 +568,7 @@ public partial class ProfilesViewModel : TabViewModelBase
                     ProfilePages = updatedPages,
                     Version = 1,
                     OwnerId = _settingsService.UserId,
-                    ProfileType = ProfileType.User,
+                    ProfileType = ProfileType.USER,
                 };
 
                 await _profilesDatabaseService.CreateProfileAsync(newProfile);
@@ -726,17 +726,17 @@ public partial class ProfilesViewModel : TabViewModelBase
             MaximumValue = _selectedParameterMapping.DeviceValue.MaxValue;
             SetMaximumValue = MaximumValue;
 
-            // For encoders, EncoderWrapping and EncoderNonWrapping show the discrete group; any
-            // other behavior shows the continuous group with the polarity toggle. All non-encoder
+            // For knobs, DiscreteWrapping and Discrete show the discrete group; any
+            // other behavior shows the continuous group with the polarity toggle. All non-knob
             // controls show the button group.
-            if (_selectedParameterMapping.ControlType == ControlType.Encoder)
+            if (_selectedParameterMapping.ControlType == ControlType.Knob)
             {
-                if (_selectedParameterMapping.ControlBehaviorType == ControlBehaviorType.EncoderNonWrapping ||
-                    _selectedParameterMapping.ControlBehaviorType == ControlBehaviorType.EncoderWrapping)
+                if (_selectedParameterMapping.ControlBehaviorType == ControlBehaviorType.Discrete ||
+                    _selectedParameterMapping.ControlBehaviorType == ControlBehaviorType.DiscreteWrapping)
                 {
                     // Only the toggles of the shown group are updated here; the others keep
                     // whatever state they had.
-                    ControlToggleWrappingChecked = _selectedParameterMapping.ControlBehaviorType == ControlBehaviorType.EncoderWrapping;
+                    ControlToggleWrappingChecked = _selectedParameterMapping.ControlBehaviorType == ControlBehaviorType.DiscreteWrapping;
 
                     ShowButtonControlTypes = false;
                     ShowContinuousKnobControlTypes = false;
@@ -744,7 +744,7 @@ public partial class ProfilesViewModel : TabViewModelBase
                 }
                 else
                 {
-                    ControlTogglePanChecked = _selectedParameterMapping.ControlBehaviorType == ControlBehaviorType.Bipolar;
+                    ControlTogglePanChecked = _selectedParameterMapping.ControlBehaviorType == ControlBehaviorType.Pan;
 
                     ShowButtonControlTypes = false;
                     ShowContinuousKnobControlTypes = true;
@@ -755,7 +755,7 @@ public partial class ProfilesViewModel : TabViewModelBase
             {
                 ControlToggleToggleChecked = _selectedParameterMapping.ControlBehaviorType == ControlBehaviorType.Toggle;
                 ControlToggleMomentaryChecked = _selectedParameterMapping.ControlBehaviorType == ControlBehaviorType.Momentary;
-                ControlToggleABChecked = _selectedParameterMapping.ControlBehaviorType == ControlBehaviorType.AB;
+                ControlToggleABChecked = _selectedParameterMapping.ControlBehaviorType == ControlBehaviorType.ABToggle;
 
                 ShowButtonControlTypes = true;
                 ShowContinuousKnobControlTypes = false;
@@ -808,7 +808,7 @@ public partial class ProfilesViewModel : TabViewModelBase
     public void ControlTogglePanClicked()
     {
         _selectedParameterMapping.ControlBehaviorType = ControlTogglePanChecked ? 
-            ControlBehaviorType.Bipolar : ControlBehaviorType.Unipolar;
+            ControlBehaviorType.Pan : ControlBehaviorType.Continuous;
 
         // When unchecked, the other toggles are left as they are.
         if (ControlTogglePanChecked)
@@ -822,7 +822,7 @@ public partial class ProfilesViewModel : TabViewModelBase
     public void ControlToggleWrappingClicked()
     {
         _selectedParameterMapping.ControlBehaviorType = ControlToggleWrappingChecked ? 
-            ControlBehaviorType.EncoderWrapping : ControlBehaviorType.EncoderNonWrapping;
+            ControlBehaviorType.DiscreteWrapping : ControlBehaviorType.Discrete;
 
         if (ControlToggleWrappingChecked)
         {
@@ -855,7 +855,7 @@ public partial class ProfilesViewModel : TabViewModelBase
 
     public void ControlToggleABClicked()
     {
-        _selectedParameterMapping.ControlBehaviorType = ControlBehaviorType.AB;
+        _selectedParameterMapping.ControlBehaviorType = ControlBehaviorType.ABToggle;
 
         ToggleAllControlToggleButtonsExcept("A/B");
     }

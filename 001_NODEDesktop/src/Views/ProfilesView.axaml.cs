@@ -56,8 +56,8 @@ public partial class ProfilesView : UserControl
         else
         {
             // Matches the exact runtime type, so any other view model type, subclasses included,
-            // is mapped as a button.
-            var paramType = currentParameterVM.GetType() == typeof(GarrotiaButtonViewModel) ? ControlType.Garrotia : ControlType.Button; 
+            // is mapped as a knob.
+            var paramType = currentParameterVM.GetType() == typeof(GarrotiaButtonViewModel) ? ControlType.Button : ControlType.Knob; 
             currentParameterVM.SetParameterMapping(PluginScanParserService.CreateMappingFromParameter(selectedParam, null, paramType));
         }
 

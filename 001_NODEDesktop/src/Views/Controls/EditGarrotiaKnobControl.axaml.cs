@@ -6,7 +6,7 @@ public partial class EditGarrotiaKnobControl : UserControl
 {
     public EditGarrotiaKnobControl()
     {
-        // Loads the paired markup, whose compiled bindings expect a KnobViewModel DataContext.
+        // Loads the paired markup, whose compiled bindings expect a GarrotiaKnobViewModel DataContext.
         this.InitializeComponent();
     }
 }

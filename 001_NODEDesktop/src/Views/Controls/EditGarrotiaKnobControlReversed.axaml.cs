@@ -6,7 +6,7 @@ public partial class EditGarrotiaKnobControlReversed : UserControl
 {
     public EditGarrotiaKnobControlReversed()
     {
-        // Loads markup identical to EditGarrotiaKnobControl; its bindings also need a KnobViewModel.
+        // Loads markup identical to EditGarrotiaKnobControl; its bindings also need a GarrotiaKnobViewModel.
         this.InitializeComponent();
     }
 }

@@ -1,0 +1,7 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace NODE.Desktop.ViewModels;
+
+public class ViewModelBase : ObservableObject
+{
+}

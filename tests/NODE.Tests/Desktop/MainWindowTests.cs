@@ -1,0 +1,67 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using NODE.Desktop;
+using NODE.Desktop.Helpers;
+using NODE.Desktop.ViewModels;
+using NODE.Desktop.Views;
+using NODE.Desktop.Views.Controls;
+
+namespace NODE.Tests.Desktop;
+
+public class MainWindowTests
+{
+    private static MainWindow OpenMainWindow()
+    {
+        var folder = Directory.CreateTempSubdirectory("node-desktop-").FullName;
+        var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["Databases:NodeDatabase"] = Path.Combine(folder, "node.db"),
+            ["Databases:ScannerDatabase"] = Path.Combine(folder, "scanner.db"),
+            ["ApiSettings:WebAPI"] = "http://127.0.0.1:5080/",
+        }).Build();
+        var services = Program.ConfigureServices(configuration);
+        var window = new MainWindow { DataContext = services.GetRequiredService<MainWindowViewModel>() };
+        window.Show();
+        return window;
+    }
+
+    [AvaloniaFact]
+    public void MainWindowOpensWithItsFourTabs()
+    {
+        var window = OpenMainWindow();
+
+        var tabs = window.GetVisualDescendants().OfType<TabControl>().Single();
+        Assert.Equal(["Frontpage", "Profiles", "Plugins", "Settings"],
+            tabs.Items.Cast<TabViewModelBase>().Select(t => t.Title));
+    }
+
+    [AvaloniaFact]
+    public void HelpButtonShowsTheHelpOfTheSelectedTab()
+    {
+        var window = OpenMainWindow();
+        var viewModel = (MainWindowViewModel)window.DataContext!;
+        var help = window.GetVisualDescendants().OfType<HelpIconControl>().Single();
+        var helpText = window.FindControl<TextBlock>("HelpTextBlock")!;
+        string[] expected = [HelpText.FrontPageWindowHelpText, HelpText.ProfilesHelpText, HelpText.PluginsHelpText, HelpText.SettingsHelpText];
+
+        for (var tab = 0; tab < expected.Length; tab++)
+        {
+            viewModel.SelectedTabIndex = tab;
+            Dispatcher.UIThread.RunJobs();
+            var centre = help.TranslatePoint(new Point(help.Bounds.Width / 2, help.Bounds.Height / 2), window)!.Value;
+            window.MouseDown(centre, MouseButton.Left);
+            window.MouseUp(centre, MouseButton.Left);
+            Assert.Equal(expected[tab], helpText.Text);
+            FlyoutBase.GetAttachedFlyout(help)!.Hide();
+            Dispatcher.UIThread.RunJobs();
+        }
+    }
+}
