@@ -7,5 +7,5 @@ public enum PluginFormat
 {
     // These are the enums for the plugin format from the JUCE framework. New entries should be added at the end.
 
-    UNKNOWN, VST3, AU, ABLETON_INTERNAL, VST, CLAP, AAX, Max4Live, Rack
+    UNKNOWN, VST3, AU, ABLETON_INTERNAL, VST, CLAP, AAX, Max4Live
 }

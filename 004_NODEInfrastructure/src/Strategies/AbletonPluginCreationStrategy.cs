@@ -37,7 +37,7 @@ public class AbletonPluginCreationStrategy : IPluginCreationStrategy
     /// <param name="deviceInfo">The device information for the plug-in.</param>
     public void ConfigurePlugin(Plugin plugin, DeviceInfo deviceInfo)
     {
-        plugin.Format = PluginFormat.Rack;
+        plugin.Format = PluginFormat.ABLETON_INTERNAL;
         // Colors are packed RGB integers; 0xEEFF is 0x00EEFF, with a zero red byte.
         plugin.BackgroundImageId = 3;
         plugin.PrimaryColor = 0xEEFF;
