@@ -7,5 +7,4 @@ public enum ConfigurationFileType
 {
     AbletonLiveAPPC,
     AbletonRemoteScriptsFile,
-    InsufficientParameters,
 }

@@ -1063,7 +1063,7 @@ public partial class PluginScannerService : IDisposable
 
                     int paramCount = (scanForProcessing.Parameters ?? Enumerable.Empty<NODE.Core.Models.Parameter>()).Count();
                     // At 128 or more parameters, any existing configuration file is deleted first
-                    // and a Pending InsufficientParameters one is created, so the plugin has at
+                    // and a Pending AbletonLiveAPPC one is created, so the plugin has at
                     // most one.
                     if (paramCount >= 128)
                     {
@@ -1071,7 +1071,7 @@ public partial class PluginScannerService : IDisposable
                         ConfigurationFile configurationFile = new ConfigurationFile
                         {
                             PluginId = existingPlugin.Id,
-                            Type = ConfigurationFileType.InsufficientParameters,
+                            Type = ConfigurationFileType.AbletonLiveAPPC,
                             Status = ConfigurationFileStatus.Pending
                         };
                         await _profilesDatabaseService.CreateConfigurationFileAsync(configurationFile);
@@ -1191,7 +1191,7 @@ public partial class PluginScannerService : IDisposable
                 ConfigurationFile configurationFile = new ConfigurationFile
                 {
                     PluginId = plugin.Id,
-                    Type = ConfigurationFileType.InsufficientParameters,
+                    Type = ConfigurationFileType.AbletonLiveAPPC,
                     Status = ConfigurationFileStatus.Pending
                 };
                 await _profilesDatabaseService.CreateConfigurationFileAsync(configurationFile);
