@@ -13,12 +13,15 @@ using NODE.Desktop.Helpers;
 using NODE.Desktop.ViewModels;
 using NODE.Desktop.Views;
 using NODE.Desktop.Views.Controls;
+using NODE.Infrastructure.DAWCommunication.Protocols;
 
 namespace NODE.Tests.Desktop;
 
-public class MainWindowTests
+public class MainWindowTests : IDisposable
 {
-    private static MainWindow OpenMainWindow()
+    private IServiceProvider? _services;
+
+    private MainWindow OpenMainWindow()
     {
         var folder = Directory.CreateTempSubdirectory("node-desktop-").FullName;
         var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
@@ -27,7 +30,7 @@ public class MainWindowTests
             ["Databases:ScannerDatabase"] = Path.Combine(folder, "scanner.db"),
             ["ApiSettings:WebAPI"] = "http://127.0.0.1:5080/",
         }).Build();
-        var services = Program.ConfigureServices(configuration);
+        var services = _services = Program.ConfigureServices(configuration);
         var window = new MainWindow { DataContext = services.GetRequiredService<MainWindowViewModel>() };
         window.Show();
         return window;
@@ -64,4 +67,7 @@ public class MainWindowTests
             Dispatcher.UIThread.RunJobs();
         }
     }
+
+    // The main loop opened the Ableton link, whose UDP port the Ableton tests need.
+    public void Dispose() => (_services?.GetService<ICommunication<OSCAddress>>() as IDisposable)?.Dispose();
 }

@@ -17,7 +17,7 @@ namespace NODE.Infrastructure.DAWCommunication.Protocols;
 /// Talks to the DAW with text datagrams on localhost. It receives on UDP 7400 and sends to 7401,
 /// using the form "/address {json}".
 /// </summary>
-public class OSCCommunication : ICommunication<OSCAddress>
+public class OSCCommunication : ICommunication<OSCAddress>, IDisposable
 {
     private readonly ILoggerService _logger;
     private readonly string _logPrefix = "COM:OSC";
@@ -171,6 +171,16 @@ public class OSCCommunication : ICommunication<OSCAddress>
                 _logger.LogError("Failed to send OSC message: " + ex.Message, _logPrefix);
             }
         }
+    }
+
+    /// <summary>
+    /// Ends the receive loop and frees both UDP ports.
+    /// </summary>
+    public void Dispose()
+    {
+        _listening = false;
+        udpReceivingClient?.Dispose();
+        udpSendingClient?.Dispose();
     }
 
     public string AddressToString(OSCAddress address)
