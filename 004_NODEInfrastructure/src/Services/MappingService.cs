@@ -410,6 +410,12 @@ namespace NODE.Infrastructure.Services
 
                         await _dawContext.SendParameterChangeAsync(_currentProfile, _currentPlugin, parameterMapping, alternateDawId);
                     }
+                    else if (currentDaw == DAW.CUBASE)
+                    {
+                        // Cubase numbers parameters without the special ones GetParameterMapping adds back with the offset.
+                        int cubaseIndex = parameterMapping.Parameter.Index - _dawContext.GetParameterIdOffset(_currentProfile, _currentPlugin, parameterMapping.Parameter.Index);
+                        await _dawContext.SendParameterChangeAsync(_currentProfile, _currentPlugin, parameterMapping, cubaseIndex);
+                    }
                     else
                     {
                         await _dawContext.SendParameterChangeAsync(_currentProfile, _currentPlugin, parameterMapping, _parameterUniqueIdToIndexDict);
@@ -472,6 +478,11 @@ namespace NODE.Infrastructure.Services
                                 }
 
                                 await _dawContext.SendBypassMessageAsync(bypassParameter, alternateDawId);
+                            }
+                            else if (currentDaw == DAW.CUBASE)
+                            {
+                                int cubaseIndex = bypassParameter.Parameter.Index - _dawContext.GetParameterIdOffset(_currentProfile, _currentPlugin, bypassParameter.Parameter.Index);
+                                await _dawContext.SendBypassMessageAsync(bypassParameter, cubaseIndex);
                             }
                             else
                             {
@@ -997,7 +1008,8 @@ namespace NODE.Infrastructure.Services
 
         private List<IParameterMapping> SetParameterDisplayValue(ParameterInfo parameterInfo)
         {
-            IParameterMapping specialParameterMapping = HandleSpecialParameter(parameterInfo);
+            // A display value carries no value (its Value is the default 0), so it must not set one.
+            IParameterMapping specialParameterMapping = HandleSpecialParameter(parameterInfo, updateValue: false);
             if (specialParameterMapping != null)
             {
                 return new List<IParameterMapping>() { specialParameterMapping };
