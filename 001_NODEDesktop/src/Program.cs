@@ -29,6 +29,8 @@ public static class Program
     [STAThread]
     public static void Main(string[] args)
     {
+        // Native libraries (rtmidi) are resolved from beside the program before any service calls them.
+        NativeDllLoader.EnsureInitialized();
         _singleInstanceMutex = new Mutex(true, "NODE.Desktop.SingleInstance", out bool createdNew);
         IsAlreadyRunning = !createdNew;
 

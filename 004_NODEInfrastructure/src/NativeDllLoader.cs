@@ -26,10 +26,9 @@ public static class NativeDllLoader
     {
         NativeLibrary.SetDllImportResolver(typeof(NativeDllLoader).Assembly, (name, assembly, searchPath) =>
         {
-            // ProcessPath is preferred; the entry assembly location is only a fallback, so
-            // libraries are always looked up beside the executable.
-            var exePath = Environment.ProcessPath ?? Assembly.GetEntryAssembly()!.Location;
-            var exeDir = Path.GetDirectoryName(exePath)!;
+            // The program's own folder, also when it runs as `dotnet NODE.dll` (where ProcessPath
+            // is the dotnet host), so libraries are always looked up beside the program.
+            var exeDir = AppContext.BaseDirectory;
 
             if (string.Equals(name, LIBUSB_NAME, StringComparison.OrdinalIgnoreCase))
             {
