@@ -248,16 +248,19 @@ public partial class SettingsViewModel : TabViewModelBase
     }
 
     /// <summary>
-    /// A removed folder is left out of the scan from the next start on.
+    /// The scanner leaves a removed folder out from its next pass on.
     /// </summary>
     private void RemovePluginFolder()
     {
         if (SelectedPluginFolder == null)
             return;
 
-        PluginFolders.Remove(SelectedPluginFolder);
+        var folder = SelectedPluginFolder;
+        PluginFolders.Remove(folder);
         SelectedPluginFolder = null;
         SavePreferences();
+        _pluginScannerService.RemovePluginLocation(folder);
+        _pluginScannerService.TriggerScanCheck();
     }
 
     private async Task SaveLogFile()

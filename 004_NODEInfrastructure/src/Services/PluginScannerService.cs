@@ -1870,6 +1870,14 @@ public partial class PluginScannerService : IDisposable
     }
 
     /// <summary>
+    /// Takes effect on the next GetPluginPaths run.
+    /// </summary>
+    public void RemovePluginLocation(string pluginLocation)
+    {
+        VST3pluginLocations.Remove(pluginLocation);
+    }
+
+    /// <summary>
     /// Returns null when no plugin with this name and format is stored.
     /// </summary>
     public async Task<PluginInfo> TryGetPluginInfo(DeviceInfo deviceInfo)
