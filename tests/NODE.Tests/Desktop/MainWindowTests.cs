@@ -56,9 +56,10 @@ public class MainWindowTests
         {
             viewModel.SelectedTabIndex = tab;
             Dispatcher.UIThread.RunJobs();
-            var centre = help.TranslatePoint(new Point(help.Bounds.Width / 2, help.Bounds.Height / 2), window)!.Value;
-            window.MouseDown(centre, MouseButton.Left);
-            window.MouseUp(centre, MouseButton.Left);
+            // Raised on the icon itself: a notification (another test's service graph may hold the
+            // DAW port) can lie over it.
+            help.RaiseEvent(new PointerPressedEventArgs(help, new Pointer(Pointer.GetNextFreeId(), PointerType.Mouse, true), window,
+                default, 0, new PointerPointProperties(RawInputModifiers.LeftMouseButton, PointerUpdateKind.LeftButtonPressed), KeyModifiers.None));
             Assert.Equal(expected[tab], helpText.Text);
             FlyoutBase.GetAttachedFlyout(help)!.Hide();
             Dispatcher.UIThread.RunJobs();
