@@ -119,6 +119,8 @@ public partial class MainWindowViewModel : ViewModelBase
         // Overlays
         LoginViewModel.CloseWindowEvent += (s, loggedIn) =>
         {
+            // A sign-in or registration raises this without hiding the overlay itself.
+            LoginViewModel.ShowLoginWindow(false);
             ShowOverlay(false);
             UpdateCloudStatus();
         };
