@@ -1,0 +1,43 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using CommunityToolkit.Mvvm.Input;
+using Microsoft.Extensions.DependencyInjection;
+using NODE.Core.Models.Authentication;
+using NODE.Desktop;
+using NODE.Desktop.ViewModels;
+using NODE.Desktop.Views;
+using NODE.Infrastructure.Services;
+
+namespace NODE.Tests.Cloud;
+
+public class LoginOverlayTests : IDisposable
+{
+    private readonly WebApiStandIn _standIn = new();
+
+    [AvaloniaFact]
+    public async Task AWrongPasswordKeepsTheOverlayOpenAndASignInClosesItAndLightsTheCloud()
+    {
+        var services = Program.ConfigureServices(_standIn.Configuration());
+        await services.GetRequiredService<IWebAuthenticationService>().CreateUserAsync(new RegisterModel { Email = "ada@example.com", Password = "secret-123" });
+        var viewModel = services.GetRequiredService<MainWindowViewModel>();
+        var window = new MainWindow { DataContext = viewModel };
+        window.Show();
+        var overlay = window.GetVisualDescendants().OfType<LoginWindow>().Single();
+        var login = viewModel.LoginViewModel;
+
+        viewModel.OpenLoginWindowCommand.Execute(null);
+        login.LoginEmail = "ada@example.com";
+        login.LoginPassword = "secret-124";
+        await ((IAsyncRelayCommand)login.LoginCommand).ExecuteAsync(null);
+        Assert.Equal(("Login failed", true), (login.LoginErrorMessage, overlay.IsVisible));
+
+        login.LoginPassword = "secret-123";
+        await ((IAsyncRelayCommand)login.LoginCommand).ExecuteAsync(null);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal((false, false, true), (overlay.IsVisible, viewModel.IsOverlayVisible, viewModel.CloudCommActive));
+    }
+
+    public void Dispose() => _standIn.Dispose();
+}
