@@ -18,8 +18,8 @@ public partial class ProfilesView : UserControl
 
     private void TextBox_TextChanged(object? sender, TextChangedEventArgs e)
     {
-        var vm = (ProfilesViewModel)DataContext;
-        vm.FilterChanged();
+        // The text also changes while the tab's view is being detached, with no DataContext.
+        (DataContext as ProfilesViewModel)?.FilterChanged();
     }
 
     /// <summary>
