@@ -1,12 +1,15 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.IO;
 using System.Linq;
+using System.Text.Json;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using NODE.Core.Models;
 using NODE.Infrastructure.Services;
+using NODE.Services;
 using NODE.Desktop.Views;
 using NODE.Core.Enums;
 using Avalonia.Media;
@@ -19,6 +22,7 @@ public partial class ProfilesViewModel : TabViewModelBase
     private readonly ISettingsService _settingsService;
     private readonly IConfigurationFileCreatorService _configurationFileCreatorService;
     private readonly ILoggerService _logger;
+    private readonly FileDialogService _fileDialogService;
 
     private readonly string _loggerPrefix = "PROFILESVM";
 
@@ -168,7 +172,8 @@ public partial class ProfilesViewModel : TabViewModelBase
         ISqliteNodeDatabaseService profilesDatabaseService,
         ISettingsService settingsService,
         IConfigurationFileCreatorService configurationFileCreatorService,
-        ILoggerService logger)
+        ILoggerService logger,
+        FileDialogService fileDialogService)
     {
         Title = "Profiles";
 
@@ -185,6 +190,7 @@ public partial class ProfilesViewModel : TabViewModelBase
         _settingsService = settingsService;
         _configurationFileCreatorService = configurationFileCreatorService;
         _logger = logger;
+        _fileDialogService = fileDialogService;
 
         OptionDialogVM = new OptionDialogViewModel("", "", "Yes", "No");
 
@@ -885,8 +891,27 @@ public partial class ProfilesViewModel : TabViewModelBase
         ReportProfileEvent?.Invoke(this, CurrentProfile);
     }
 
+    /// <summary>
+    /// Writes the stored profile (not unsaved changes) as JSON to the file the save dialog gives.
+    /// </summary>
     public async Task ExportProfile()
     {
+        if (CurrentProfile == null)
+            return;
+
+        try
+        {
+            var path = await _fileDialogService.ShowSaveFileDialogAsync("Export profile", $"{PluginName} - {ProfileName}.json");
+            if (string.IsNullOrEmpty(path))
+                return;
+
+            var exportedProfile = await _profilesDatabaseService.GetProfileForExporting(CurrentProfile.Id);
+            await File.WriteAllTextAsync(path, JsonSerializer.Serialize(exportedProfile, new JsonSerializerOptions { WriteIndented = true }));
+        }
+        catch (Exception e)
+        {
+            _logger.LogError("Error exporting profile: " + e.Message, _loggerPrefix);
+        }
     }
 
     #endregion
