@@ -43,10 +43,10 @@ namespace NODE.Infrastructure.Services
                 {
                     parameterMapping.ControlBehaviorType = ControlBehaviorType.Pan;
                 }
-                else if (parameterMapping.Steps <= 32)
+                else if (parameterMapping.Steps > 0 && parameterMapping.Steps <= 32)
                 {
-                    // A knob with 32 or fewer steps is treated as discrete; this includes a step
-                    // count of 0.
+                    // A knob with 32 or fewer steps is treated as discrete; a step count of 0 is a
+                    // continuous parameter and stays continuous.
                     parameterMapping.ControlBehaviorType = ControlBehaviorType.Discrete;
                 }
             }
