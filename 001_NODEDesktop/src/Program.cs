@@ -51,7 +51,8 @@ public static class Program
             .LogToTrace();
 
     /// <summary>
-    /// Reads appsettings.json beside the executable, registers the program's services and view
+    /// Reads appsettings.json beside the executable (NODE_-prefixed environment variables override
+    /// its values, e.g. NODE_GarrotiaDeviceAddress), registers the program's services and view
     /// models and sets ServiceProvider. Tests call this too.
     /// </summary>
     public static IServiceProvider ConfigureServices(IConfiguration? configuration = null)
@@ -59,6 +60,7 @@ public static class Program
         configuration ??= new ConfigurationBuilder()
             .SetBasePath(AppContext.BaseDirectory)
             .AddJsonFile("appsettings.json", optional: false)
+            .AddEnvironmentVariables("NODE_")
             .Build();
 
         var services = new ServiceCollection();

@@ -47,6 +47,7 @@ public static class ServiceRegistrationExtensions
         services.AddHttpClient<IWebImageService, WebImageService>(client          => { client.BaseAddress = new Uri(webAPIBaseUrl); }) ;
 
         // Add Services
+        services.AddSingleton(configuration);
         services.AddSingleton<ILoggerService, LoggerService>(ILoggerService => new LoggerService(AppDataHelper.GetLogFile(), isDebugMode: false));
         services.AddSingleton<MainLoopService>();
         services.AddSingleton<IFileSystemHelper, FileSystemHelper>();

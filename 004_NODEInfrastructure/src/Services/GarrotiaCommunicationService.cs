@@ -1,6 +1,7 @@
 using System.Net.Sockets;
 using System.Text;
 using HidSharp;
+using Microsoft.Extensions.Configuration;
 using NODE.Core.Entities;
 using NODE.Core.Entities.Communication;
 using NODE.Core.Enums;
@@ -11,7 +12,8 @@ namespace NODE.Infrastructure.Services
 {
     /// <summary>
     /// Talks to the Garrotia over USB HID (VID 0x3847, PID 0x0100) with HidSharp, or, when the
-    /// GarrotiaDeviceAddress setting holds "host:port", to a stand-in device over TCP. Every frame
+    /// GarrotiaDeviceAddress configuration value (appsettings.json, or the environment variable
+    /// NODE_GarrotiaDeviceAddress) holds "host:port", to a stand-in device over TCP. Every frame
     /// is a PackageType byte plus a 32-byte payload built by UsbPkg.
     ///
     /// What the host sends:
@@ -40,6 +42,7 @@ namespace NODE.Infrastructure.Services
 
         private readonly ILoggerService _logger;
         private readonly ISettingsService _settingsService;
+        private readonly IConfiguration _configuration;
         private readonly string _loggerPrefix = "DEVICE";
         private readonly SemaphoreSlim _writeLock = new SemaphoreSlim(1, 1);
 
@@ -55,10 +58,11 @@ namespace NODE.Infrastructure.Services
         public event EventHandler<DevicePackageReceivedEventArgs> DevicePackageReceived;
         public event EventHandler DeviceDisconnected;
 
-        public GarrotiaCommunicationService(ILoggerService loggerService, ISettingsService settingsService)
+        public GarrotiaCommunicationService(ILoggerService loggerService, ISettingsService settingsService, IConfiguration configuration)
         {
             _logger = loggerService;
             _settingsService = settingsService;
+            _configuration = configuration;
         }
 
         /// <summary>
@@ -69,7 +73,7 @@ namespace NODE.Infrastructure.Services
             _logger.Log("Waiting for Garrotia device", _loggerPrefix);
             while (true)
             {
-                string address = _settingsService.LoadPreferences().GarrotiaDeviceAddress;
+                string? address = _configuration["GarrotiaDeviceAddress"];
                 try
                 {
                     HidStreamWrapper? stream = string.IsNullOrWhiteSpace(address)

@@ -31,11 +31,6 @@ public class Settings
     
     public LEDIntensity LedIntensity { get; set; } = LEDIntensity.High;
     public FineTuningGranularity TuningGranularity { get; set; } = FineTuningGranularity.Medium;
-    /// <summary>
-    /// Empty means the USB HID device; "host:port" makes the device service open that TCP
-    /// stand-in device instead.
-    /// </summary>
-    public string GarrotiaDeviceAddress { get; set; } = string.Empty;
     #endregion
     
     
