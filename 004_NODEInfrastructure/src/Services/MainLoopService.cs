@@ -76,6 +76,7 @@ namespace NODE.Infrastructure.Services
             // The DAW service is chosen from saved preferences at startup. OnSettingsChanged
             // replaces it only when the preferred DAW differs.
             _dawContext.SetDawService(_dawServiceFactory.GetService(_settingsService.LoadPreferences().PreferedDAW));
+            _mappingService.SetLEDIntensity(_settingsService.LoadPreferences().LedIntensity);
             _nodeDatabaseService = nodeDatabaseService;
         }
 
