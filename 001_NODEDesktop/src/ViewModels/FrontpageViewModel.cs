@@ -69,8 +69,9 @@ namespace NODE.Desktop.ViewModels
 
         public void UpdatePluginData(NODE.Core.Models.Plugin plugin)
         {
-            // A null plugin leaves the current colours unchanged.
-            if (plugin == null) return;
+            // A null plugin, or one other than the current plugin, leaves the current colours
+            // unchanged.
+            if (plugin == null || plugin.Id != _mappingService.GetCurrentProfile()?.PluginId) return;
             GarrotiaViewModel.UpdateColors(plugin.PrimaryColor, plugin.SecondaryColor);
         }
     }

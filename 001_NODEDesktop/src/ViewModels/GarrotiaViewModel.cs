@@ -304,9 +304,22 @@ namespace NODE.Desktop.ViewModels
 
         }
 
+        /// <summary>
+        /// Recolours the mapped knob slots of the shown page with the plugin's new colours, as
+        /// SetFromPluginAndProfile does; a profile with a colour override keeps its own.
+        /// </summary>
         public void UpdateColors(uint primaryColor, uint secondaryColor)
         {
+            if (_profile?.ProfilePages == null || _profile.ProfilePages.Count == 0 || _profile.PrimaryColorOverride != 0)
+            {
+                return;
+            }
 
+            var mappings = _profile.ProfilePages.ElementAt(_profile.currentPageIndex).ParameterMappings;
+            foreach (var mapping in mappings?.Where(p => p.ControlType == ControlType.Knob && p.DeviceIndex >= 0 && p.DeviceIndex < 12) ?? [])
+            {
+                SetColor(mapping.DeviceIndex, primaryColor, secondaryColor);
+            }
         }
     }
 }
