@@ -29,6 +29,8 @@ public static class Program
     [STAThread]
     public static void Main(string[] args)
     {
+        // Native libraries (rtmidi) are resolved from beside the program before any service calls them.
+        NativeDllLoader.EnsureInitialized();
         _singleInstanceMutex = new Mutex(true, "NODE.Desktop.SingleInstance", out bool createdNew);
         IsAlreadyRunning = !createdNew;
 
@@ -51,7 +53,8 @@ public static class Program
             .LogToTrace();
 
     /// <summary>
-    /// Reads appsettings.json beside the executable, registers the program's services and view
+    /// Reads appsettings.json beside the executable (NODE_-prefixed environment variables override
+    /// its values, e.g. NODE_GarrotiaDeviceAddress), registers the program's services and view
     /// models and sets ServiceProvider. Tests call this too.
     /// </summary>
     public static IServiceProvider ConfigureServices(IConfiguration? configuration = null)
@@ -59,6 +62,7 @@ public static class Program
         configuration ??= new ConfigurationBuilder()
             .SetBasePath(AppContext.BaseDirectory)
             .AddJsonFile("appsettings.json", optional: false)
+            .AddEnvironmentVariables("NODE_")
             .Build();
 
         var services = new ServiceCollection();
