@@ -8,6 +8,7 @@ using NODE.Core.Models.Authentication;
 using NODE.Desktop;
 using NODE.Desktop.ViewModels;
 using NODE.Desktop.Views;
+using NODE.Infrastructure.DAWCommunication.Protocols;
 using NODE.Infrastructure.Services;
 
 namespace NODE.Tests.Cloud;
@@ -15,11 +16,12 @@ namespace NODE.Tests.Cloud;
 public class LoginOverlayTests : IDisposable
 {
     private readonly WebApiStandIn _standIn = new();
+    private IServiceProvider? _services;
 
     [AvaloniaFact]
     public async Task AWrongPasswordKeepsTheOverlayOpenAndASignInClosesItAndLightsTheCloud()
     {
-        var services = Program.ConfigureServices(_standIn.Configuration());
+        var services = _services = Program.ConfigureServices(_standIn.Configuration());
         await services.GetRequiredService<IWebAuthenticationService>().CreateUserAsync(new RegisterModel { Email = "ada@example.com", Password = "secret-123" });
         var viewModel = services.GetRequiredService<MainWindowViewModel>();
         var window = new MainWindow { DataContext = viewModel };
@@ -39,5 +41,10 @@ public class LoginOverlayTests : IDisposable
         Assert.Equal((false, false, true), (overlay.IsVisible, viewModel.IsOverlayVisible, viewModel.CloudCommActive));
     }
 
-    public void Dispose() => _standIn.Dispose();
+    public void Dispose()
+    {
+        _standIn.Dispose();
+        // The main loop opened the Ableton link, whose UDP port the Ableton tests need.
+        (_services?.GetService<ICommunication<OSCAddress>>() as IDisposable)?.Dispose();
+    }
 }
