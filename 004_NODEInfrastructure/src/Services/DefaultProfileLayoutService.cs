@@ -48,10 +48,10 @@ namespace NODE.Infrastructure.Services
                 parameters = parameters.GetRange(0, 128);
             }
 
-            // The parameters that will be added as encoders
-            List<Parameter> encoderParameters = parameters.Where(p => p.Steps > 2).ToList();
+            // The parameters that will be added as encoders (continuous ones have 0 steps)
+            List<Parameter> encoderParameters = parameters.Where(p => p.Steps > 2 || p.Steps == 0).ToList();
             // All others as switches
-            List<Parameter> switchParameters = parameters.Where(p => p.Steps <= 2).ToList();
+            List<Parameter> switchParameters = parameters.Where(p => p.Steps == 1 || p.Steps == 2).ToList();
 
             // Number of pages (number of pages is determined by the type of items that require the most pages), ceiling rounding
             int numberOfPages = (Math.Max(encoderParameters.Count, switchParameters.Count) + deviceButtonsCount - 1) / deviceButtonsCount;
