@@ -903,16 +903,19 @@ public partial class PluginScannerService : IDisposable
                 bool processedAny = false;
 
                 // Successful results are written before failures, and the main loop is woken
-                // afterwards so it can start more scanners or detect completion.
-                while (scannedPluginsQueue.TryDequeue(out PluginScanData pluginScanData))
+                // afterwards so it can start more scanners or detect completion. A result leaves
+                // its queue only once written, so completion never sees it as done before that.
+                while (scannedPluginsQueue.TryPeek(out PluginScanData pluginScanData))
                 {
                     await ProcessScanAsync(pluginScanData);
+                    scannedPluginsQueue.TryDequeue(out _);
                     processedAny = true;
                 }
 
-                while (failedPluginsQueue.TryDequeue(out PluginScanData failedPluginScanData))
+                while (failedPluginsQueue.TryPeek(out PluginScanData failedPluginScanData))
                 {
                     await ProcessFailedScanAsync(failedPluginScanData);
+                    failedPluginsQueue.TryDequeue(out _);
                     processedAny = true;
                 }
 
@@ -2077,7 +2080,8 @@ public partial class PluginScannerService : IDisposable
     }
 
     /// <summary>
-    /// Repeated calls do nothing after the first one.
+    /// Repeated calls do nothing after the first one. The static database locks are shared with
+    /// every other instance, so they are left undisposed.
     /// </summary>
     public void Dispose()
     {
@@ -2085,8 +2089,6 @@ public partial class PluginScannerService : IDisposable
 
         StopScanning();
         
-        profilesDbSemaphore?.Dispose();
-        scannerDbSemaphore?.Dispose();
         _scannerTaskCancellationTokenSource?.Dispose();
         _parseScannerCancellationTokenSource?.Dispose();
         screenshotCancellationTokenSource?.Dispose();
