@@ -146,9 +146,10 @@ public partial class PluginsViewModel : TabViewModelBase
         var categoriesOrdered = new List<string>() { "None" };
         vendorsOrdered.AddRange(await _profilesDatabaseService.GetVendorsOrderedAsync());
         var allCategories = await _profilesDatabaseService.GetCategoriesOrderedAsync();
-        // TallavikCategories are listed before the remaining categories.
+        // TallavikCategories are listed before the remaining categories, which are written the
+        // way the cards show them ("Fx | Delay"), since Filter compares with the card's Category.
         categoriesOrdered.AddRange(allCategories.TallavikCategories);
-        categoriesOrdered.AddRange(allCategories.Categories);
+        categoriesOrdered.AddRange(allCategories.Categories.Select(c => string.Join(" | ", c.Split("|"))));
         
         SortOptionsVendor = new ObservableCollection<string>(vendorsOrdered);
         SortOptionsCategory = new ObservableCollection<string>(categoriesOrdered);
