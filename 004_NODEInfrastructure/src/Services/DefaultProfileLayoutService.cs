@@ -156,10 +156,10 @@ namespace NODE.Infrastructure.Services
                 mapping.InferControlBehaviorType();
             }
             // --- Extract hierarchy and encoder parameter mappings ---
-            var encoderParameterMappings = parameterMappings.Where(p => p.ControlType == ControlType.Button).ToList();
+            var encoderParameterMappings = parameterMappings.Where(p => p.ControlType == ControlType.Knob).ToList();
             // Mappings whose ControlType is neither of the two filtered values nor Hierarchy are
             // left out of every page.
-            var switchParameterMappings = parameterMappings.Where(p => p.ControlType == ControlType.Knob).ToList();
+            var switchParameterMappings = parameterMappings.Where(p => p.ControlType == ControlType.Button).ToList();
             // Only the first hierarchy mapping is used, and any others are dropped. It does not
             // count toward the page count, so if it is the only mapping, the placeholder page is
             // returned without it.

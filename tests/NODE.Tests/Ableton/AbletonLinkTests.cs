@@ -70,7 +70,8 @@ public class AbletonLinkTests : IDisposable
             Assert.Equal(("Glue Compressor", "Ableton", PluginFormat.ABLETON_INTERNAL), (plugin.Name, plugin.Vendor, plugin.Format));
             Profile? stored = null;
             Assert.True(await Until(async () => (stored = await services.GetRequiredService<ISqliteNodeDatabaseService>().GetDefaultProfileWithParametersForPlugin(plugin.Id)) != null));
-            Assert.Contains(stored!.ProfilePages.SelectMany(p => p.ParameterMappings), m => m.Parameter.Name == "Threshold");
+            // A continuous parameter of a DAW-native device sits on a knob (0-11), not a soft button.
+            Assert.Contains(stored!.ProfilePages.SelectMany(p => p.ParameterMappings), m => m.Parameter.Name == "Threshold" && m.DeviceIndex < 12);
         }
         finally
         {
