@@ -5,6 +5,7 @@
 // leaving out the plug-in's own bypass parameter (Device On stands in for it). Plug-in values
 // are normalized 0..1, as Live gives them.
 using System.Globalization;
+using PluginScannerStub;
 
 namespace AbletonStub;
 
@@ -62,7 +63,7 @@ public class LiveDevice
         Parameters.Add(new LiveParameter { Id = 0, Name = "Device On", Quantized = true, Default = 1f, ValueStrings = { "Off", "On" } });
         foreach (ParameterDescription p in plugin.Parameters.Where(p => !p.Bypass))
         {
-            Parameters.Add(new LiveParameter { Id = Parameters.Count, Name = p.Name, Steps = p.Steps, Unit = p.Unit, ValueStrings = p.ValueStrings, Default = p.Default });
+            Parameters.Add(new LiveParameter { Id = Parameters.Count, Name = p.Name, Steps = p.Steps, Unit = p.Unit, ValueStrings = p.ValueStrings ?? new(), Default = p.NormalizedDefault() });
         }
         foreach (LiveParameter parameter in Parameters)
         {
@@ -77,6 +78,13 @@ public class LiveDevice
         "AU" or "AUDIOUNIT" => "AU",
         _ => Plugin.Format
     };
+}
+
+public static class ParameterDescriptionExtensions
+{
+    /// <summary>The default as a normalized value: clamped to 0..1, 0 when missing or not a number.</summary>
+    public static float NormalizedDefault(this ParameterDescription p) =>
+        float.TryParse(p.DefaultValue, NumberStyles.Float, CultureInfo.InvariantCulture, out float d) ? Math.Clamp(d, 0f, 1f) : 0f;
 }
 
 public class LiveTrack

@@ -17,6 +17,7 @@ using System.Text;
 using System.Text.Json;
 using AbletonStub;
 using NODE.Core.Models.Ableton;
+using PluginScannerStub;
 
 const int ListenPort = 7401;
 IPEndPoint program = new IPEndPoint(IPAddress.Loopback, 7400);
@@ -24,9 +25,9 @@ IPEndPoint program = new IPEndPoint(IPAddress.Loopback, 7400);
 LiveSet live;
 try
 {
-    live = new LiveSet(args.Select(PluginDescription.Read).ToList());
+    live = new LiveSet(args.Select(PluginDescription.ReadForDaw).ToList());
 }
-catch (Exception ex) when (ex is IOException or FormatException or UnauthorizedAccessException)
+catch (Exception ex) when (ex is IOException or DescriptionException or UnauthorizedAccessException)
 {
     Console.Error.WriteLine(ex.Message);
     Console.Error.WriteLine("usage: Ableton [<plugin.txt or .vst3 bundle> ...]");

@@ -9,6 +9,7 @@
 using System.Globalization;
 using System.Text;
 using NODE.Core.Entities.Communication;
+using PluginScannerStub;
 
 namespace NODE.Stubs.Cubase;
 
@@ -28,7 +29,7 @@ public class CubaseScript
     public CubaseScript(List<PluginDescription> plugins, Action<byte[]> send)
     {
         _plugins = plugins;
-        _values = plugins.Select(p => p.Parameters.Select(q => q.Default).ToArray()).ToList();
+        _values = plugins.Select(p => p.Parameters.Select(q => q.NormalizedDefault()).ToArray()).ToList();
         _send = send;
     }
 
@@ -84,7 +85,7 @@ public class CubaseScript
             case Sysex.SYSEX_HEADER_BYPASS:
                 bool on = data.Length > 0 && data[0] != 0;
                 Console.WriteLine($"<- bypass {(on ? "on" : "off")}");
-                ParameterDescription? bypass = Plugin.Parameters.FirstOrDefault(p => p.Bypass);
+                ParameterDescription? bypass = Plugin.Parameters.FirstOrDefault(p => p.Bypass || p.Name.Equals("Bypass", StringComparison.OrdinalIgnoreCase));
                 if (bypass == null)
                 {
                     Console.WriteLine($"   {Plugin.Name} has no bypass parameter");
@@ -215,5 +216,25 @@ public class CubaseScript
         {
             Console.WriteLine($"-> {what}");
         }
+    }
+}
+
+/// <summary>What the script makes of a described parameter.</summary>
+public static class ParameterDescriptionExtensions
+{
+    /// <summary>The default as a normalized value: clamped to 0..1, 0 when missing or not a number.</summary>
+    public static float NormalizedDefault(this ParameterDescription p) =>
+        float.TryParse(p.DefaultValue, NumberStyles.Float, CultureInfo.InvariantCulture, out float d) ? Math.Clamp(d, 0f, 1f) : 0f;
+
+    /// <summary>The text Cubase shows for a normalized value: the value string of its step, or the number with its unit.</summary>
+    public static string Display(this ParameterDescription p, float value)
+    {
+        if (p.Steps > 1 && p.ValueStrings is { Count: > 0 } strings)
+        {
+            int step = (int)Math.Round(value * (p.Steps - 1));
+            return strings[Math.Clamp(step, 0, strings.Count - 1)];
+        }
+        string number = value.ToString("0.00", CultureInfo.InvariantCulture);
+        return p.Unit != null ? $"{number} {p.Unit}" : number;
     }
 }

@@ -12,6 +12,7 @@
 using System.Net;
 using System.Net.Sockets;
 using NODE.Stubs.Cubase;
+using PluginScannerStub;
 
 if (args.Length == 0)
 {
@@ -19,7 +20,7 @@ if (args.Length == 0)
     return 2;
 }
 
-List<PluginDescription> plugins = args.Select(PluginDescription.Read).ToList();
+List<PluginDescription> plugins = args.Select(PluginDescription.ReadForDaw).ToList();
 int listenPort = PortFromEnvironment("NODEMIDI_IN_UDP_PORT", 7421);
 var programEndPoint = new IPEndPoint(IPAddress.Loopback, PortFromEnvironment("NODEMIDI_OUT_UDP_PORT", 7420));
 

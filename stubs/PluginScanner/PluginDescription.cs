@@ -1,5 +1,7 @@
 // Part of the stand-in plug-in scanner (see Program.cs): the description file a sample bundle
 // carries in place of a real plug-in, and the PluginScanData JSON the real scanner sends for it.
+// The Ableton and Cubase stand-ins (stubs/Ableton, stubs/Cubase) compile this file too, so all
+// three read a plug-in the same way; they read with ReadForDaw.
 //
 // <bundle>.vst3/Contents/Resources/plugin.txt, one "key: value" a line; blank lines and lines
 // starting with # are skipped:
@@ -34,9 +36,20 @@ public class PluginDescription
     public uint? Color { get; private set; }
     public List<ParameterDescription> Parameters { get; } = new();
 
-    public static PluginDescription Read(string bundlePath)
+    private static readonly string[] ScannerKeys = { "name", "vendor", "version", "category", "format", "identifier" };
+
+    /// <summary>The description in a bundle, as the scanner reads it: all six keys are required.</summary>
+    public static PluginDescription Read(string bundlePath) => Read(Path.Combine(bundlePath, RelativePath), ScannerKeys);
+
+    /// <summary>
+    /// For the DAW stand-ins: a bundle or the description file itself, needing only name and format
+    /// (a DAW's own device, such as Ableton's Glue Compressor, has no vendor, category or identifier).
+    /// </summary>
+    public static PluginDescription ReadForDaw(string path) =>
+        Read(Directory.Exists(path) ? Path.Combine(path, RelativePath) : path, new[] { "name", "format" });
+
+    private static PluginDescription Read(string file, string[] requiredKeys)
     {
-        string file = Path.Combine(bundlePath, RelativePath);
         if (!File.Exists(file))
         {
             throw new DescriptionException($"No plug-in description ({RelativePath}) in bundle");
@@ -78,7 +91,7 @@ public class PluginDescription
         foreach ((string key, string value) in new[] { ("name", description.Name), ("vendor", description.Vendor), ("version", description.Version),
                      ("category", description.Category), ("format", description.Format), ("identifier", description.Identifier) })
         {
-            if (string.IsNullOrWhiteSpace(value))
+            if (requiredKeys.Contains(key) && string.IsNullOrWhiteSpace(value))
             {
                 throw new DescriptionException($"The plug-in description has no {key}");
             }
