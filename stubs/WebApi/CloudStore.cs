@@ -278,7 +278,8 @@ public class CloudStore
     /// <summary>
     /// Stands in for the service's profiling job: a Pending plug-in is finished the first time its
     /// state is asked for after the upload. It gets the given profile (and its background) made
-    /// for the same plug-in name, vendor and format, if there is one, and becomes Synced.
+    /// for the same plug-in name, vendor and format, if there is one, and becomes FullySynced,
+    /// the state the program shows as finished.
     /// </summary>
     private CloudPlugin Process(CloudPlugin plugin)
     {
@@ -290,7 +291,7 @@ public class CloudStore
             plugin.DefaultProfileId = given.Profile.Id;
             plugin.BackgroundBlobName = given.BackgroundBlobName;
         }
-        plugin.Status = SyncStatusEnum.Synced;
+        plugin.Status = SyncStatusEnum.FullySynced;
         plugin.LastUpdatedAt = DateTime.UtcNow;
         Console.WriteLine($"Plug-in {plugin.Id} processed: {(given != null ? $"profile {given.Profile.Id}" : "no profile given")}");
         return plugin;

@@ -65,7 +65,9 @@ public partial class PluginsViewModel : TabViewModelBase
         _pluginScannerService = pluginScannerService;
         // Runs when the initial scan finishes; LoadPlugins still skips the reload if the count is
         // unchanged. The scanner raises it on its own thread, so the reload runs on the UI thread.
-        _pluginScannerService.InitialScanningDone += async (s, plugin) => await Dispatcher.UIThread.InvokeAsync(LoadPlugins);
+        _pluginScannerService.InitialScanningDone += async (s, plugin) => await Dispatcher.UIThread.InvokeAsync(() => LoadPlugins());
+        // A rescan can replace a plug-in without changing the count, so each stored plug-in reloads all cards.
+        _pluginScannerService.PluginAddedToDatabase += async (s, e) => await Dispatcher.UIThread.InvokeAsync(() => LoadPlugins(true));
         _pluginScannerService.PluginDataUpdated += (s, eventArgs) =>
         {
             // Scanner updates are forwarded unchanged, with this view model as the sender.
@@ -133,12 +135,12 @@ public partial class PluginsViewModel : TabViewModelBase
         }
     }
 
-    public async Task LoadPlugins()
+    public async Task LoadPlugins(bool reloadAll = false)
     {
         var pluginsCount = await _profilesDatabaseService.GetNumberOfPlugins();
-        // Plugins are reloaded only when the stored count differs from the loaded list, so a
-        // change that keeps the same count leaves the current cards in place.
-        if (_plugins.Count == pluginsCount)
+        // Unless reloadAll is set, plugins are reloaded only when the stored count differs from
+        // the loaded list, so a change that keeps the same count leaves the current cards in place.
+        if (!reloadAll && _plugins.Count == pluginsCount)
             return;
 
         // "None" goes first in both pickers and is the value Filter treats as "no restriction".
@@ -157,14 +159,16 @@ public partial class PluginsViewModel : TabViewModelBase
         OnPropertyChanged(nameof(SortOptionsCategory));
         
         var values = await _profilesDatabaseService.GetPluginCardsAsync();
-        _plugins.Clear();
+        // The cards are built into a new list, so reloads that overlap don't add the same plug-in twice.
+        var plugins = new List<PluginViewModel>();
         foreach (var pluginCardInfo in values)
         {
             // This is one sync-status query per plugin card.
             var pluginSyncStatus = await _profilesDatabaseService.GetPluginSyncStatusAsync(pluginCardInfo.Id);
             var pluginVM = new PluginViewModel(pluginCardInfo, pluginSyncStatus, _pluginScannerService, _cloudSyncService, _profilesDatabaseService, PluginDetailsVM, this);
-            _plugins.Add(pluginVM);
+            plugins.Add(pluginVM);
         }
+        _plugins = plugins;
 
         FilterChanged();
     }

@@ -306,6 +306,8 @@ namespace NODE.Desktop.ViewModels
                 // Kept unchanged because knob device indices already equal the slot numbers 0..11.
                 mapping.DeviceIndex = knob.GetDeviceIndex();
                 mapping.ControlType = ControlType.Knob;
+                // The behaviour chosen on the knob (polarity, wrapping) is kept.
+                mapping.ControlBehaviorType = knobMapping.ControlBehaviorType;
 
 
 
@@ -324,8 +326,8 @@ namespace NODE.Desktop.ViewModels
 
         /// <summary>
         /// Same flow as the knob version, but a rebuilt button mapping always gets the +12 index
-        /// offset, the Suspto behaviour and 2 steps. When nothing needs rebuilding, the button's
-        /// own mapping is returned instead of the page's.
+        /// offset and 2 steps, and Suspto unless a button behaviour was chosen. When nothing needs
+        /// rebuilding, the button's own mapping is returned instead of the page's.
         /// </summary>
         IParameterMapping UpdateParameterFromButton(GarrotiaButtonViewModel button, IParameterMapping parameterMapping)
         {
@@ -360,7 +362,9 @@ namespace NODE.Desktop.ViewModels
                 // For example, button slot 3 is stored with DeviceIndex 15.
                 mapping.DeviceIndex = button.GetDeviceIndex() + 12;
                 mapping.ControlType = ControlType.Button;
-                mapping.ControlBehaviorType = ControlBehaviorType.Suspto;
+                // A behaviour chosen on the button (On/Off, Tap, A/B) is kept; otherwise Suspto.
+                mapping.ControlBehaviorType = buttonMapping.ControlBehaviorType is ControlBehaviorType.Toggle or ControlBehaviorType.Momentary or ControlBehaviorType.ABToggle
+                    ? buttonMapping.ControlBehaviorType : ControlBehaviorType.Suspto;
                 mapping.Steps = 2;
 
 

@@ -27,6 +27,7 @@ public partial class SettingsViewModel : TabViewModelBase
     private readonly PluginScannerService _pluginScannerService;
     private readonly FileDialogService _fileDialogService;
     private readonly ILoggerService _logger;
+    private readonly ISqliteNodeDatabaseService _databaseService;
     private readonly string _loggerPrefix = "SETTINGSVM";
 
     /// <summary>
@@ -75,7 +76,8 @@ public partial class SettingsViewModel : TabViewModelBase
     public event EventHandler? ShowChangelogEvent;
 
     public SettingsViewModel(ISettingsService settingsService, IConfigurationFileCreatorService configurationFileCreatorService,
-        PluginScannerService pluginScannerService, FileDialogService fileDialogService, ILoggerService logger)
+        PluginScannerService pluginScannerService, FileDialogService fileDialogService, ILoggerService logger,
+        ISqliteNodeDatabaseService databaseService)
     {
         Title = "Settings";
         _settingsService = settingsService;
@@ -83,8 +85,9 @@ public partial class SettingsViewModel : TabViewModelBase
         _pluginScannerService = pluginScannerService;
         _fileDialogService = fileDialogService;
         _logger = logger;
+        _databaseService = databaseService;
 
-        CloudLoginCommand = new RelayCommand(CloudLogin);
+        CloudLoginCommand = new AsyncRelayCommand(CloudLogin);
         SelectAbletonCommand = new RelayCommand(() => SelectDaw(DAW.ABLETONLIVE));
         SelectCubaseCommand = new RelayCommand(() => SelectDaw(DAW.CUBASE));
         SetAbletonUserLibraryCommand = new AsyncRelayCommand(SetAbletonUserLibrary);
@@ -178,11 +181,13 @@ public partial class SettingsViewModel : TabViewModelBase
         CloudButtonText = online ? "Sign out" : "Sign in";
     }
 
-    private void CloudLogin()
+    private async Task CloudLogin()
     {
         if (_settingsService.Online)
         {
             _settingsService.Logout();
+            // The stored token goes too, so the next start stays signed out.
+            await _databaseService.ClearToken();
         }
         else
         {

@@ -92,6 +92,7 @@ public interface ISqliteNodeDatabaseService
     Task RequeueAllConfigurationFilesByTypeAsync(ConfigurationFileType type);
     Task StoreToken(Token token);
     Task<Token?> GetToken();
+    Task ClearToken();
     Task UpdateAppVersionAsync(AppVersionInfo appVersionInfo);
     Task<string> GetAppVersion();
     Task<ExportedProfile> GetProfileForExporting(int profileId);

@@ -43,7 +43,7 @@ public class CloudSyncServiceTests : IDisposable
         _ = Task.Run(() => cloudSync.SyncUncheckedPlugins(stop.Token));
         var uploaded = await WaitFor(() => database.GetPluginSyncStatusAsync(plugin.Id), s => s.Status == SyncStatusEnum.Pending);
         _ = Task.Run(() => cloudSync.SyncPendingPlugins(stop.Token));
-        var synced = await WaitFor(() => database.GetPluginSyncStatusAsync(plugin.Id), s => s.Status == SyncStatusEnum.Synced);
+        var synced = await WaitFor(() => database.GetPluginSyncStatusAsync(plugin.Id), s => s.Status == SyncStatusEnum.FullySynced);
         stop.Cancel();
 
         Assert.Equal((1, uploaded.Guid), (synced.CloudPluginId, synced.Guid));

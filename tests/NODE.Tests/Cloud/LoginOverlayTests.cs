@@ -19,7 +19,7 @@ public class LoginOverlayTests : IDisposable
     private IServiceProvider? _services;
 
     [AvaloniaFact]
-    public async Task AWrongPasswordKeepsTheOverlayOpenAndASignInClosesItAndLightsTheCloud()
+    public async Task AWrongPasswordKeepsTheOverlayOpenASignInClosesItAndLightsTheCloudAndSignOutForgetsTheToken()
     {
         var services = _services = Program.ConfigureServices(_standIn.Configuration());
         await services.GetRequiredService<IWebAuthenticationService>().CreateUserAsync(new RegisterModel { Email = "ada@example.com", Password = "secret-123" });
@@ -39,6 +39,10 @@ public class LoginOverlayTests : IDisposable
         await ((IAsyncRelayCommand)login.LoginCommand).ExecuteAsync(null);
         Dispatcher.UIThread.RunJobs();
         Assert.Equal((false, false, true), (overlay.IsVisible, viewModel.IsOverlayVisible, viewModel.CloudCommActive));
+
+        // Settings' Sign out clears the stored token, so the next start's refresh signs nobody in.
+        await ((IAsyncRelayCommand)services.GetRequiredService<SettingsViewModel>().CloudLoginCommand).ExecuteAsync(null);
+        Assert.False(await services.GetRequiredService<IWebAuthenticationService>().RefreshTokenAsync());
     }
 
     public void Dispose()

@@ -80,6 +80,8 @@ public class ProfilesViewModelTests : IDisposable
         parameterList.SelectedItem = _profiles.FilteredParameters.Single(p => p.Name == "Cutoff");
         page.ParameterSelected(true);
         Assert.True(_profiles.ShowContinuousKnobControlTypes);
+        _profiles.ControlTogglePanChecked = true;
+        _profiles.ControlTogglePanClickedCommand.Execute(null);
 
         await ((IAsyncRelayCommand)_profiles.SaveCommand).ExecuteAsync(null);
 
@@ -89,7 +91,7 @@ public class ProfilesViewModelTests : IDisposable
         Assert.Equal(userProfile.Id, (await _database.GetDefaultProfileForPlugin(builtIn.PluginId))!.Id);
         Assert.Contains(_profiles.Profiles, p => p.Id == userProfile.Id);
         var mapping = (await _database.GetProfileById(userProfile.Id))!.ProfilePages.Single().ParameterMappings.Single(m => m.DeviceIndex == 1);
-        Assert.Equal(("Cutoff", ControlType.Knob), (mapping.Parameter.Name, mapping.ControlType));
+        Assert.Equal(("Cutoff", ControlType.Knob, ControlBehaviorType.Pan), (mapping.Parameter.Name, mapping.ControlType, mapping.ControlBehaviorType));
     }
 
     [AvaloniaFact]

@@ -1,8 +1,10 @@
+using Avalonia.Headless.XUnit;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using NODE.Core.Enums;
 using NODE.Core.Models;
-using NODE.Infrastructure;
+using NODE.Desktop;
+using NODE.Desktop.ViewModels;
 using NODE.Infrastructure.Services;
 
 namespace NODE.Tests.Scanning;
@@ -54,7 +56,7 @@ public class PluginScannerTests : IDisposable
             ["Databases:ScannerDatabase"] = Path.Combine(_home, "scanner.db"),
             ["ApiSettings:WebAPI"] = "http://127.0.0.1:5080/",
         }).Build();
-        _provider = new ServiceCollection().AddNodeServices(configuration).BuildServiceProvider();
+        _provider = (ServiceProvider)Program.ConfigureServices(configuration);
         var settingsService = _provider.GetRequiredService<ISettingsService>();
         var settings = settingsService.LoadPreferences();
         settings.PluginFolders = [PluginFolder];
@@ -63,7 +65,8 @@ public class PluginScannerTests : IDisposable
         var scanner = _provider.GetRequiredService<PluginScannerService>();
         var done = new TaskCompletionSource();
         scanner.InitialScanningDone += (s, e) => done.TrySetResult();
-        await scanner.StartScannerLoop();
+        // Started from the thread pool, as MainWindowViewModel.OnStartupAsync does.
+        await Task.Run(scanner.StartScannerLoop);
         await done.Task.WaitAsync(TimeSpan.FromSeconds(60));
         return (scanner, _provider.GetRequiredService<ISqliteNodeDatabaseService>());
     }
@@ -87,7 +90,7 @@ public class PluginScannerTests : IDisposable
         Assert.All(mappings, m => Assert.Equal(m.ControlType == ControlType.Knob, m.DeviceIndex < 12));
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task BrokenBundleEndsAsFailedScanAndRescanFailedRetriesIt()
     {
         var (scanner, database) = await ScanAsync("BrokenPlugin.vst3");
@@ -98,6 +101,15 @@ public class PluginScannerTests : IDisposable
         Assert.Contains("steps 'lots'", failed.ScanningErrorMessage);
         var queue = _provider!.GetRequiredService<IScannerDatabaseService>();
         Assert.Equal(ScanStatus.ParsedWithError, (await queue.GetPluginScanJobByPath(bundle))!.Status);
+        // The Plugins tab shows the failed card once its Failed toggle is on (the view then filters).
+        var plugins = _provider.GetRequiredService<PluginsViewModel>();
+        plugins.ShowFailedPlugins = true;
+        for (var i = 0; i < 100 && plugins.FilteredPlugins.Count == 0; i++)
+        {
+            await Task.Delay(50);
+            plugins.FilterChanged();
+        }
+        Assert.True(Assert.Single(plugins.FilteredPlugins).FailedPlugin);
 
         var description = Path.Combine(bundle, "Contents", "Resources", "plugin.txt");
         File.WriteAllText(description, File.ReadAllText(description).Replace("lots", "0") + "vendor: Stub Audio\n");
@@ -109,6 +121,12 @@ public class PluginScannerTests : IDisposable
 
         var plugin = Assert.Single(await database.GetPluginsByPath(bundle));
         Assert.Equal(("Broken Plugin", false), (plugin.Name, plugin.ScanningFailed));
+        // The Plugins tab reloads its card when the rescanned plug-in is stored.
+        for (var i = 0; i < 100 && plugins.FilteredPlugins.Single().FailedPlugin; i++)
+        {
+            await Task.Delay(50);
+        }
+        Assert.Equal(("Broken Plugin", false), (plugins.FilteredPlugins.Single().Name, plugins.FilteredPlugins.Single().FailedPlugin));
     }
 
     public void Dispose()
