@@ -12,6 +12,8 @@ namespace AbletonStub;
 public class LiveParameter
 {
     public int Id { get; init; }
+    /// <summary>The description's unique id; none for Device On.</summary>
+    public string? UniqueId { get; init; }
     public string Name { get; init; } = "";
     public float Min { get; init; }
     public float Max { get; init; } = 1f;
@@ -54,7 +56,7 @@ public class LiveDevice
 {
     public PluginDescription Plugin { get; }
     public List<LiveParameter> Parameters { get; } = new();
-    /// <summary>Live offers the plug-in's presets; the stand-in has one, the description's defaults.</summary>
+    /// <summary>Live offers the plug-in's presets: the description's defaults, then its preset lines.</summary>
     public List<string> Presets { get; } = new() { "Default" };
 
     public LiveDevice(PluginDescription plugin)
@@ -63,13 +65,19 @@ public class LiveDevice
         Parameters.Add(new LiveParameter { Id = 0, Name = "Device On", Quantized = true, Default = 1f, ValueStrings = { "Off", "On" } });
         foreach (ParameterDescription p in plugin.Parameters.Where(p => !p.Bypass))
         {
-            Parameters.Add(new LiveParameter { Id = Parameters.Count, Name = p.Name, Steps = p.Steps, Unit = p.Unit, ValueStrings = p.ValueStrings ?? new(), Default = p.NormalizedDefault() });
+            Parameters.Add(new LiveParameter { Id = Parameters.Count, UniqueId = p.UniqueId, Name = p.Name, Steps = p.Steps, Unit = p.Unit, ValueStrings = p.ValueStrings ?? new(), Default = p.NormalizedDefault() });
         }
         foreach (LiveParameter parameter in Parameters)
         {
             parameter.Set(parameter.Default);
         }
+        Presets.AddRange(plugin.Presets.Select(p => p.Name));
     }
+
+    /// <summary>The value a preset gives a parameter: its preset line's, else the default.</summary>
+    public float PresetValue(int preset, LiveParameter parameter) =>
+        preset > 0 && parameter.UniqueId != null && Plugin.Presets[preset - 1].Values.TryGetValue(parameter.UniqueId, out float value)
+            ? value : parameter.Default;
 
     /// <summary>Live's name for the plug-in's format: "VST" for VST and VST3, "AU" for Audio Units.</summary>
     public string LiveFormat => Plugin.Format.ToUpperInvariant() switch

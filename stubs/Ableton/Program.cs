@@ -102,14 +102,19 @@ async Task Handle(string address, string payload)
             }
             break;
         case "/set_preset":
-            // The one preset is the description's defaults: selecting it sets every parameter back.
+            // Preset 0 is the description's defaults; the others set what their preset line gives
+            // and the rest back to the defaults.
             int preset = int.Parse(payload, CultureInfo.InvariantCulture);
             if (live.Track.Device is LiveDevice recalled && preset >= 0 && preset < recalled.Presets.Count)
             {
-                foreach (LiveParameter p in recalled.Parameters.Where(p => p.Value != p.Default))
+                foreach (LiveParameter p in recalled.Parameters)
                 {
-                    live.Change(p, p.Default);
-                    await SendValue(p);
+                    float before = p.Value;
+                    live.Change(p, recalled.PresetValue(preset, p));
+                    if (p.Value != before)
+                    {
+                        await SendValue(p);
+                    }
                 }
                 await SendUndoRedoState();
             }

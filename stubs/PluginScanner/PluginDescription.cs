@@ -12,6 +12,8 @@
 //     one line per parameter, in the plug-in's order (the order gives Index). unique id, name and
 //     steps (0 = continuous) are required; flags is a comma list of automatable, discrete,
 //     bypass; value strings are separated by ';'.
+//   preset: name | unique id=value, ...                    optional, one line per preset, offered
+//     by the DAW stand-ins after the description's defaults; values are normalized 0..1.
 using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -35,6 +37,7 @@ public class PluginDescription
     /// <summary>0xRRGGBB from the color line, or null.</summary>
     public uint? Color { get; private set; }
     public List<ParameterDescription> Parameters { get; } = new();
+    public List<PresetDescription> Presets { get; } = new();
 
     private static readonly string[] ScannerKeys = { "name", "vendor", "version", "category", "format", "identifier" };
 
@@ -84,6 +87,7 @@ public class PluginDescription
                 case "identifier": description.Identifier = value; break;
                 case "color": description.Color = ParseColor(value, i + 1); break;
                 case "parameter": description.Parameters.Add(ParameterDescription.Parse(value, description.Parameters.Count, i + 1)); break;
+                case "preset": description.Presets.Add(PresetDescription.Parse(value, i + 1)); break;
                 default: throw new DescriptionException($"Unknown key '{key}' on line {i + 1} of the plug-in description");
             }
         }
@@ -177,5 +181,33 @@ public class ParameterDescription
             Bypass = flags.Contains("bypass"),
             ValueStrings = valueStrings.Count > 0 ? valueStrings : null
         };
+    }
+}
+
+/// <summary>One preset line: its name and the values it gives, by parameter unique id.</summary>
+public class PresetDescription
+{
+    public string Name { get; init; } = "";
+    public Dictionary<string, float> Values { get; } = new();
+
+    public static PresetDescription Parse(string value, int lineNumber)
+    {
+        string[] fields = value.Split('|', 2).Select(f => f.Trim()).ToArray();
+        if (fields[0].Length == 0)
+        {
+            throw new DescriptionException($"Preset on line {lineNumber} has no name");
+        }
+
+        PresetDescription preset = new PresetDescription { Name = fields[0] };
+        foreach (string setting in (fields.Length > 1 ? fields[1] : "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        {
+            string[] pair = setting.Split('=', 2, StringSplitOptions.TrimEntries);
+            if (pair.Length != 2 || !float.TryParse(pair[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float setTo))
+            {
+                throw new DescriptionException($"Preset on line {lineNumber} has '{setting}', not 'unique id=value'");
+            }
+            preset.Values[pair[0]] = setTo;
+        }
+        return preset;
     }
 }

@@ -27,18 +27,18 @@ namespace NODE.Infrastructure.Services
 
         private bool _isConnected = false;
 
+        private List<(string errorHeader, string errorMessage)> waitingErrorMessages = new();
+
         public CubaseService(ICommunication<MidiSysexAddress> midiCommunication)
         {
-            // Copying the remote script runs before any subscriber can attach, so
-            // ErrorMessageHandler is null at this point and both error reports here go nowhere.
-            // Errors that must reach the user need to be queued and returned from
-            // GetWaitingErrorMessages.
+            // Copying the remote script runs before any subscriber can attach, so both error
+            // reports here are queued and returned from GetWaitingErrorMessages.
             try
             {
                 SetupRemoteScript();
             } catch (Exception)
             {
-                ErrorMessageHandler?.Invoke(this, ("MIDI Remote Script Error", "Failed to copy MIDI remote script"));
+                waitingErrorMessages.Add(("MIDI Remote Script Error", "Failed to copy MIDI remote script"));
             }
 
             _midiCommunication = midiCommunication;
@@ -47,7 +47,7 @@ namespace NODE.Infrastructure.Services
             // on the communication object to cope with its failed state.
             if (_midiCommunication.InitializationFailed)
             {
-                ErrorMessageHandler?.Invoke(this, ("MIDI Initialization Failed", _midiCommunication.InitializationError));
+                waitingErrorMessages.Add(("MIDI Initialization Failed", _midiCommunication.InitializationError));
             }
         }
 
@@ -375,7 +375,10 @@ namespace NODE.Infrastructure.Services
 
         public List<(string errorHeader, string errorMessage)> GetWaitingErrorMessages()
         {
-            return new List<(string errorHeader, string errorMessage)>();
+            // A copy is returned and the queue cleared, as AbletonService does.
+            var errors = new List<(string errorHeader, string errorMessage)>(waitingErrorMessages);
+            waitingErrorMessages.Clear();
+            return errors;
         }
 
         public void SetupRemoteScript()

@@ -12,6 +12,7 @@ public interface IPluginProfileService
     BackgroundImage? GetCurrentBackgroundImage();
     Task<bool> SetCurrentPlugin(DeviceInfo deviceInfo);
     void SetProfileInCache(Profile profile);
+    void InvalidateInCache(DeviceInfo deviceInfo, Profile profile);
     Task<BackgroundImage?> GetBackgroundImageAsync(uint id);
     bool PluginIsDAWNative(Plugin plugin);
     bool PluginHasEnforcedStructure(Plugin plugin);

@@ -251,13 +251,13 @@ namespace NODE.Infrastructure.Services
 
                         }
 
-                        // On a cache miss, presets are requested as well. A cached profile is
-                        // shown right away, and parameters are requested again in both cases to
-                        // refresh the values.
+                        // The presets, cleared above, are requested again in both cases. A cached
+                        // profile is shown right away, and parameters are requested again in both
+                        // cases to refresh the values.
                         bool loadedFromCache = await SetCurrentPlugin(_currentDeviceInfo);
+                        await _dawContext.SendGetPresetsAsync();
                         if (!loadedFromCache)
                         {
-                            await _dawContext.SendGetPresetsAsync();
                             await _dawContext.SendGetParametersAsync();
                         }
                         else
@@ -1423,10 +1423,12 @@ namespace NODE.Infrastructure.Services
 
         private async void EncoderRightValueChanged(object sender, int e)
         {
-            // In preset selector mode, right-encoder turns do nothing.
+            // In preset selector mode, a right-encoder turn moves through the preset list the DAW
+            // reported, and the page is sent again so the device shows the new preset's name.
             if (presetSelectorMode)
             {
-
+                await _dawContext.ChangePreset(_dawContext.GetCurrentPresetIndex() + e);
+                await _deviceCommunicationService.SendPageAsync(_currentPlugin, _currentProfile, _ledStates, _infoSelectorStates, _dawContext);
             }
             else
             {
@@ -1609,19 +1611,42 @@ namespace NODE.Infrastructure.Services
             // Only a request for the image currently shown is answered. Other ids are dropped.
             if (backgroundImage != null && backgroundImage.Id == backgroundImageId)
             {
-                // One image send runs at a time. Requests during a send are queued, and nothing
-                // shown here takes items off the queue.
-                if (backgroundImageTask == null)
+                // One image send runs at a time. Requests during a send are queued and sent when
+                // the running send ends.
+                lock (backgroundImagesToSendQueue)
                 {
-                    backgroundImageTask = _deviceCommunicationService.SendBackgroundImageAsync(backgroundImage);
+                    if (backgroundImageTask == null)
+                    {
+                        backgroundImageTask = SendBackgroundImagesAsync(backgroundImage);
+                    }
+                    else if (backgroundImageTask.IsCompleted)
+                    {
+                        backgroundImageTask = SendBackgroundImagesAsync(backgroundImage);
+                    }
+                    else
+                    {
+                        backgroundImagesToSendQueue.Enqueue(backgroundImage);
+                    }
                 }
-                else if (backgroundImageTask.IsCompleted)
+            }
+        }
+
+        /// <summary>
+        /// Sends the image, then the images queued meanwhile. The task is cleared under the lock
+        /// when the queue is empty, so a later request starts a new send instead of queueing.
+        /// </summary>
+        private async Task SendBackgroundImagesAsync(BackgroundImage backgroundImage)
+        {
+            while (true)
+            {
+                await _deviceCommunicationService.SendBackgroundImageAsync(backgroundImage);
+                lock (backgroundImagesToSendQueue)
                 {
-                    backgroundImageTask = _deviceCommunicationService.SendBackgroundImageAsync(backgroundImage);
-                }
-                else
-                {
-                    backgroundImagesToSendQueue.Enqueue(backgroundImage);
+                    if (!backgroundImagesToSendQueue.TryDequeue(out backgroundImage))
+                    {
+                        backgroundImageTask = null;
+                        return;
+                    }
                 }
             }
         }
@@ -1715,6 +1740,8 @@ namespace NODE.Infrastructure.Services
             {
                 return;
             }
+            // The cached plug-in and its old profile would be loaded again when it is selected next.
+            _pluginProfileService.InvalidateInCache(_currentDeviceInfo, _currentProfile);
             _currentProfile = profile;
 
             foreach (ProfilePage page in _currentProfile.ProfilePages)

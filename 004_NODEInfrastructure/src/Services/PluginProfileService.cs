@@ -349,6 +349,12 @@ public class PluginProfileService : IPluginProfileService
         _profileCacheService.SetProfileInCache(profile);
     }
 
+    public void InvalidateInCache(DeviceInfo deviceInfo, Profile profile)
+    {
+        _pluginCacheService.InvalidatePluginInCache(deviceInfo);
+        _profileCacheService.InvalidateProfileInCache(profile.Id, deviceInfo.TrackIndex, deviceInfo.PluginIndex);
+    }
+
     public async Task<BackgroundImage?> GetBackgroundImageAsync(uint id)
     {
         return await _profilesDatabaseService.GetBackgroundImageAsync(id);

@@ -72,6 +72,36 @@ public class CubaseLinkTests : IDisposable
         }
     }
 
+    [Fact]
+    public void AMidiPortThatFailedToOpenIsReportedWhenCubaseIsChosen()
+    {
+        var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["Databases:NodeDatabase"] = Path.Combine(_folder, "node.db"),
+            ["Databases:ScannerDatabase"] = Path.Combine(_folder, "scanner.db"),
+        }).Build();
+        using var provider = new ServiceCollection().AddNodeServices(configuration)
+            .AddSingleton<ICommunication<MidiSysexAddress>>(new FailedMidiPorts()).BuildServiceProvider();
+        var daw = provider.GetRequiredService<IDawContext>();
+        var errors = new List<(string, string)>();
+        daw.ErrorMessageHandler += (s, error) => errors.Add(error);
+
+        // As MainLoopService does when Settings' DAW choice is Cubase; it shows the errors.
+        daw.SetDawService(provider.GetRequiredService<DawServiceFactory>().GetService(DAW.CUBASE)!);
+
+        Assert.Contains(("MIDI Initialization Failed", "NODEMIDI-Out not found"), errors);
+    }
+
+    /// <summary>The MIDI link as MidiCommunication leaves it when the rtmidi library or a port is missing.</summary>
+    private class FailedMidiPorts : ICommunication<MidiSysexAddress>
+    {
+        public MidiSysexAddress addressEnum { get; set; }
+        public bool InitializationFailed => true;
+        public string InitializationError => "NODEMIDI-Out not found";
+        public Task ListenForMessages(Func<MidiSysexAddress, object, Task> handler) => Task.Delay(Timeout.Infinite);
+        public Task SendMessage(MidiSysexAddress address, object? message = null) => Task.CompletedTask;
+    }
+
     private static async Task<FeedbackMessage> Next(Channel<FeedbackMessage> feedback, FeedbackType type)
     {
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));

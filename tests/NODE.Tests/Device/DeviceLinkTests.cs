@@ -54,19 +54,70 @@ public class DeviceLinkTests : IDisposable
         await StartAsync();
         await Expect("-> HANDSHAKE RESPONSE firmware 1.0.0");
 
-        await _daw.Receive("""/device_info {"class_name":"Stub Compressor","version":"1.2.0","format":"VST","num_parameters":2,"device_id":0,"n_devices":1}""");
-        await _daw.Receive("""/parameter_info {"id":0,"name":"Device On","min":0,"max":1,"value":1,"value_str":"On","enabled":true,"quantized":true}""");
-        await _daw.Receive("""/parameter_info {"id":1,"name":"Knee","min":0,"max":1,"value":0.5,"value_str":"Medium","enabled":true,"quantized":false}""");
-        await _daw.Receive("/send_parameters_done {}");
+        await SelectStubCompressor();
 
         await Expect("<- PAGE_SETUP knobs [0]");
         await Expect("<- TEXT \"Page 1\"");
         await Expect("<- POSI knob 0 at 1/2 (0.5) \"Knee\"");
 
         await _device!.StandardInput.WriteLineAsync("knob 0 1");
-        var change = await _daw.NextSent(OSCAddress.Parameter_info_simple);
+        var change = await _daw.NextSent<AbletonParameterInfoSimple>(OSCAddress.Parameter_info_simple);
         Assert.Equal((1, "Knee", 1f), (change.id, change.name, change.value));
     }
+
+    [Fact]
+    public async Task ATapOnTheRightEncoderThenATurnSelectsTheNextPresetAndTheDeviceShowsItsName()
+    {
+        await StartAsync();
+        await Expect("-> HANDSHAKE RESPONSE firmware 1.0.0");
+        await SelectStubCompressor();
+        await _daw.NextSent<object?>(OSCAddress.Get_presets);
+        await _daw.Receive("""/preset_info {"id":0,"name":"Default"}""");
+        await _daw.Receive("""/preset_info {"id":1,"name":"Heavy"}""");
+
+        await _device!.StandardInput.WriteLineAsync("press 13");
+        await _device.StandardInput.WriteLineAsync("release 13");
+        await _device.StandardInput.WriteLineAsync("encoder 13 1");
+
+        Assert.Equal(1, await _daw.NextSent<int>(OSCAddress.Set_preset));
+        await Expect("<- TEXT \"Heavy\"");
+    }
+
+    [Fact]
+    public async Task ADefaultProfileChangedInTheProfilesTabIsLoadedWhenThePluginIsSelectedAgain()
+    {
+        await StartAsync();
+        var mapping = _provider!.GetRequiredService<IMappingService>();
+        var database = _provider.GetRequiredService<ISqliteNodeDatabaseService>();
+        // Selected, left and selected again, the plug-in and its profile are in the caches.
+        await SelectStubCompressor();
+        await SelectAnotherDevice();
+        await SelectStubCompressor();
+        var builtIn = mapping.GetCurrentProfile();
+
+        // As the Profiles tab does: a user profile is stored and made the default, and the main
+        // window hands it to the mapping service.
+        var mine = new Profile { PluginId = builtIn.PluginId, Name = "User profile", IsUserProfile = true, ProfileType = ProfileType.USER, ProfilePages = [new ProfilePage { PageName = "Mine" }] };
+        await database.CreateProfileAsync(mine);
+        await database.SetDefaultProfile(mine);
+        await mapping.UpdateProfileData((await database.GetDefaultProfileWithParametersForPlugin(builtIn.PluginId))!);
+        await SelectAnotherDevice();
+        await SelectStubCompressor();
+
+        Assert.Equal(mine.Id, mapping.GetCurrentProfile().Id);
+    }
+
+    private async Task SelectStubCompressor()
+    {
+        await _daw.Receive("""/device_info {"class_name":"Stub Compressor","version":"1.2.0","format":"VST","num_parameters":2,"device_id":0,"n_devices":2}""");
+        await _daw.Receive("""/parameter_info {"id":0,"name":"Device On","min":0,"max":1,"value":1,"value_str":"On","enabled":true,"quantized":true}""");
+        await _daw.Receive("""/parameter_info {"id":1,"name":"Knee","min":0,"max":1,"value":0.5,"value_str":"Medium","enabled":true,"quantized":false}""");
+        await _daw.Receive("/send_parameters_done {}");
+    }
+
+    /// <summary>A second device on the track, a plug-in that was never scanned.</summary>
+    private Task SelectAnotherDevice() =>
+        _daw.Receive("""/device_info {"class_name":"Unscanned Delay","version":"1.0.0","format":"VST","num_parameters":1,"device_id":1,"n_devices":2}""");
 
     /// <summary>
     /// Stores the sample compressor as scanned (its Knee parameter), starts the stand-in device and
@@ -175,13 +226,13 @@ public class DeviceLinkTests : IDisposable
             await (await _handler.Task.WaitAsync(TimeSpan.FromSeconds(20)))(address, parsed);
         }
 
-        public async Task<AbletonParameterInfoSimple> NextSent(OSCAddress address)
+        public async Task<T> NextSent<T>(OSCAddress address)
         {
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
             while (true)
             {
                 var sent = await _sent.Reader.ReadAsync(timeout.Token);
-                if (sent.address == address) return (AbletonParameterInfoSimple)sent.message!;
+                if (sent.address == address) return (T)sent.message!;
             }
         }
     }
