@@ -239,6 +239,7 @@ namespace NODE.Infrastructure.Services
 
                         _dawContext.SetNumberOfPlugins(_currentDeviceInfo.NumPlugins);
                         _dawContext.ClearCurrentPresetInfoList();
+                        _dawContext.SetCurrentPresetIndex(0);
 
                         // Name tracking for duplicates is reset for each new plugin, and only
                         // under Ableton Live 12+. Under other DAWs these stay null and the name
@@ -354,7 +355,12 @@ namespace NODE.Infrastructure.Services
                 case FeedbackType.PresetInfo:
                     {
                         var presetInfo = (PresetInfo)feedbackMessage.Data;
-                        _dawContext.AddToCurrentPresetInfoList(presetInfo);
+                        // The DAW answers every request for the presets, and a device reported
+                        // twice in a row is asked twice, so a preset already listed is skipped.
+                        if (!_dawContext.GetCurrentPresetInfoList().Any(p => p.Index == presetInfo.Index))
+                        {
+                            _dawContext.AddToCurrentPresetInfoList(presetInfo);
+                        }
                         break;
                     }
                 default:

@@ -66,18 +66,23 @@ public class DeviceLinkTests : IDisposable
     }
 
     [Fact]
-    public async Task ATapOnTheRightEncoderThenATurnSelectsTheNextPresetAndTheDeviceShowsItsName()
+    public async Task ATapOnTheRightEncoderThenATurnMovesThroughThePresetListAndTheDeviceShowsTheName()
     {
         await StartAsync();
         await Expect("-> HANDSHAKE RESPONSE firmware 1.0.0");
         await SelectStubCompressor();
         await _daw.NextSent<object?>(OSCAddress.Get_presets);
-        await _daw.Receive("""/preset_info {"id":0,"name":"Default"}""");
-        await _daw.Receive("""/preset_info {"id":1,"name":"Heavy"}""");
+        // Answered twice, as when Live reports the device twice at connect.
+        for (var answer = 0; answer < 2; answer++)
+        {
+            await _daw.Receive("""/preset_info {"id":0,"name":"Default"}""");
+            await _daw.Receive("""/preset_info {"id":1,"name":"Heavy"}""");
+        }
 
+        // Two detents from the first preset stop at the last of the two.
         await _device!.StandardInput.WriteLineAsync("press 13");
         await _device.StandardInput.WriteLineAsync("release 13");
-        await _device.StandardInput.WriteLineAsync("encoder 13 1");
+        await _device.StandardInput.WriteLineAsync("encoder 13 2");
 
         Assert.Equal(1, await _daw.NextSent<int>(OSCAddress.Set_preset));
         await Expect("<- TEXT \"Heavy\"");
