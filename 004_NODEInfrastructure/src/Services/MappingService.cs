@@ -1621,11 +1621,7 @@ namespace NODE.Infrastructure.Services
                 // the running send ends.
                 lock (backgroundImagesToSendQueue)
                 {
-                    if (backgroundImageTask == null)
-                    {
-                        backgroundImageTask = SendBackgroundImagesAsync(backgroundImage);
-                    }
-                    else if (backgroundImageTask.IsCompleted)
+                    if (backgroundImageTask == null || backgroundImageTask.IsCompleted)
                     {
                         backgroundImageTask = SendBackgroundImagesAsync(backgroundImage);
                     }
