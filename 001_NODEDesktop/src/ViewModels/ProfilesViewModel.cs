@@ -604,8 +604,10 @@ public partial class ProfilesViewModel : TabViewModelBase
             {
                 await _profilesDatabaseService.SetDefaultProfile(CurrentProfile);
 
-                // Trigger all automatable parameters to resend their values to the device in case they have changed
-                await SetFromProfile(CurrentProfile);
+                // Trigger all automatable parameters to resend their values to the device in case they have changed.
+                // The stored copy is shown: newProfile still reaches the plug-in's profiles as loaded before the
+                // default changed, and a later in-place Save would write their stale flags back.
+                await SetFromProfile(await _profilesDatabaseService.GetProfileById(CurrentProfile.Id));
 
                 abletonAPPCFileUpdated = await _configurationFileCreatorService.UpdateAbletonAPPCFileIfNeeded(CurrentProfile.PluginId);
             }

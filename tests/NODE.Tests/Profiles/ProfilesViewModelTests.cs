@@ -92,6 +92,10 @@ public class ProfilesViewModelTests : IDisposable
         Assert.Contains(_profiles.Profiles, p => p.Id == userProfile.Id);
         var mapping = (await _database.GetProfileById(userProfile.Id))!.ProfilePages.Single().ParameterMappings.Single(m => m.DeviceIndex == 1);
         Assert.Equal(("Cutoff", ControlType.Knob, ControlBehaviorType.Pan), (mapping.Parameter.Name, mapping.ControlType, mapping.ControlBehaviorType));
+
+        // Saving the user profile again updates it in place and leaves it the default.
+        await ((IAsyncRelayCommand)_profiles.SaveCommand).ExecuteAsync(null);
+        Assert.Equal(userProfile.Id, (await _database.GetDefaultProfileForPlugin(builtIn.PluginId))!.Id);
     }
 
     [AvaloniaFact]
