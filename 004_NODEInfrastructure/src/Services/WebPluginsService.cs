@@ -183,18 +183,26 @@ namespace NODE.Infrastructure.Services
         /// message starts with "Failed to perform POST request to {url}:", because of the outer
         /// catch.
         /// </summary>
-        private async Task<TResult> PostAsync<TRequest, TResult>(string url, TRequest requestBody)
+        private Task<TResult> PostAsync<TRequest, TResult>(string url, TRequest requestBody) =>
+            PostAsync<TRequest, TResult>(url, requestBody, _loggerService, _loggerPrefix, _httpClient, _sqliteNodeDatabaseService, _webAuthenticationService, () => CloudActivity?.Invoke(this, EventArgs.Empty));
+
+        /// <summary>
+        /// The request handling itself, shared with WebProfilesService; cloudActivity stands for the
+        /// calling service's CloudActivity event.
+        /// </summary>
+        internal static async Task<TResult> PostAsync<TRequest, TResult>(string url, TRequest requestBody, ILoggerService loggerService, string loggerPrefix, HttpClient httpClient,
+            ISqliteNodeDatabaseService sqliteNodeDatabaseService, IWebAuthenticationService webAuthenticationService, Action cloudActivity)
         {
             try
             {
-                _loggerService.LogDebug($"POST: {url}", _loggerPrefix);
-                Token? tokenObject = await _sqliteNodeDatabaseService.GetToken();
+                loggerService.LogDebug($"POST: {url}", loggerPrefix);
+                Token? tokenObject = await sqliteNodeDatabaseService.GetToken();
                 if (tokenObject == null || string.IsNullOrEmpty(tokenObject.AccessToken))
                 {
                     throw new Exception("Access token is null or empty");
                 }
 
-                string? appVersion = await _sqliteNodeDatabaseService.GetAppVersion();
+                string? appVersion = await sqliteNodeDatabaseService.GetAppVersion();
                 if (appVersion == null)
                 {
                     throw new Exception("App version is null");
@@ -204,14 +212,14 @@ namespace NODE.Infrastructure.Services
                 // If the refresh fails, nothing is sent.
                 if (Infrastructure.Helpers.TokenHelper.AccessTokenExpired(tokenObject))
                 {
-                    var refreshResult = await _webAuthenticationService.RefreshTokenAsync();
+                    var refreshResult = await webAuthenticationService.RefreshTokenAsync();
                     if (!refreshResult)
                     {
                         throw new UnauthorizedAccessException("Failed to refresh access token");
                     }
                     // Re-reads the token so the new access token goes into the header. If the read
                     // returns null, the expired token is kept and sent.
-                    tokenObject = await _sqliteNodeDatabaseService.GetToken() ?? tokenObject;
+                    tokenObject = await sqliteNodeDatabaseService.GetToken() ?? tokenObject;
                 }
 
                 using var request = new HttpRequestMessage(HttpMethod.Post, url)
@@ -224,9 +232,9 @@ namespace NODE.Infrastructure.Services
                 request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", tokenObject.AccessToken);
                 request.Headers.Add("App-Version", appVersion);
 
-                var response = await _httpClient.SendAsync(request);
+                var response = await httpClient.SendAsync(request);
                 // Raised after every response, including failures, but not when sending throws.
-                CloudActivity?.Invoke(this, EventArgs.Empty);
+                cloudActivity();
 
                 if (response.IsSuccessStatusCode)
                 {

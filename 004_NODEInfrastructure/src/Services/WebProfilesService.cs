@@ -1,14 +1,11 @@
 using NODE.Core.Enums;
 using NODE.Core.Models;
-using Newtonsoft.Json;
-using System.Text;
-using System.Net.Http.Headers;
 
 namespace NODE.Infrastructure.Services
 {
     /// <summary>
-    /// Fetches and reports cloud profiles. Every call goes through PostAsync, which adds the token
-    /// and the app version, as in WebPluginsService.
+    /// Fetches and reports cloud profiles. Every call goes through WebPluginsService's PostAsync,
+    /// which adds the token and the app version.
     /// </summary>
     public class WebProfilesService : IWebProfilesService
     {
@@ -113,85 +110,7 @@ namespace NODE.Infrastructure.Services
             }
         }
 
-        #region POST METHODS
-        /// <summary>
-        /// Same request handling as WebPluginsService.PostAsync: bearer token from the database,
-        /// refreshed when expired, plus the App-Version header. All failures come out as a plain
-        /// Exception whose message starts with "Failed to perform POST request to {url}:".
-        /// </summary>
-        private async Task<TResult> PostAsync<TRequest, TResult>(string url, TRequest requestBody)
-        {
-            try
-            {
-                _loggerService.LogDebug($"POST: {url}", _loggerPrefix);
-                Token? tokenObject = await _sqliteNodeDatabaseService.GetToken();
-                if (tokenObject == null || string.IsNullOrEmpty(tokenObject.AccessToken))
-                {
-                    throw new Exception("Access token is null or empty");
-                }
-
-                string? appVersion = await _sqliteNodeDatabaseService.GetAppVersion();
-                if (appVersion == null)
-                {
-                    throw new Exception("App version is null");
-                }
-
-                if (Infrastructure.Helpers.TokenHelper.AccessTokenExpired(tokenObject))
-                {
-                    var refreshResult = await _webAuthenticationService.RefreshTokenAsync();
-                    if (!refreshResult)
-                    {
-                        throw new UnauthorizedAccessException("Failed to refresh access token");
-                    }
-                    tokenObject = await _sqliteNodeDatabaseService.GetToken() ?? tokenObject;
-                }
-
-                using var request = new HttpRequestMessage(HttpMethod.Post, url)
-                {
-                    Content = new StringContent(JsonConvert.SerializeObject(requestBody), Encoding.UTF8, "application/json")
-                };
-
-                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", tokenObject.AccessToken);
-                request.Headers.Add("App-Version", appVersion);
-
-                var response = await _httpClient.SendAsync(request);
-                CloudActivity?.Invoke(this, EventArgs.Empty);
-
-                if (response.IsSuccessStatusCode)
-                {
-                    var responseBody = await response.Content.ReadAsStringAsync();
-                    try
-                    {
-                        return JsonConvert.DeserializeObject<TResult>(responseBody)!;
-                    }
-                    catch (Exception ex)
-                    {
-                        throw new Exception($"Failed to deserialize {typeof(TResult).Name}: {ex.Message}");
-                    }
-                }
-                else if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
-                {
-                    throw new UnauthorizedAccessException("Access token is invalid or expired");
-                }
-                else if (response.StatusCode == System.Net.HttpStatusCode.BadRequest)
-                {
-                    var errorResponse = await response.Content.ReadAsStringAsync();
-                    if (!string.IsNullOrEmpty(errorResponse) && errorResponse == "App is out of date.")
-                    {
-                        throw new Exception("App is out of date. Please update to the latest version.");
-                    }
-                    throw new Exception($"Bad request: {errorResponse}");
-                }
-                else
-                {
-                    throw new Exception($"Request failed with status code {response.StatusCode}");
-                }
-            }
-            catch (Exception ex)
-            {
-                throw new Exception($"Failed to perform POST request to {url}: {ex.Message}");
-            }
-        }
-        #endregion
+        private Task<TResult> PostAsync<TRequest, TResult>(string url, TRequest requestBody) =>
+            WebPluginsService.PostAsync<TRequest, TResult>(url, requestBody, _loggerService, _loggerPrefix, _httpClient, _sqliteNodeDatabaseService, _webAuthenticationService, () => CloudActivity?.Invoke(this, EventArgs.Empty));
     }
 }
