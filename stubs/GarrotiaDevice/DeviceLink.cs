@@ -19,7 +19,7 @@ public class DeviceLink
     private const int Knobs = GarrotiaDeviceInfo.NumberOfKnobs;
     private static readonly byte[] FirmwareVersion = { 1, 0, 0 };
     private static readonly string[] KnobTypeNames = { "continuous", "pan", "discrete", "wrapping" };
-    private static readonly string[] ButtonTypeNames = { "-", "toggle", "momentary", "code 3" };
+    private static readonly string[] ButtonTypeNames = { "-", "toggle", "momentary", "ab toggle" };
 
     /// <summary>
     /// Background images the device holds, kept while the stand-in runs, like the device's own

@@ -7,12 +7,14 @@ public class FeedbackSuppressor
 {
     private readonly System.Threading.Timer[] _timers;
     private readonly bool[] _ignoreFeedback;
+    private readonly long[] _ignoreUntil;
     private readonly int _suppresionTimeMs;
     
     public FeedbackSuppressor(int count, int suppresionTimeMs)
     {
         _timers = new System.Threading.Timer[count];
         _ignoreFeedback = new bool[count];
+        _ignoreUntil = new long[count];
         _suppresionTimeMs = suppresionTimeMs;
 
         for (int i = 0; i < count; i++)
@@ -26,9 +28,13 @@ public class FeedbackSuppressor
 
     public void StartIgnoringFeedback(int index)
     {
-        _ignoreFeedback[index] = true;
-        // Re-arming restarts the window, so rapid sends extend suppression from the last send.
-        _timers[index].Change(_suppresionTimeMs, System.Threading.Timeout.Infinite);
+        lock (_timers[index])
+        {
+            _ignoreFeedback[index] = true;
+            _ignoreUntil[index] = Environment.TickCount64 + _suppresionTimeMs;
+            // Re-arming restarts the window, so rapid sends extend suppression from the last send.
+            _timers[index].Change(_suppresionTimeMs, System.Threading.Timeout.Infinite);
+        }
     }
 
     public bool IsIgnoringFeedback(int index)
@@ -44,6 +50,17 @@ public class FeedbackSuppressor
 
     private void StopIgnoringFeedback(int index)
     {
-        _ignoreFeedback[index] = false;
+        lock (_timers[index])
+        {
+            // A callback that was already on its way when a new send re-armed the timer waits out
+            // the new window instead of ending it.
+            long remaining = _ignoreUntil[index] - Environment.TickCount64;
+            if (remaining > 0)
+            {
+                _timers[index].Change(remaining, System.Threading.Timeout.Infinite);
+                return;
+            }
+            _ignoreFeedback[index] = false;
+        }
     }
 }

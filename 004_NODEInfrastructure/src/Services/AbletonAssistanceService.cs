@@ -130,7 +130,11 @@ namespace NODE.Infrastructure.Services
 
 
 			List<string> liveDatabases = new List<string>();
-			// Throws if the Live Database folder is missing; only the per-file checks are guarded.
+			// A missing Live Database folder (Live never run or installed elsewhere) holds no databases.
+			if (!Directory.Exists(appDataSearchPath))
+			{
+				return liveDatabases;
+			}
 			foreach (string file in Directory.GetFiles(appDataSearchPath))
 			{
 				// matches patterns such as: 'Live-11.3.20.db'

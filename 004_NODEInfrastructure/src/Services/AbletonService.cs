@@ -80,7 +80,8 @@ namespace NODE.Infrastructure.Services
 
         /// <summary>
         /// Keeps exactly one AbletonRemoteScriptsFile configuration record in step with the bundled script
-        /// version. The status is set to Pending when the record is first created, when the
+        /// version (none while the Remote Scripts folder cannot be found). The status is set to
+        /// Pending when the record is first created, when the
         /// file is missing, or when the recorded version differs from the source version.
         /// </summary>
         public void SetupRemoteScript()
@@ -99,6 +100,7 @@ namespace NODE.Infrastructure.Services
                 if (string.IsNullOrEmpty(abletonMidiScriptsFolderPath))
                 {
                     _logger.LogError("Unable to find Ableton MIDI Remote Scripts folder - user library might not be set correct - skipping copy of Garrotia script.", _loggerPrefix);
+                    return;
                 }
 
                 ConfigurationFile configFile = new ConfigurationFile

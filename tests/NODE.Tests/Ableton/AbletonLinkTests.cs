@@ -123,6 +123,35 @@ public class AbletonLinkTests : IDisposable
         Assert.Empty(await creator.GetConfigurationFilesThatNeedsToBeOverwritten());
     }
 
+    [Fact]
+    public void PayloadFreeMessagesWithATrailingSpaceReachTheirAddress()
+    {
+        Assert.Equal((OSCAddress.Device_info_done, (object)""), OSCCommunication.ParseMessage("/device_info_done "));
+        Assert.Equal((OSCAddress.Disconnect, (object)""), OSCCommunication.ParseMessage("/disconnect "));
+    }
+
+    [Fact]
+    public void WithoutLiveDatabasesOrAUserLibraryNothingIsFoundAndNoRemoteScriptIsQueued()
+    {
+        var services = BuildServices();
+        var settings = services.GetRequiredService<ISettingsService>();
+        var preferences = settings.LoadPreferences();
+        preferences.AbletonUserFolderLocation = Path.Combine(_folder, "moved User Library");
+        settings.SavePreferences(preferences);
+        var osc = (OSCCommunication)services.GetRequiredService<ICommunication<OSCAddress>>();
+        try
+        {
+            Assert.Empty(services.GetRequiredService<AbletonAssistanceService>().FindValidAbletonDatabases());
+
+            services.GetServices<IDawService>().OfType<AbletonService>().Single().SetupRemoteScript();
+            Assert.Empty(services.GetRequiredService<ISqliteNodeDatabaseService>().GetConfigurationFilesByType(ConfigurationFileType.AbletonRemoteScriptsFile));
+        }
+        finally
+        {
+            osc.Dispose();
+        }
+    }
+
     private IServiceProvider BuildServices()
     {
         var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>

@@ -51,4 +51,16 @@ public class DevicePacketTests
         var handshake = Assert.IsType<PkgHandshake>(UsbPkg.Parse(handshakeFrame, PackageConstans.PAYLOAD_SIZE)!.Payload);
         Assert.Equal((HandshakeState.INIT, (byte)1, (byte)4, (byte)2), (handshake.State, handshake.Major, handshake.Minor, handshake.Patch));
     }
+
+    [Fact]
+    public void EachButtonBehaviourTravelsWithItsOwnCode()
+    {
+        var type = new PkgType();
+        type.SetButtonControlBehaviorTypeAtIndex(0, ControlBehaviorType.Toggle);
+        type.SetButtonControlBehaviorTypeAtIndex(1, ControlBehaviorType.Momentary);
+        type.SetButtonControlBehaviorTypeAtIndex(2, ControlBehaviorType.ABToggle);
+
+        var received = PkgType.FromBytes(type.ToBytes());
+        Assert.Equal(new uint[] { 1, 2, 3 }, Enumerable.Range(0, 3).Select(b => (received.BtnType >> (b * 2)) & 3));
+    }
 }

@@ -1,6 +1,7 @@
 using NODE.Core.Entities;
 using NODE.Core.Enums;
 using NODE.Core.Models;
+using NODE.Core.Models.PluginScan;
 
 namespace NODE.Tests.Core;
 
@@ -36,5 +37,13 @@ public class ParameterMappingTests
         Assert.False(stepped.FineTuning);
         stepped.DeviceValue.Enabled = false;
         Assert.False(stepped.UpdateSteppedValue(1));
+    }
+
+    [Fact]
+    public void ACloneOfAScanJobStaysInItsSession()
+    {
+        var job = new PluginScanJob { PluginPath = "/plugins/StubCompressor.vst3", Status = ScanStatus.Scanning, SessionId = Guid.NewGuid() };
+
+        Assert.Equal(job.SessionId, job.Clone().SessionId);
     }
 }

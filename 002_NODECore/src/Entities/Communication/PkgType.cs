@@ -134,7 +134,7 @@ namespace NODE.Core.Entities.Communication
                     BtnType |= (uint)(2 << (index * 2));
                     break;
                 case ControlBehaviorType.ABToggle:
-                    BtnType |= (uint)(2 << (index * 2));
+                    BtnType |= (uint)(3 << (index * 2));
                     break;
             }
         }

@@ -41,7 +41,8 @@ public class PluginScanJob
             IsBundle = IsBundle,
             ScannerId = ScannerId,
             Timestamp = Timestamp,
-            PluginSystemVersion = PluginSystemVersion
+            PluginSystemVersion = PluginSystemVersion,
+            SessionId = SessionId
         };
     }
 }

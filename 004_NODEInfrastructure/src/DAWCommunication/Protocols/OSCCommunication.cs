@@ -90,9 +90,8 @@ public class OSCCommunication : ICommunication<OSCAddress>, IDisposable
             return (OSCAddress.None, "");
         }
         var address = message.Substring(0, addressEnd);
-        // If there is no '{', jsonStart is -1 and Substring throws. The receive loop catches and
-        // logs this.
-        var jsonString = message.Substring(jsonStart);
+        // If there is no '{', the JSON string is empty, as payload-free messages need none.
+        var jsonString = jsonStart == -1 ? "" : message.Substring(jsonStart);
         // Remove any leading or trailing whitespace or null characters from the JSON string
         jsonString = jsonString.Trim('\0', ' ', '\t', '\n', '\r');
 
