@@ -7,7 +7,7 @@
 //               connects to 127.0.0.1:<port>, says READY and answers every "SCAN<US>path" with
 //               DATA (the plug-in as PluginScanData JSON) + PLUGIN_DONE, or with ERROR
 //               ("message: path") when the description is missing or broken; on "DONE" it says
-//               DONE and exits 0.
+//               DONE and exits 0. A bundle holding Contents/Resources/crash makes it exit with 3.
 //   screenshot: PluginScanner.exe "<working dir>" 99 0 "<bundle path>" "<plugin name>"
 //               draws the plug-in's stand-in window to <working dir>/screenshot_<name>.png.
 //
@@ -59,6 +59,13 @@ while (true)
     {
         Console.Error.WriteLine("Unknown message from N.O.D.E: " + reply);
         continue;
+    }
+
+    if (File.Exists(Path.Combine(payload, "Contents", "Resources", "crash")))
+    {
+        // A plug-in that crashes the scanner while it loads: no answer, a non-zero exit code.
+        Console.Error.WriteLine($"Crashed while loading {payload}");
+        return 3;
     }
 
     try

@@ -19,14 +19,14 @@ namespace NODE.Infrastructure.Services
 
         public MagickImage GetBackgroundGradients()
         {
-            // Resolves the resource from the program directory, while GetBackgroundImage uses the
-            // current working directory; the two differ when the app is started from elsewhere.
+            // Resolves the resource from the program directory, as GetBackgroundImage does, so the
+            // app finds it whatever its working directory.
             var background = new MagickImage(Path.Join(AppDataHelper.GetProgramDirectory(), "Resources", "DefaultBackground.jpg"));
             return background;
         }
         public MagickImage GetBackgroundImage()
         {
-            var background = new MagickImage(Path.Join(Environment.CurrentDirectory, "Resources", "DefaultBackground.jpg"));
+            var background = new MagickImage(Path.Join(AppDataHelper.GetProgramDirectory(), "Resources", "DefaultBackground.jpg"));
             return background;
         }
 

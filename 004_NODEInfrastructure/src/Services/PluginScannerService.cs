@@ -1149,6 +1149,7 @@ public partial class PluginScannerService : IDisposable
 
         plugin.Profiles = new List<Profile>() { profile };
 
+        string storeError = null;
         await profilesDbSemaphore.WaitAsync();
         try
         {
@@ -1221,6 +1222,7 @@ public partial class PluginScannerService : IDisposable
             }
 
             _logger.LogError("Error creating plugin: " + ex.Message, _loggerPrefix);
+            storeError = "Error creating plugin: " + ex.Message;
         }
         finally
         {
@@ -1230,8 +1232,8 @@ public partial class PluginScannerService : IDisposable
         await scannerDbSemaphore.WaitAsync();
         try
         {
-            // This step runs even after the catch above has logged a database error.
-            await _scannerDatabaseService.UpdatePluginScanDataStatusAndError(scanForProcessing.PluginPath, ScanStatus.Parsed, "");
+            // After a database error above the job ends ParsedWithError, so Rescan failed scans it again.
+            await _scannerDatabaseService.UpdatePluginScanDataStatusAndError(scanForProcessing.PluginPath, storeError == null ? ScanStatus.Parsed : ScanStatus.ParsedWithError, storeError ?? "");
         }
         finally
         {
@@ -1352,6 +1354,8 @@ public partial class PluginScannerService : IDisposable
                         Status = ScanStatus.ScannedWithError,
                         ErrorMessage = $"Scanner process exited with code: {proc.ExitCode}"
                     });
+                    _scanState.FailedCount++;
+                    TriggerQueueProcessing();
 
                     _logger.LogError($"Plugin process {scannerIndex} exited with code: {proc.ExitCode}", _loggerPrefix);
                 }
@@ -2247,7 +2251,9 @@ public partial class PluginScannerService : IDisposable
         try
         {
             _screenshotProcess.Start();
-            // Standard error is read to the end before waiting for exit.
+            // Standard output is drained (and dropped) in the background, so the scanner never
+            // blocks on a full pipe; standard error is read to the end before waiting for exit.
+            _screenshotProcess.BeginOutputReadLine();
             string error = await _screenshotProcess.StandardError.ReadToEndAsync();
         }
         catch (Exception ex)

@@ -129,6 +129,48 @@ public class PluginScannerTests : IDisposable
         Assert.Equal(("Broken Plugin", false), (plugins.FilteredPlugins.Single().Name, plugins.FilteredPlugins.Single().FailedPlugin));
     }
 
+    [Fact]
+    public async Task ScannerThatCrashesOnTheLastBundleStillEndsTheScanWithAFailedEntry()
+    {
+        var (_, database) = await ScanAsync("CrashingPlugin.vst3");
+
+        var failed = Assert.Single(await database.GetPluginsByPath(Path.Combine(PluginFolder, "CrashingPlugin.vst3")));
+        Assert.Equal((true, "Scanner process exited with code: 3"), (failed.ScanningFailed, failed.ScanningErrorMessage));
+    }
+
+    [Fact]
+    public async Task ScreenshotEndsWhenTheScannerWritesMuchToStandardOutput()
+    {
+        var (scanner, database) = await ScanAsync("StubCompressor.vst3");
+        var plugin = Assert.Single(await database.GetPluginsByPath(Path.Combine(PluginFolder, "StubCompressor.vst3")));
+
+        // A scanner that writes more to standard output than a pipe holds, then draws the screenshot.
+        var chatty = Path.Combine(_home, "chatty", "PluginScanner.exe");
+        Directory.CreateDirectory(Path.GetDirectoryName(chatty)!);
+        File.WriteAllText(chatty, $"#!/bin/sh\nhead -c 1000000 /dev/zero\nexec '{Path.Combine(StandIn, "bin", Output.Parent!.Name, Output.Name, "PluginScanner.exe")}' \"$@\"\n");
+        File.SetUnixFileMode(chatty, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        SetEnvironment("PATH", Path.GetDirectoryName(chatty) + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+
+        Assert.True(await scanner.CreateScreenshot(plugin.Id).WaitAsync(TimeSpan.FromSeconds(30)));
+        Assert.NotNull(await database.GetImageAsync(plugin.Id));
+    }
+
+    [Fact]
+    public void DefaultBackgroundLoadsWhateverTheWorkingDirectory()
+    {
+        var workingDirectory = Environment.CurrentDirectory;
+        Environment.CurrentDirectory = _home;
+        try
+        {
+            using var background = new BackgroundImageGeneratorService().GetBackgroundImage();
+            Assert.True(background.Width > 0);
+        }
+        finally
+        {
+            Environment.CurrentDirectory = workingDirectory;
+        }
+    }
+
     public void Dispose()
     {
         _provider?.Dispose();
