@@ -114,9 +114,18 @@ public class ConfigurationFileCreatorService : IConfigurationFileCreatorService,
                     await CreateAbletonAPPCFile(configurationFile);
                     break;
                 case ConfigurationFileType.AbletonRemoteScriptsFile:
-                    // This call is synchronous and has no catch. An exception here aborts the rest
-                    // of this pass, and the outer loop handles it.
-                    CopyAbletonRemoteScript(configurationFile);
+                    // An access error goes on to the outer loop. Any other error marks only this
+                    // row Failed, so the rows after it are still handled in this pass.
+                    try
+                    {
+                        CopyAbletonRemoteScript(configurationFile);
+                    }
+                    catch (Exception e) when (e is not UnauthorizedAccessException)
+                    {
+                        _logger.LogError($"Error copying Ableton remote script to {configurationFile.Path}: {e.Message}", _loggerPrefix);
+                        configurationFile.ErrorMessage = e.Message;
+                        await SetConfigurationFileCreationFailed(configurationFile);
+                    }
                     break;
 
             }
@@ -218,6 +227,7 @@ public class ConfigurationFileCreatorService : IConfigurationFileCreatorService,
                     if (fileStatus == FileStatus.IsUserCreated  && !overwrite)
                     {
                         await SetConfigurationFileWillNotBeOverwritten(configurationFile);
+                        ConfigurationFileCouldNotBeCreatedEvent?.Invoke(this, EventArgs.Empty);
                         return;
                     }
                 }
@@ -295,7 +305,7 @@ public class ConfigurationFileCreatorService : IConfigurationFileCreatorService,
             return FileStatus.DoesNotExist;
         }
         var fileContent = File.ReadAllText(appcFilePath);
-        var parsedFileContent = JsonDocument.Parse(fileContent);
+        using var parsedFileContent = JsonDocument.Parse(fileContent);
         var rootElement = parsedFileContent.RootElement;
         if (rootElement.TryGetProperty("NODE-version", out JsonElement appcFileVersion))
         {

@@ -1984,13 +1984,13 @@ public partial class PluginScannerService : IDisposable
                 string auListerPath = Path.Combine(AppDataHelper.GetProgramDirectory(), "AULister");
                 if (File.Exists(auListerPath))
                 {
-                    Process auListerProcess = new Process
+                    using Process auListerProcess = new Process
                     {
                         StartInfo = new ProcessStartInfo
                         {
                             FileName = auListerPath,
                             RedirectStandardOutput = true,
-                            RedirectStandardError = true,
+                            RedirectStandardError = false,
                             UseShellExecute = false,
                             CreateNoWindow = true
                         }
@@ -1998,6 +1998,7 @@ public partial class PluginScannerService : IDisposable
 
                     auListerProcess.Start();
                     string output = await auListerProcess.StandardOutput.ReadToEndAsync();
+                    await auListerProcess.WaitForExitAsync();
                     string[] outputLines = output.Split('\n');
 
                     foreach (string line in outputLines)
@@ -2120,6 +2121,13 @@ public partial class PluginScannerService : IDisposable
     {
         scannerCancellationTokenSources.ForEach(c => c.Cancel());
 
+        // As in KillScanner, the jobs are cleared before the kill, so the Exited handlers find no
+        // job and leave the jobs reset below alone.
+        foreach (int scannerIndex in currentScanJobs.Keys)
+        {
+            currentScanJobs[scannerIndex] = null;
+        }
+
         foreach (Process process in scannerProcesses.Values)
         {
             if (process != null && !process.HasExited)
@@ -2167,8 +2175,8 @@ public partial class PluginScannerService : IDisposable
         }
 
         // The counter that held this plugin is decremented, so it is counted again once the rescan
-        // finishes: FailedCount for ScannedWithError, ScannedCount for anything else.
-        if (pluginScanJob.Status == ScanStatus.ScannedWithError)
+        // finishes: FailedCount for ScannedWithError and ParsedWithError, ScannedCount for anything else.
+        if (pluginScanJob.Status == ScanStatus.ScannedWithError || pluginScanJob.Status == ScanStatus.ParsedWithError)
         {
             _scanState.FailedCount--;
         }
@@ -2369,7 +2377,7 @@ public partial class PluginScannerService : IDisposable
 
         try
         {
-            SKBitmap screenshotBitmap = SKBitmap.Decode(screenshotData);
+            using SKBitmap screenshotBitmap = SKBitmap.Decode(screenshotData);
             var (primaryColor, secondaryColor) = ColorExtractor.ExtractPrimaryAndSecondaryColors(screenshotBitmap);
             plugin.PrimaryColor = ColorConverter.ConvertColorToUint(primaryColor);
             plugin.SecondaryColor = ColorConverter.ConvertColorToUint(secondaryColor);
@@ -2381,9 +2389,12 @@ public partial class PluginScannerService : IDisposable
             return ParseScreenshotResult.Failed;
         }
 
-        MagickImage backgroundGradientImage = _backgroundImageGeneratorService.GetBackgroundGradients();
+        // DrawImageOnBackground draws on the background it is given and returns it, so disposing
+        // backgroundGradientImage also releases backgroundImage.
+        using MagickImage backgroundGradientImage = _backgroundImageGeneratorService.GetBackgroundGradients();
         // The background is built from the resized screenshot data.
-        MagickImage backgroundImage = _backgroundImageGeneratorService.DrawImageOnBackground(backgroundGradientImage, new MagickImage(screenshotData));
+        using MagickImage screenshotImage = new MagickImage(screenshotData);
+        MagickImage backgroundImage = _backgroundImageGeneratorService.DrawImageOnBackground(backgroundGradientImage, screenshotImage);
         byte[] backgroundImageData = backgroundImage.ToByteArray(MagickFormat.Jpeg);
 
         ParseScreenshotResult result = ParseScreenshotResult.Failed;
