@@ -201,7 +201,7 @@ namespace NODE.Infrastructure.Services
 
         public async Task SendConnectMessage()
         {
-            _midiCommunication.SendMessage(MidiSysexAddress.Connect);
+            await _midiCommunication.SendMessage(MidiSysexAddress.Connect);
         }
 
         /// <summary>

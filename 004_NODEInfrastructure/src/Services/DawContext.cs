@@ -101,25 +101,13 @@ namespace NODE.Infrastructure.Services
             if (_dawService != null)
             {
                 _dawService.FeedbackParsed -= feedbackParsedSubscriber; 
-                // A fresh lambda never equals the one added earlier, so this removal detaches
-                // nothing. The old service keeps raising errors and activity into this context.
-                _dawService.ErrorMessageHandler -= (sender, args) =>
-                {
-                    this.ErrorMessageHandler?.Invoke(sender, args);
-                };
+                _dawService.ActivityFromDaw -= ForwardActivityFromDaw;
+                _dawService.ErrorMessageHandler -= ForwardErrorMessage;
             }
 
             _dawService = dawService;
-            // These handlers are added on every switch. Switching back to a service used before
-            // stacks duplicate handlers on it.
-            _dawService.ActivityFromDaw += (sender, args) =>
-            {
-                ActivityFromDaw?.Invoke(sender, args);
-            };
-            _dawService.ErrorMessageHandler += (sender, args) =>
-            {
-                ErrorMessageHandler?.Invoke(sender, args);
-            };
+            _dawService.ActivityFromDaw += ForwardActivityFromDaw;
+            _dawService.ErrorMessageHandler += ForwardErrorMessage;
 
             // Errors raised while a service was being constructed had no listener. They are
             // replayed here once the context is attached.
@@ -308,41 +296,33 @@ namespace NODE.Infrastructure.Services
         {
             add
             {
-                // Adding also re-subscribes activity and error forwarding on the current service,
-                // so every add duplicates those handlers.
+                // Activity and error forwarding are attached by SetDawService, once per service.
                 feedbackParsedSubscriber = value;
                 
                 if (_dawService != null)
                 {
-                    _dawService.ActivityFromDaw += (sender, args) =>
-                    {
-                        ActivityFromDaw?.Invoke(sender, args);
-                    };
-                    _dawService.ErrorMessageHandler += (sender, args) =>
-                    {
-                        ErrorMessageHandler?.Invoke(sender, args);
-                    };
                     _dawService.FeedbackParsed += value;
                 }
             }
             remove
             {
+                feedbackParsedSubscriber -= value;
                 if (_dawService != null)
                 {
-                    // As in SetDawService, new lambda instances make these removals ineffective.
-                    // Only the FeedbackParsed removal takes effect.
-                    _dawService.ActivityFromDaw -= (sender, args) =>
-                    {
-                        ActivityFromDaw?.Invoke(sender, args);
-                    };
-                    _dawService.ErrorMessageHandler -= (sender, args) =>
-                    {
-                        ErrorMessageHandler?.Invoke(sender, args);
-                    };
                     _dawService.FeedbackParsed -= value;
                 }
             }
 
+        }
+
+        private void ForwardActivityFromDaw(object? sender, EventArgs args)
+        {
+            ActivityFromDaw?.Invoke(sender, args);
+        }
+
+        private void ForwardErrorMessage(object? sender, (string errorHeader, string errorMessage) args)
+        {
+            ErrorMessageHandler?.Invoke(sender, args);
         }
 
         public int GetParameterIdOffset(Profile profile, Plugin plugin, int parameterIndex)

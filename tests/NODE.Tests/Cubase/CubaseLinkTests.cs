@@ -92,6 +92,51 @@ public class CubaseLinkTests : IDisposable
         Assert.Contains(("MIDI Initialization Failed", "NODEMIDI-Out not found"), errors);
     }
 
+    [Fact]
+    public void CubaseActivityReachesTheContextOnceAndNotAfterSwitchingToAbleton()
+    {
+        var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["Databases:NodeDatabase"] = Path.Combine(_folder, "node.db"),
+            ["Databases:ScannerDatabase"] = Path.Combine(_folder, "scanner.db"),
+        }).Build();
+        var midi = new ListeningMidiPorts();
+        using var provider = new ServiceCollection().AddNodeServices(configuration)
+            .AddSingleton<ICommunication<MidiSysexAddress>>(midi).BuildServiceProvider();
+        var daw = provider.GetRequiredService<IDawContext>();
+        var factory = provider.GetRequiredService<DawServiceFactory>();
+        int activity = 0;
+        daw.ActivityFromDaw += (s, e) => activity++;
+
+        daw.SetDawService(factory.GetService(DAW.CUBASE)!);
+        // A listener that subscribes once the service is set, as a view model may.
+        daw.FeedbackParsed += message => Task.CompletedTask;
+        midi.Receive(MidiSysexAddress.DevicInfoDone);
+        Assert.Equal(1, activity);
+
+        // As MainLoopService does when Settings' DAW choice changes to Ableton.
+        daw.SetDawService(factory.GetService(DAW.ABLETONLIVE)!);
+        midi.Receive(MidiSysexAddress.DevicInfoDone);
+        Assert.Equal(1, activity);
+    }
+
+    /// <summary>The MIDI link with no Cubase behind it: the test hands its handler the frames Cubase would send.</summary>
+    private class ListeningMidiPorts : ICommunication<MidiSysexAddress>
+    {
+        private Func<MidiSysexAddress, object, Task>? _handler;
+        public MidiSysexAddress addressEnum { get; set; }
+        public bool InitializationFailed => false;
+        public string InitializationError => "";
+        public Task ListenForMessages(Func<MidiSysexAddress, object, Task> handler)
+        {
+            _handler = handler;
+            return Task.Delay(Timeout.Infinite);
+        }
+        public Task SendMessage(MidiSysexAddress address, object? message = null) => Task.CompletedTask;
+        // As MidiCommunication does, the handler's task is not awaited.
+        public void Receive(MidiSysexAddress address) => _handler!(address, "");
+    }
+
     /// <summary>The MIDI link as MidiCommunication leaves it when the rtmidi library or a port is missing.</summary>
     private class FailedMidiPorts : ICommunication<MidiSysexAddress>
     {

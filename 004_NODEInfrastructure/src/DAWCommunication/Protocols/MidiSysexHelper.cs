@@ -77,16 +77,17 @@ public static class MidiSysexHelper
     private static (MidiSysexAddress, object) ParseTrackInfo(byte[] message)
     {
         message = message.Skip(1).ToArray(); // Remove the first byte
-        List<byte[]> parts = SplitByteArray(message, 0x7C);
 
-        if (parts.Count != 4)
+        // The last three fields are single raw bytes, read by their place from the end: a raw
+        // 124 would be taken for a separator by SplitByteArray.
+        if (message.Length < 6 || message[^6] != 0x7C || message[^4] != 0x7C || message[^2] != 0x7C)
         {
             return (MidiSysexAddress.None, message); // Invalid message format
         }
-        string name = Encoding.ASCII.GetString(parts[0]);
-        byte trackIndex = parts[1][0];
-        byte numberOfTracks = parts[2][0];
-        byte numberOfPluginsOnTrack = parts[3][0];
+        string name = Encoding.ASCII.GetString(message, 0, message.Length - 6);
+        byte trackIndex = message[^5];
+        byte numberOfTracks = message[^3];
+        byte numberOfPluginsOnTrack = message[^1];
 
         CubaseTrackInfo result = new CubaseTrackInfo
         {
@@ -212,8 +213,8 @@ public static class MidiSysexHelper
         return new byte[] { 0xF0, 0x1B, 0xF7 };
     }
     /// <summary>
-    /// A separator at the very end adds no empty trailing part, but consecutive separators do
-    /// produce empty parts. For example, "a||b" gives three parts and "a|" gives one.
+    /// Consecutive separators produce empty parts, and so does a separator at the very end, which
+    /// is how an empty last field arrives. For example, "a||b" gives three parts and "a|" gives two.
     /// </summary>
     private static List<byte[]> SplitByteArray(byte[] source, byte separator)
     {
@@ -231,7 +232,7 @@ public static class MidiSysexHelper
             }
         }
 
-        if (startIndex < source.Length)
+        if (startIndex <= source.Length)
         {
             byte[] lastPart = new byte[source.Length - startIndex];
             Array.Copy(source, startIndex, lastPart, 0, lastPart.Length);
