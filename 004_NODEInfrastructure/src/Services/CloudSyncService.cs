@@ -217,7 +217,7 @@ namespace NODE.Infrastructure.Services
                                     if (localPluginSyncStatus == null)
                                     {
                                         _logger.LogError("Error getting plugin sync status: " + plugin.Name, _loggerPrefix);
-                                        return;
+                                        continue;
                                     }
 
                                     localPluginSyncStatus.Status = pluginSyncStatus.SyncStatus;
@@ -297,6 +297,10 @@ namespace NODE.Infrastructure.Services
                     foreach (var image in unsyncedImages)
                     {
                         var plugin = await _profilesDatabaseService.GetPluginAsync(image.PluginId);
+                        if (plugin == null)
+                        {
+                            continue; // Plugin not found
+                        }
                         var imageDto = new ImageDTO()
                         {
                             ImageData = image.ImageData,
@@ -408,7 +412,11 @@ namespace NODE.Infrastructure.Services
                                 continue;
                             }
 
-                            batchItem.CloudPluginId = pluginSyncStatus.PluginId;
+                            if (batchItem.CloudPluginId != pluginSyncStatus.PluginId)
+                            {
+                                batchItem.CloudPluginId = pluginSyncStatus.PluginId;
+                                await _profilesDatabaseService.SetSyncStatus(batchItem.PluginId, batchItem.Status, batchItem.CloudPluginId);
+                            }
 
                             var metaData = await GetMetaDataFromCloud(pluginSyncStatus.PluginId);
 
@@ -781,6 +789,7 @@ namespace NODE.Infrastructure.Services
                     if (plugin.Image != null)
                     {
                         plugin.Image.ImageData = imageData;
+                        plugin.Image.BlobName = pluginMeta.ImageBlobName;
                     }
                     else
                     {
@@ -1192,6 +1201,7 @@ namespace NODE.Infrastructure.Services
         /// </summary>
         public void Dispose()
         {
+            _settingsService.CloudStatusChanged -= _settingsService_CloudStatusChanged;
             _cancellationTokenSource.Cancel();
             _cancellationTokenSource.Dispose();
         }

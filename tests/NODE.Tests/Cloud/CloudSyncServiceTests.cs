@@ -2,6 +2,7 @@ using Microsoft.Extensions.DependencyInjection;
 using NODE.Core.Enums;
 using NODE.Core.Models;
 using NODE.Core.Models.Authentication;
+using NODE.Core.Models.Web.DTO;
 using NODE.Infrastructure.Services;
 
 namespace NODE.Tests.Cloud;
@@ -51,6 +52,25 @@ public class CloudSyncServiceTests : IDisposable
         Assert.Equal(("Cloud Comp", ProfileType.AI), (profile!.Name, profile.ProfileType));
         var mapping = Assert.Single(Assert.Single(profile.ProfilePages).ParameterMappings);
         Assert.Equal(("Ratio", 2), (mapping.Parameter.Name, mapping.DeviceIndex));
+    }
+
+    [Fact]
+    public async Task AKnownPluginWithoutASyncStatusRowDoesNotStopTheImageUploads()
+    {
+        using var services = _standIn.Services();
+        var database = services.GetRequiredService<ISqliteNodeDatabaseService>();
+        await services.GetRequiredService<IWebAuthenticationService>().CreateUserAsync(new RegisterModel { Email = "ada@example.com", Password = "secret-123" });
+        services.GetRequiredService<ISettingsService>().Online = true;
+        // The cloud holds the plug-in, but it is stored here without a sync status row.
+        var known = new Plugin { Name = "Comp", Vendor = "Stub Audio", Version = "1.2.0", BundleName = "Comp.vst3", Format = PluginFormat.VST3 };
+        await database.CreatePluginAsync(known);
+        await services.GetRequiredService<IWebPluginsService>().UploadPlugin(new PluginDTO { Name = "Comp", Vendor = "Stub Audio", Version = "1.2.0", BundleName = "Comp.vst3", PluginFormat = PluginFormat.VST3, Parameters = new() });
+        await database.UpdateImageAsync(new Image { PluginId = known.Id, ImageData = new byte[] { 1 }, SyncStatus = SyncStatus.NotChecked });
+        using var stop = new CancellationTokenSource();
+
+        _ = Task.Run(() => services.GetRequiredService<ICloudSyncService>().SyncUncheckedPlugins(stop.Token));
+        await WaitFor(() => database.GetImageAsync(known.Id), i => i.SyncStatus == SyncStatus.Checked);
+        stop.Cancel();
     }
 
     private static async Task<T> WaitFor<T>(Func<Task<T?>> read, Func<T, bool> done) where T : class
