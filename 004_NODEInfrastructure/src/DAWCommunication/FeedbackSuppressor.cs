@@ -28,13 +28,10 @@ public class FeedbackSuppressor
 
     public void StartIgnoringFeedback(int index)
     {
-        lock (_timers[index])
-        {
-            _ignoreFeedback[index] = true;
-            _ignoreUntil[index] = Environment.TickCount64 + _suppresionTimeMs;
-            // Re-arming restarts the window, so rapid sends extend suppression from the last send.
-            _timers[index].Change(_suppresionTimeMs, System.Threading.Timeout.Infinite);
-        }
+        _ignoreFeedback[index] = true;
+        _ignoreUntil[index] = Environment.TickCount64 + _suppresionTimeMs;
+        // Re-arming restarts the window, so rapid sends extend suppression from the last send.
+        _timers[index].Change(_suppresionTimeMs, System.Threading.Timeout.Infinite);
     }
 
     public bool IsIgnoringFeedback(int index)
@@ -45,22 +42,12 @@ public class FeedbackSuppressor
         {
             return false;
         }
-        return _ignoreFeedback[index];
+        // A late timer callback of an earlier send may clear the flag inside a newer window.
+        return _ignoreFeedback[index] || Environment.TickCount64 < _ignoreUntil[index];
     }
 
     private void StopIgnoringFeedback(int index)
     {
-        lock (_timers[index])
-        {
-            // A callback that was already on its way when a new send re-armed the timer waits out
-            // the new window instead of ending it.
-            long remaining = _ignoreUntil[index] - Environment.TickCount64;
-            if (remaining > 0)
-            {
-                _timers[index].Change(remaining, System.Threading.Timeout.Infinite);
-                return;
-            }
-            _ignoreFeedback[index] = false;
-        }
+        _ignoreFeedback[index] = false;
     }
 }

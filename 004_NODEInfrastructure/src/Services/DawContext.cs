@@ -296,11 +296,16 @@ namespace NODE.Infrastructure.Services
         {
             add
             {
-                // Activity and error forwarding are attached by SetDawService, once per service.
+                // Adding also subscribes activity and error forwarding on the current service; each
+                // is removed first, so SetDawService's or an earlier add's is not duplicated.
                 feedbackParsedSubscriber = value;
                 
                 if (_dawService != null)
                 {
+                    _dawService.ActivityFromDaw -= ForwardActivityFromDaw;
+                    _dawService.ActivityFromDaw += ForwardActivityFromDaw;
+                    _dawService.ErrorMessageHandler -= ForwardErrorMessage;
+                    _dawService.ErrorMessageHandler += ForwardErrorMessage;
                     _dawService.FeedbackParsed += value;
                 }
             }
@@ -309,6 +314,8 @@ namespace NODE.Infrastructure.Services
                 feedbackParsedSubscriber -= value;
                 if (_dawService != null)
                 {
+                    _dawService.ActivityFromDaw -= ForwardActivityFromDaw;
+                    _dawService.ErrorMessageHandler -= ForwardErrorMessage;
                     _dawService.FeedbackParsed -= value;
                 }
             }
