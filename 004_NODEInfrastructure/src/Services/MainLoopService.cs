@@ -108,8 +108,8 @@ namespace NODE.Infrastructure.Services
         }
 
         /// <summary>
-        /// Async void event handler: an exception thrown after an await here is not caught by the
-        /// caller.
+        /// Async void event handler: the caller cannot catch an exception thrown after an await
+        /// here, so the packet's handling catches and logs it.
         /// </summary>
         private async void OnDevicePackageReceived(object? sender, DevicePackageReceivedEventArgs e)
         {
@@ -118,34 +118,41 @@ namespace NODE.Infrastructure.Services
             var package = UsbPkg.Parse(e.Data, 32);
             if (package == null) return;
 
-            switch (package.Header)
+            try
             {
-                case PackageType.HANDSHAKE:
-                    var handshake = (PkgHandshake)package.Payload;
-                    // A REQUEST from the device is answered by switching the handshake state to
-                    // RESPONSE. A RESPONSE carries the firmware version.
-                    if (handshake.State == HandshakeState.REQUEST)
-                    {
-                        _deviceCommunicationService.SetHandshakeState(HandshakeState.RESPONSE);
-                    }
-                    else if (handshake.State == HandshakeState.RESPONSE)
-                    {
-                        await SetFirmwareVersionFromHandshakePackage(handshake);
-                    }
-                    break;
-                case PackageType.EVENTS:
-                    var eventPkg = (PkgEvents)package.Payload;
-                    await _mappingService.HandleDeviceEventsAsync(eventPkg);
-                    break;
-                case PackageType.IMAGE_REQUEST:
-                    var pkgImage = (PkgImageRequest)package.Payload;
-                    await _mappingService.HandleBackgroundImageRequestAsync(pkgImage);
-                    break;
-                case PackageType.DEVICE_INFO:
-                    var deviceValue = (PkgDeviceInfo)package.Payload;
-                    break;
-                default:
-                    break;
+                switch (package.Header)
+                {
+                    case PackageType.HANDSHAKE:
+                        var handshake = (PkgHandshake)package.Payload;
+                        // A REQUEST from the device is answered by switching the handshake state to
+                        // RESPONSE. A RESPONSE carries the firmware version.
+                        if (handshake.State == HandshakeState.REQUEST)
+                        {
+                            _deviceCommunicationService.SetHandshakeState(HandshakeState.RESPONSE);
+                        }
+                        else if (handshake.State == HandshakeState.RESPONSE)
+                        {
+                            await SetFirmwareVersionFromHandshakePackage(handshake);
+                        }
+                        break;
+                    case PackageType.EVENTS:
+                        var eventPkg = (PkgEvents)package.Payload;
+                        await _mappingService.HandleDeviceEventsAsync(eventPkg);
+                        break;
+                    case PackageType.IMAGE_REQUEST:
+                        var pkgImage = (PkgImageRequest)package.Payload;
+                        await _mappingService.HandleBackgroundImageRequestAsync(pkgImage);
+                        break;
+                    case PackageType.DEVICE_INFO:
+                        var deviceValue = (PkgDeviceInfo)package.Payload;
+                        break;
+                    default:
+                        break;
+                }
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError($"Error handling device package: {ex.Message}", _loggerPrefix);
             }
             // At the end, outside the switch block
             DeviceStatusUpdated?.Invoke(this, EventArgs.Empty);
@@ -158,7 +165,7 @@ namespace NODE.Infrastructure.Services
 
         public async Task SetDeviceInBootModeAsync()
         {
-            _deviceCommunicationService.SetDeviceInBootModeAsync();
+            await _deviceCommunicationService.SetDeviceInBootModeAsync();
         }
 
         private async void OnSettingsChanged(object? sender, Settings settings)

@@ -722,7 +722,7 @@ namespace NODE.Infrastructure.Services
 
                 IParameterMapping parameterMapping = null;
                 // The host Id is shifted by a DAW-specific offset before it is compared with
-                // Parameter.Index. CreateNewParameterWithDeviceValue subtracts the same offset for
+                // Parameter.Index. CreateNewParameterWithDeviceValue adds the same offset for
                 // special parameters.
                 int parameterId = parameterInfo.Id + _dawContext.GetParameterIdOffset(_currentProfile, _currentPlugin, parameterInfo.Id);
 
@@ -802,11 +802,10 @@ namespace NODE.Infrastructure.Services
                                 ParameterInfoSimple parameterInfoSelected = parameterInfosNamesList.Where(p => p.Id == parameterInfo.Id).FirstOrDefault();
                                 if (parameterInfoSelected != null)
                                 {
-                                    // occurrence is the position in arrival order of the host
-                                    // entries, which are not re-sorted. The mappings, in contrast,
-                                    // are ordered by ParameterId. The two only line up when the
-                                    // host reports same-named parameters in ascending Id order.
-                                    int occurrence = parameterInfosNamesList.IndexOf(parameterInfoSelected);
+                                    // occurrence is the position among the host entries ordered
+                                    // by Id, as the mappings are ordered by ParameterId, so the
+                                    // two line up whatever order the host reports them in.
+                                    int occurrence = parameterInfosNamesList.OrderBy(p => p.Id).ToList().IndexOf(parameterInfoSelected);
                                     // This keeps at most one mapping. If occurrence is past the
                                     // end, the list becomes empty and the update reaches no
                                     // control.
@@ -987,6 +986,10 @@ namespace NODE.Infrastructure.Services
 
             // Use the new method that returns all mappings for duplicate parameter names (for Ableton)
             List<IParameterMapping> parameterMappings = GetParameterMappings(parameterInfo);
+            if (parameterMappings == null)
+            {
+                return new List<IParameterMapping>();
+            }
             if (parameterMappings.Count == 0)
             {
                 IParameterMapping parameterMapping = CreateNewParameterWithDeviceValue(parameterInfo);
@@ -1023,6 +1026,10 @@ namespace NODE.Infrastructure.Services
 
             // Use the new method that returns all mappings for duplicate parameter names (for Ableton)
             List<IParameterMapping> parameterMappings = GetParameterMappings(parameterInfo);
+            if (parameterMappings == null)
+            {
+                return new List<IParameterMapping>();
+            }
             if (parameterMappings.Count == 0)
             {
                 IParameterMapping parameterMapping = CreateNewParameterWithDeviceValue(parameterInfo);
@@ -1053,10 +1060,10 @@ namespace NODE.Infrastructure.Services
 
             if (_dawContext.HandleSpecialParameter(parameterInfo))
             {
-                // This reverses the offset added in the lookups, so the stored Index matches what
+                // This adds the same offset as the lookups, so the stored Index matches what
                 // GetParameterMapping will compute later. The incoming ParameterInfo is modified
                 // in place.
-                parameterInfo.Id = parameterInfo.Id - _dawContext.GetParameterIdOffset(_currentProfile, _currentPlugin, parameterInfo.Id);
+                parameterInfo.Id = parameterInfo.Id + _dawContext.GetParameterIdOffset(_currentProfile, _currentPlugin, parameterInfo.Id);
             }
 
 

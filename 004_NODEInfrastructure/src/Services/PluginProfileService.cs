@@ -100,6 +100,7 @@ public class PluginProfileService : IPluginProfileService
                 if (_currentPlugin is null)
                 {
                     _logger.LogError("Could not find plugin after creating default", _loggerPrefix);
+                    return false;
                 }
                 else
                 {

@@ -112,6 +112,31 @@ public class DeviceLinkTests : IDisposable
         Assert.Equal(mine.Id, mapping.GetCurrentProfile().Id);
     }
 
+    [Fact]
+    public async Task DeviceOnReportedAgainUpdatesTheMappingItCreatedInsteadOfAddingAnother()
+    {
+        await StartAsync();
+        await SelectStubCompressor();
+        await _daw.Receive("""/parameter_info {"id":0,"name":"Device On","min":0,"max":1,"value":0,"value_str":"Off","enabled":true,"quantized":true}""");
+
+        var deviceOn = _provider!.GetRequiredService<IMappingService>().GetCurrentProfile().ProfilePages
+            .SelectMany(page => page.ParameterMappings).Where(mapping => mapping.Parameter.Name == "Device On");
+        Assert.Equal(0f, Assert.Single(deviceOn).DeviceValue.CurrentValue);
+    }
+
+    [Fact]
+    public async Task ValueFeedbackBeforeAnyPluginIsSelectedIsDropped()
+    {
+        await StartAsync();
+        var mapping = _provider!.GetRequiredService<IMappingService>();
+
+        // As Cubase reports a value and its text, here before any plug-in was selected.
+        await mapping.ProcessFeedbackAsync(new FeedbackMessage { Type = FeedbackType.ParameterProcessValueUpdate, Data = new ParameterInfo { Id = 1, Name = "Knee", Value = 0.5f } });
+        await mapping.ProcessFeedbackAsync(new FeedbackMessage { Type = FeedbackType.ParameterDisplayValueUpdate, Data = new ParameterInfo { Id = 1, Name = "Knee", DisplayValue = "Medium" } });
+
+        Assert.Null(mapping.GetCurrentProfile());
+    }
+
     private async Task SelectStubCompressor()
     {
         await _daw.Receive("""/device_info {"class_name":"Stub Compressor","version":"1.2.0","format":"VST","num_parameters":2,"device_id":0,"n_devices":2}""");
