@@ -1152,9 +1152,9 @@ namespace NODE.Infrastructure.Services
                     }
                     else
                     {
-                        // Plugins with an enforced structure never get extra mappings from special
-                        // parameters. null tells callers it was not handled.
-                        if (_currentPlugin != null && IsPluginWithEnforcedStructure(_currentPlugin))
+                        // With no plugin, or for plugins with an enforced structure, special
+                        // parameters get no extra mappings. null tells callers it was not handled.
+                        if (_currentPlugin == null || IsPluginWithEnforcedStructure(_currentPlugin))
                             return null;
 
                         parameterMapping = CreateNewParameterWithDeviceValue(parameterInfo);

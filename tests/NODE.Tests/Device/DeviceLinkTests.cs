@@ -133,6 +133,7 @@ public class DeviceLinkTests : IDisposable
         // As Cubase reports a value and its text, here before any plug-in was selected.
         await mapping.ProcessFeedbackAsync(new FeedbackMessage { Type = FeedbackType.ParameterProcessValueUpdate, Data = new ParameterInfo { Id = 1, Name = "Knee", Value = 0.5f } });
         await mapping.ProcessFeedbackAsync(new FeedbackMessage { Type = FeedbackType.ParameterDisplayValueUpdate, Data = new ParameterInfo { Id = 1, Name = "Knee", DisplayValue = "Medium" } });
+        await mapping.ProcessFeedbackAsync(new FeedbackMessage { Type = FeedbackType.ParameterProcessValueUpdate, Data = new ParameterInfo { Id = 0, Name = "Device On", Value = 1f } });
 
         Assert.Null(mapping.GetCurrentProfile());
     }
