@@ -511,6 +511,7 @@ public partial class ProfilesViewModel : TabViewModelBase
             catch (Exception e)
             {
                 _logger.LogError("Error saving profile: " + e.Message, _loggerPrefix);
+                return;
             }
 
         }
@@ -586,11 +587,10 @@ public partial class ProfilesViewModel : TabViewModelBase
 
                 Profiles.Add(newProfile);
 
-                // Setting SelectedProfile fires ProfileChanged, but CurrentProfile is not yet the
-                // new profile at that moment, so it goes on to load and set it as default
-                // asynchronously, alongside the explicit default below.
-                SelectedProfile = newProfile;
+                // CurrentProfile is the new profile before SelectedProfile fires ProfileChanged, so
+                // that returns at once and only the explicit default below loads and sets it.
                 CurrentProfile = newProfile;
+                SelectedProfile = newProfile;
 
             }
             catch (Exception e)
@@ -624,8 +624,7 @@ public partial class ProfilesViewModel : TabViewModelBase
             ShowInfoMessage?.Invoke(this, ("Profile updated", "Reload the plugin in Ableton Live to access the new parameters"));
         }
 
-        // Raised even after a failed overwrite of a user profile, since that catch does not
-        // return.
+        // A failed save has returned above, so only a saved profile is sent on.
         DefaultProfileChangedEvent?.Invoke(this, CurrentProfile);
     }
 

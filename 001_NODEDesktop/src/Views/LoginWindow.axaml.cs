@@ -55,8 +55,8 @@ public partial class LoginWindow : UserControl
                     .FirstOrDefault(b => b.Name == "LoginButton");
                 
                 // Command is null when the button has no binding. It runs with a null parameter,
-                // as the button sets no CommandParameter.
-                if (loginButton != null && loginButton.Command != null)
+                // as the button sets no CommandParameter, and only when it can execute, as a click would.
+                if (loginButton != null && loginButton.Command != null && loginButton.Command.CanExecute(null))
                 {
                     // Execute the login command
                     loginButton.Command.Execute(null);

@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using CommunityToolkit.Mvvm.Input;
@@ -35,10 +36,17 @@ public class LoginOverlayTests : IDisposable
         await ((IAsyncRelayCommand)login.LoginCommand).ExecuteAsync(null);
         Assert.Equal(("Login failed", true), (login.LoginErrorMessage, overlay.IsVisible));
 
+        // Enter in the password box while the sign-in runs starts no second one.
+        var signIns = 0;
+        login.CloseWindowEvent += (s, signedIn) => signIns++;
         login.LoginPassword = "secret-123";
-        await ((IAsyncRelayCommand)login.LoginCommand).ExecuteAsync(null);
+        var signIn = ((IAsyncRelayCommand)login.LoginCommand).ExecuteAsync(null);
+        var passwordBox = overlay.GetVisualDescendants().OfType<TextBox>().Single(t => t.Name == "PasswordTextBox");
+        passwordBox.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
+        await signIn;
+        await ((IAsyncRelayCommand)login.LoginCommand).ExecutionTask!;
         Dispatcher.UIThread.RunJobs();
-        Assert.Equal((false, false, true), (overlay.IsVisible, viewModel.IsOverlayVisible, viewModel.CloudCommActive));
+        Assert.Equal((1, false, false, true), (signIns, overlay.IsVisible, viewModel.IsOverlayVisible, viewModel.CloudCommActive));
 
         // Settings' Sign out clears the stored token, so the next start's refresh signs nobody in.
         await ((IAsyncRelayCommand)services.GetRequiredService<SettingsViewModel>().CloudLoginCommand).ExecuteAsync(null);

@@ -89,6 +89,8 @@ public class ProfilesViewModelTests : IDisposable
         Assert.NotNull(userProfile);
         await Until(() => _profiles.CurrentProfile.Id == userProfile.Id && _defaultChanges.LastOrDefault()?.Id == userProfile.Id);
         Assert.Equal(userProfile.Id, (await _database.GetDefaultProfileForPlugin(builtIn.PluginId))!.Id);
+        // The new profile is loaded and sent on as the default once, not a second time through ProfileChanged.
+        Assert.Equal([userProfile.Id], _defaultChanges.Select(p => p.Id));
         Assert.Contains(_profiles.Profiles, p => p.Id == userProfile.Id);
         var mapping = (await _database.GetProfileById(userProfile.Id))!.ProfilePages.Single().ParameterMappings.Single(m => m.DeviceIndex == 1);
         Assert.Equal(("Cutoff", ControlType.Knob, ControlBehaviorType.Pan), (mapping.Parameter.Name, mapping.ControlType, mapping.ControlBehaviorType));
