@@ -141,6 +141,9 @@ public partial class App : Application
         // Shutdown bypasses the keep-in-tray check, which only handles user closes.
         exitItem.Click += (sender, e) => { desktop.Shutdown(); };
         trayIcon.Menu.Items.Add(exitItem);
+
+        // Registered with the application, which removes the icon on exit.
+        TrayIcon.SetIcons(this, new TrayIcons { trayIcon });
     }
 
     /// <summary>

@@ -150,6 +150,8 @@ namespace NODE.Desktop.ViewModels
             var mappings = profile.ProfilePages.ElementAt(profile.currentPageIndex).ParameterMappings;
             if (mappings == null)
             {
+                // A page without mappings leaves every control unmapped, so all are hidden.
+                HideControlsAndShowText(plugin.Name);
                 return;
             }
             var knobMappings = mappings.ToList().FindAll(p => p.ControlType == ControlType.Knob);

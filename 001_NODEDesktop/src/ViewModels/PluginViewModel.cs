@@ -285,6 +285,8 @@ public partial class PluginViewModel : ViewModelBase, IDisposable
             Name = Plugin.Name;
             Vendor = Plugin.Vendor;
             FormatString = Plugin.Format.ToString();
+            // The lookup does not fill the image, so it is fetched separately, as ShowPluginInfo does.
+            Plugin.Image = await _profilesDatabaseService.GetImageAsync(_pluginId);
             var binaryImageData = Plugin.Image?.ImageData;
             // When there is no image, the screenshot is cleared to null, but the type icons hidden
             // by SetImage are not shown again here.
