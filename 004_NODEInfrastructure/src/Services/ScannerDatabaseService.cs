@@ -284,12 +284,13 @@ namespace NODE.Infrastructure.Services
             try
             {
                 // A null version becomes "", so callers cannot tell a missing version from an
-                // empty one. Paths that appear twice make ToDictionaryAsync throw, which is caught
-                // and returns an empty dictionary.
-                var plugins = await _context.PluginScanJobs
+                // empty one. Of jobs that share a path, the first one read is kept.
+                var plugins = (await _context.PluginScanJobs
                     .Where(p => p.Status != ScanStatus.Deleted)
                     .Select(p => new { p.PluginPath, p.PluginSystemVersion })
-                    .ToDictionaryAsync(p => p.PluginPath, p => p.PluginSystemVersion ?? "");
+                    .ToListAsync())
+                    .DistinctBy(p => p.PluginPath)
+                    .ToDictionary(p => p.PluginPath, p => p.PluginSystemVersion ?? "");
                     
                 return plugins;
             }

@@ -442,10 +442,11 @@ public class SqliteNodeDatabaseService : ISqliteNodeDatabaseService
      {
          using var context = _contextFactory.CreateDbContext();
 
-         // First, get all plugins with matching name and profiles
+         // First, get all plugins with matching name, their profiles and parameters
          var pluginsWithName = await context.Plugins
              .Where(p => p.Name == name && p.Format == format)
              .Include(p => p.Profiles)
+             .Include(p => p.Parameters)
              .ToListAsync();
 
          foreach (var plugin in pluginsWithName)
@@ -638,7 +639,7 @@ public class SqliteNodeDatabaseService : ISqliteNodeDatabaseService
     /// <summary>
     /// Matches on name, vendor, normalized version and format. A plugin is inserted only when no
     /// such row exists, and in that case the first item is true and the id is the newly generated
-    /// one.
+    /// one. Otherwise the first item is false and the id is the stored row's.
     /// </summary>
     public async Task<(bool, int)> CreatePluginIfItDoesntExistAsync(Plugin plugin)
     {
@@ -660,7 +661,7 @@ public class SqliteNodeDatabaseService : ISqliteNodeDatabaseService
                 return (true, plugin.Id);
             }
 
-            return (false, plugin.Id);
+            return (false, existingPlugin.Id);
         }
         catch (Exception e)
         {
@@ -793,8 +794,9 @@ public class SqliteNodeDatabaseService : ISqliteNodeDatabaseService
     {
         var parameterIdMap = new Dictionary<string, int>();
 
-        // Store existing parameter mapping for ID resolution
-        var existingParameterMap = existingPlugin.Parameters?.ToDictionary(p => p.UniqueId, p => p.Id)
+        // Store existing parameter mapping for ID resolution (first parameter per non-empty UniqueId)
+        var existingParameterMap = existingPlugin.Parameters?.Where(p => !string.IsNullOrEmpty(p.UniqueId))
+            .DistinctBy(p => p.UniqueId).ToDictionary(p => p.UniqueId, p => p.Id)
             ?? new Dictionary<string, int>();
 
         // Remove existing parameters
@@ -1115,7 +1117,8 @@ public class SqliteNodeDatabaseService : ISqliteNodeDatabaseService
             {
                 return await context.PluginSyncStatuses
                     .Include(p => p.Plugin)
-                    .Where(p => p.Status == SyncStatusEnum.Synced || p.Status == SyncStatusEnum.CloudSynced)
+                    .Where(p => p.Status == SyncStatusEnum.Synced || p.Status == SyncStatusEnum.CloudSynced
+                        || p.Status == SyncStatusEnum.UploadFailed || p.Status == SyncStatusEnum.StatusChangeFailed)
                     .ToListAsync();
             }
             catch (Exception e)
@@ -1341,6 +1344,7 @@ public class SqliteNodeDatabaseService : ISqliteNodeDatabaseService
                 var newPage = new ProfilePage
                 {
                     PageName = page.PageName,
+                    PageIndex = page.PageIndex,
                     ParameterMappings = page.ParameterMappings.Select(pm => new ParameterMapping
                     {
                         ParameterId = pm.ParameterId,
@@ -1603,12 +1607,12 @@ public class SqliteNodeDatabaseService : ISqliteNodeDatabaseService
             }
     }
 
-    public Task<List<string>> GetConfigurationFileNamesThatNeedsToBeOverwritten()
+    public async Task<List<string>> GetConfigurationFileNamesThatNeedsToBeOverwritten()
     {
         using var context = _contextFactory.CreateDbContext();
         try
         {
-            var configsFilesThatNeedsToBeOverwritten = context.ConfigurationFiles.Where(
+            var configsFilesThatNeedsToBeOverwritten = await context.ConfigurationFiles.Where(
                 p => p.Status == ConfigurationFileStatus.WillNotOverwrite).Select(p => p.Path).ToListAsync();
 
             return configsFilesThatNeedsToBeOverwritten;
@@ -1619,12 +1623,12 @@ public class SqliteNodeDatabaseService : ISqliteNodeDatabaseService
         }
     }
 
-    public Task<ConfigurationFile?> GetConfigurationFileByPath(string path)
+    public async Task<ConfigurationFile?> GetConfigurationFileByPath(string path)
     {
         using var context = _contextFactory.CreateDbContext();
         try
         {
-            var configFile = context.ConfigurationFiles.FirstOrDefaultAsync(p => p.Path == path);
+            var configFile = await context.ConfigurationFiles.FirstOrDefaultAsync(p => p.Path == path);
             return configFile;
         }
         catch (Exception e)
@@ -1633,12 +1637,12 @@ public class SqliteNodeDatabaseService : ISqliteNodeDatabaseService
         }
     }
 
-    public Task<ConfigurationFile?> GetConfigurationFileByPluginId(int pluginId)
+    public async Task<ConfigurationFile?> GetConfigurationFileByPluginId(int pluginId)
     {
         using var context = _contextFactory.CreateDbContext();
         try
         {
-            var configFile = context.ConfigurationFiles.FirstOrDefaultAsync(p => p.PluginId == pluginId);
+            var configFile = await context.ConfigurationFiles.FirstOrDefaultAsync(p => p.PluginId == pluginId);
             return configFile;
         }
         catch (Exception e)
@@ -1661,12 +1665,12 @@ public class SqliteNodeDatabaseService : ISqliteNodeDatabaseService
         }
     }
 
-    public Task<List<ConfigurationFile>> GetConfigurationFilesByTypeAsync(ConfigurationFileType type)
+    public async Task<List<ConfigurationFile>> GetConfigurationFilesByTypeAsync(ConfigurationFileType type)
     {
         using var context = _contextFactory.CreateDbContext();
         try
         {
-            var configFiles = context.ConfigurationFiles.Where(p => p.Type == type).ToListAsync();
+            var configFiles = await context.ConfigurationFiles.Where(p => p.Type == type).ToListAsync();
             return configFiles;
         }
         catch (Exception e)
@@ -1675,12 +1679,12 @@ public class SqliteNodeDatabaseService : ISqliteNodeDatabaseService
         }
     }
 
-    public Task<List<ConfigurationFile>> GetConfigurationFilesByStatusAsync(ConfigurationFileStatus status)
+    public async Task<List<ConfigurationFile>> GetConfigurationFilesByStatusAsync(ConfigurationFileStatus status)
     {
         using var context = _contextFactory.CreateDbContext();
         try
         {
-            var configFiles = context.ConfigurationFiles.Where(p => p.Status == status).ToListAsync();
+            var configFiles = await context.ConfigurationFiles.Where(p => p.Status == status).ToListAsync();
             return configFiles;
         }
         catch (Exception e)
@@ -1896,17 +1900,19 @@ public class SqliteNodeDatabaseService : ISqliteNodeDatabaseService
 
     /// <summary>
     /// Only VST3 and AU plugins without a bundle name are included, keyed by path with the stored
-    /// version as value.
+    /// version as value. Of several rows with the same path, the first one read is kept.
     /// </summary>
     public async Task<Dictionary<string, string>> GetExistingVersionsAsync_NoBundle()
     {
         using var context = _contextFactory.CreateDbContext();
         try
         {
-            return await context.Plugins
+            return (await context.Plugins
                 .Where(p => string.IsNullOrEmpty(p.BundleName) && (p.Format == PluginFormat.VST3 || p.Format == PluginFormat.AU))
                 .Select(p => new { p.Path, p.Version })
-                .ToDictionaryAsync(p => p.Path, p => p.Version);
+                .ToListAsync())
+                .DistinctBy(p => p.Path)
+                .ToDictionary(p => p.Path, p => p.Version);
         }
         catch (Exception e)
         {
