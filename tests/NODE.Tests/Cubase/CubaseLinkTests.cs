@@ -75,13 +75,7 @@ public class CubaseLinkTests : IDisposable
     [Fact]
     public void AMidiPortThatFailedToOpenIsReportedWhenCubaseIsChosen()
     {
-        var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
-        {
-            ["Databases:NodeDatabase"] = Path.Combine(_folder, "node.db"),
-            ["Databases:ScannerDatabase"] = Path.Combine(_folder, "scanner.db"),
-        }).Build();
-        using var provider = new ServiceCollection().AddNodeServices(configuration)
-            .AddSingleton<ICommunication<MidiSysexAddress>>(new FailedMidiPorts()).BuildServiceProvider();
+        using var provider = ServicesWith(new ListeningMidiPorts("NODEMIDI-Out not found"));
         var daw = provider.GetRequiredService<IDawContext>();
         var errors = new List<(string, string)>();
         daw.ErrorMessageHandler += (s, error) => errors.Add(error);
@@ -95,14 +89,8 @@ public class CubaseLinkTests : IDisposable
     [Fact]
     public void CubaseActivityReachesTheContextOnceAndNotAfterSwitchingToAbleton()
     {
-        var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
-        {
-            ["Databases:NodeDatabase"] = Path.Combine(_folder, "node.db"),
-            ["Databases:ScannerDatabase"] = Path.Combine(_folder, "scanner.db"),
-        }).Build();
-        var midi = new ListeningMidiPorts();
-        using var provider = new ServiceCollection().AddNodeServices(configuration)
-            .AddSingleton<ICommunication<MidiSysexAddress>>(midi).BuildServiceProvider();
+        var midi = new ListeningMidiPorts("");
+        using var provider = ServicesWith(midi);
         var daw = provider.GetRequiredService<IDawContext>();
         var factory = provider.GetRequiredService<DawServiceFactory>();
         int activity = 0;
@@ -120,13 +108,29 @@ public class CubaseLinkTests : IDisposable
         Assert.Equal(1, activity);
     }
 
-    /// <summary>The MIDI link with no Cubase behind it: the test hands its handler the frames Cubase would send.</summary>
-    private class ListeningMidiPorts : ICommunication<MidiSysexAddress>
+    /// <summary>The program's services with the MIDI link replaced by the test's.</summary>
+    private ServiceProvider ServicesWith(ICommunication<MidiSysexAddress> midi)
+    {
+        var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["Databases:NodeDatabase"] = Path.Combine(_folder, "node.db"),
+            ["Databases:ScannerDatabase"] = Path.Combine(_folder, "scanner.db"),
+        }).Build();
+        return new ServiceCollection().AddNodeServices(configuration)
+            .AddSingleton(midi).BuildServiceProvider();
+    }
+
+    /// <summary>
+    /// The MIDI link with no Cubase behind it: the test hands its handler the frames Cubase would
+    /// send. With an error it is the link as MidiCommunication leaves it when the rtmidi library or
+    /// a port is missing.
+    /// </summary>
+    private class ListeningMidiPorts(string initializationError) : ICommunication<MidiSysexAddress>
     {
         private Func<MidiSysexAddress, object, Task>? _handler;
         public MidiSysexAddress addressEnum { get; set; }
-        public bool InitializationFailed => false;
-        public string InitializationError => "";
+        public bool InitializationFailed => initializationError != "";
+        public string InitializationError => initializationError;
         public Task ListenForMessages(Func<MidiSysexAddress, object, Task> handler)
         {
             _handler = handler;
@@ -135,16 +139,6 @@ public class CubaseLinkTests : IDisposable
         public Task SendMessage(MidiSysexAddress address, object? message = null) => Task.CompletedTask;
         // As MidiCommunication does, the handler's task is not awaited.
         public void Receive(MidiSysexAddress address) => _handler!(address, "");
-    }
-
-    /// <summary>The MIDI link as MidiCommunication leaves it when the rtmidi library or a port is missing.</summary>
-    private class FailedMidiPorts : ICommunication<MidiSysexAddress>
-    {
-        public MidiSysexAddress addressEnum { get; set; }
-        public bool InitializationFailed => true;
-        public string InitializationError => "NODEMIDI-Out not found";
-        public Task ListenForMessages(Func<MidiSysexAddress, object, Task> handler) => Task.Delay(Timeout.Infinite);
-        public Task SendMessage(MidiSysexAddress address, object? message = null) => Task.CompletedTask;
     }
 
     private static async Task<FeedbackMessage> Next(Channel<FeedbackMessage> feedback, FeedbackType type)
