@@ -1,6 +1,6 @@
 // Stand-in for Ableton Live running the product's remote script (Resources/AbletonScripts/
 // __init__.py), i.e. the DAW side of the link that NODE's OSCCommunication and AbletonService
-// (004_NODEInfrastructure) speak. No Live is needed: the Live set is made up from plug-in
+// (NODE.Infrastructure) speak. No Live is needed: the Live set is made up from plug-in
 // description files (the format of stubs/PluginScanner's samples, see LiveSet.cs).
 //
 //   Ableton [<plugin.txt or .vst3 bundle> ...]

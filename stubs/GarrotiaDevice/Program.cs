@@ -1,5 +1,5 @@
 // Stand-in for the Garrotia USB HID device (VID 0x3847, PID 0x0100) that NODE's
-// GarrotiaCommunicationService (004_NODEInfrastructure) opens; no HID device exists here. It
+// GarrotiaCommunicationService (NODE.Infrastructure) opens; no HID device exists here. It
 // listens on loopback TCP, where the program connects when its GarrotiaDeviceAddress setting
 // (appsettings.json or NODE_GarrotiaDeviceAddress) holds this address, answers the handshake,
 // sends the events typed on stdin or listed in a script file, and prints every frame the program

@@ -1,5 +1,5 @@
 // Stand-in for the plug-in scanner program (PluginScanner.exe; PluginScanner.app on macOS) that
-// NODE's PluginScannerService (004_NODEInfrastructure) starts once per scanner slot and once per
+// NODE's PluginScannerService (NODE.Infrastructure) starts once per scanner slot and once per
 // screenshot. It loads no plug-in: it reads the description file each bundle carries
 // (Contents/Resources/plugin.txt, see PluginDescription.cs and README.md) and reports that.
 //
