@@ -100,7 +100,7 @@ public partial class ProfilesView : UserControl
         vm.ParametersBottomFadeVisible = bottomFadeVisible;
     }
 
-    private void SelectArrowControl_PointerPresseds(object sender, PointerPressedEventArgs e)
+    private void HamburgerMenu_PointerPressed(object sender, PointerPressedEventArgs e)
     {
         var vm = DataContext as ProfilesViewModel;
 
