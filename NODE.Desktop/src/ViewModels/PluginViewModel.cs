@@ -63,8 +63,7 @@ public partial class PluginViewModel : ViewModelBase, IDisposable
         {
             // The stored category is pipe-separated with no spaces, so "Synth|Pad" is shown as
             // "Synth | Pad".
-            string[] UnpackedCategory = plugin.Category.Split("|");
-            Category = string.Join(" | ", UnpackedCategory);
+            Category = string.Join(" | ", plugin.Category.Split("|"));
         }
         Type = plugin.Type;
         // Only CLAP and VST3 count as not DAW-native. Every other format is treated as a DAW's own
@@ -178,10 +177,8 @@ public partial class PluginViewModel : ViewModelBase, IDisposable
                                 new GradientStop(Colors.Orange, 0.5),
                                 new GradientStop(Colors.Orange, 1.0),
                             ];
-                            Point point1 = new Point(0, 0);
-                            Point point2 = new Point(1, 0);
-                            brush.StartPoint = new RelativePoint(point1, RelativeUnit.Relative);
-                            brush.EndPoint = new RelativePoint(point2, RelativeUnit.Relative);
+                            brush.StartPoint = new RelativePoint(new Point(0, 0), RelativeUnit.Relative);
+                            brush.EndPoint = new RelativePoint(new Point(1, 0), RelativeUnit.Relative);
                             CloudStatusColor = brush;
                             CloudStatusTooltip = $"Synced with cloud but missing auto-generated profile";
                         }
@@ -300,8 +297,7 @@ public partial class PluginViewModel : ViewModelBase, IDisposable
         using var stream = new MemoryStream(imageData);
         // Decoding scales to a height of 230 pixels and keeps the aspect ratio. The bitmap is
         // fully decoded before the stream is disposed at the end of this method.
-        var bitmap = Bitmap.DecodeToHeight(stream, 230, BitmapInterpolationMode.HighQuality);
-        return bitmap;
+        return Bitmap.DecodeToHeight(stream, 230, BitmapInterpolationMode.HighQuality);
     }
 
     /// <summary>

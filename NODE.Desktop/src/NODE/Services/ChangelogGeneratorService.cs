@@ -14,8 +14,7 @@ public static class ChangelogGeneratorService
         var css = GetCssFile();
         // The stylesheet is prepended inline, so the returned HTML carries its own styling and
         // needs no separate file.
-        html = $"<style>{css}</style>" + html;
-        return html;
+        return $"<style>{css}</style>" + html;
     }
 
     public static string GetChangelog()
