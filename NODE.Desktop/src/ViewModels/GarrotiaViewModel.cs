@@ -1,6 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using NODE.Core.Models;
 using NODE.Core.Enums;
+using NODE.Core.Entities;
 using System.Linq;
 using Avalonia.Media;
 using NODE.Infrastructure.Services;
@@ -144,8 +145,8 @@ namespace NODE.Desktop.ViewModels
             PageName = profile.ProfilePages.ElementAt(profile.currentPageIndex).PageName;
 
             // Tracks which of the twelve slots were mapped so the rest can be hidden afterwards.
-            var knobUsed = new bool[12];
-            var buttonUsed = new bool[12];
+            var knobUsed = new bool[GarrotiaDeviceInfo.NumberOfKnobs];
+            var buttonUsed = new bool[GarrotiaDeviceInfo.NumberOfSoftButtons];
 
             var mappings = profile.ProfilePages.ElementAt(profile.currentPageIndex).ParameterMappings;
             if (mappings == null)
@@ -160,7 +161,7 @@ namespace NODE.Desktop.ViewModels
                 // Knob device indices run 0 to 11 and map directly to slots; values outside that
                 // range are skipped.
                 int index = mapping.DeviceIndex;
-                if (index >= 0 && index < 12)
+                if (index >= 0 && index < GarrotiaDeviceInfo.NumberOfKnobs)
                 {
                     SetKnobParameter(mapping);
 
@@ -186,8 +187,8 @@ namespace NODE.Desktop.ViewModels
             {
                 // Button device indices follow the knobs, so 12 to 23 become slots 0 to 11; for
                 // example device index 18 is slot 6, the first bottom-row button.
-                int index = mapping.DeviceIndex - 12;
-                if (index >= 0 && index < 12)
+                int index = mapping.DeviceIndex - GarrotiaDeviceInfo.NumberOfKnobs;
+                if (index >= 0 && index < GarrotiaDeviceInfo.NumberOfSoftButtons)
                 {
                     SetButtonParameter(mapping);
                     buttonUsed[index] = true;
@@ -217,11 +218,11 @@ namespace NODE.Desktop.ViewModels
         /// </summary>
         private void HideControlsAndShowText(string textToShow)
         {
-            for (int i = 0; i < 12; ++i)
+            for (int i = 0; i < GarrotiaDeviceInfo.NumberOfKnobs; ++i)
             {
                 HideKnob(i);
             }
-            for (int i = 0; i < 12; ++i)
+            for (int i = 0; i < GarrotiaDeviceInfo.NumberOfSoftButtons; ++i)
             {
                 HideButton(i);
             }
@@ -247,7 +248,7 @@ namespace NODE.Desktop.ViewModels
         /// </summary>
         public void SetButtonParameter(IParameterMapping parameterMapping)
         {
-            var index = parameterMapping.DeviceIndex-12;
+            var index = parameterMapping.DeviceIndex - GarrotiaDeviceInfo.NumberOfKnobs;
             if (index >= 0 && index < TopRowButtons.Count)
                 TopRowButtons[index].SetParameterMapping(parameterMapping);
             else if (index >= TopRowButtons.Count && index < TopRowButtons.Count + BottomRowButtons.Count)
@@ -318,7 +319,7 @@ namespace NODE.Desktop.ViewModels
             }
 
             var mappings = _profile.ProfilePages.ElementAt(_profile.currentPageIndex).ParameterMappings;
-            foreach (var mapping in mappings?.Where(p => p.ControlType == ControlType.Knob && p.DeviceIndex >= 0 && p.DeviceIndex < 12) ?? [])
+            foreach (var mapping in mappings?.Where(p => p.ControlType == ControlType.Knob && p.DeviceIndex >= 0 && p.DeviceIndex < GarrotiaDeviceInfo.NumberOfKnobs) ?? [])
             {
                 SetColor(mapping.DeviceIndex, primaryColor, secondaryColor);
             }

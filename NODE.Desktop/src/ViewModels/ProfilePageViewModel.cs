@@ -6,6 +6,7 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
 using NODE.Core.Enums;
+using NODE.Core.Entities;
 using NODE.Core.Models;
 
 namespace NODE.Desktop.ViewModels
@@ -102,8 +103,8 @@ namespace NODE.Desktop.ViewModels
 
             PageName = _page.PageName;
 
-            bool[] isFilledKnob = new bool[12];
-            bool[] isFilledButton = new bool[12];
+            bool[] isFilledKnob = new bool[GarrotiaDeviceInfo.NumberOfKnobs];
+            bool[] isFilledButton = new bool[GarrotiaDeviceInfo.NumberOfSoftButtons];
 
             // ToList always returns a list, so this null check never returns early; a null
             // ParameterMappings would throw inside ToList before reaching it.
@@ -123,7 +124,7 @@ namespace NODE.Desktop.ViewModels
 
                 // Knob mappings use DeviceIndex 0..11 directly; a knob mapping with any other
                 // index is skipped and its slot stays unfilled.
-                if (index >= 0 && index < 12)
+                if (index >= 0 && index < GarrotiaDeviceInfo.NumberOfKnobs)
                 {
 
                     SetKnobParameter(index, mapping);
@@ -143,9 +144,9 @@ namespace NODE.Desktop.ViewModels
                 // Button mappings store DeviceIndex offset by 12 (12..23), so subtracting 12 gives
                 // the button slot 0..11; e.g. DeviceIndex 19 becomes slot 7, the second button of
                 // the bottom row.
-                var index = mapping.DeviceIndex - 12;
+                var index = mapping.DeviceIndex - GarrotiaDeviceInfo.NumberOfKnobs;
 
-                if (index >= 0 && index < 12)
+                if (index >= 0 && index < GarrotiaDeviceInfo.NumberOfSoftButtons)
                 {
 
                     SetButtonParameter(index, mapping);
@@ -229,7 +230,7 @@ namespace NODE.Desktop.ViewModels
 
                 // Top-row button i is stored at DeviceIndex 12 + i, bottom-row button i at 18 + i,
                 // matching the offset applied in UpdateParameterFromButton.
-                var mapping = _page.ParameterMappings.Where(p => p.DeviceIndex == 12 + i).Cast<IParameterMapping>().FirstOrDefault();
+                var mapping = _page.ParameterMappings.Where(p => p.DeviceIndex == GarrotiaDeviceInfo.NumberOfKnobs + i).Cast<IParameterMapping>().FirstOrDefault();
 
                 mapping = UpdateParameterFromButton(button, mapping);
 
@@ -360,7 +361,7 @@ namespace NODE.Desktop.ViewModels
                 }
 
                 // For example, button slot 3 is stored with DeviceIndex 15.
-                mapping.DeviceIndex = button.GetDeviceIndex() + 12;
+                mapping.DeviceIndex = button.GetDeviceIndex() + GarrotiaDeviceInfo.NumberOfKnobs;
                 mapping.ControlType = ControlType.Button;
                 // A behaviour chosen on the button (On/Off, Tap, A/B) is kept; otherwise Suspto.
                 mapping.ControlBehaviorType = buttonMapping.ControlBehaviorType is ControlBehaviorType.Toggle or ControlBehaviorType.Momentary or ControlBehaviorType.ABToggle
