@@ -255,8 +255,8 @@ public partial class ProfilesViewModel : TabViewModelBase
             foreach (var parameterMapping in page.ParameterMappings)
             {
                 // Mappings are matched to the cached list by ParameterId; an id not in _parameters
-                // leaves Parameter null, and line 702 later dereferences Parameter.Name when such
-                // a mapping is selected.
+                // leaves Parameter null, and OnParameterControlSelected later dereferences
+                // Parameter.Name when such a mapping is selected.
                 parameterMapping.Parameter = _parameters.FirstOrDefault(p => p.Id == parameterMapping.ParameterId);
             }
 
