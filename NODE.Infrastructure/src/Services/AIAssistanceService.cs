@@ -1,7 +1,6 @@
 using NODE.Core.Enums;
 using NODE.Core.Extensions;
 using NODE.Core.Helpers;
-using NODE.Core.Interfaces;
 using NODE.Core.Models.Web;
 using System.Linq;
 using System.Text.Json;

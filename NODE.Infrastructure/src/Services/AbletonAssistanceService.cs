@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
-using NODE.Core.Interfaces;
 using NODE.Core.Models;
 using NODE.Core.Models.Ableton;
 using NODE.Infrastructure.Helpers;

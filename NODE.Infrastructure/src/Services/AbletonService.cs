@@ -2,7 +2,6 @@ using NODE.Core.Entities.Communication;
 using NODE.Core.Enums;
 using NODE.Core.Models;
 using NODE.Core.Models.Ableton;
-using NODE.Core.RingBuffer;
 using NODE.Infrastructure.DAWCommunication.Protocols;
 
 namespace NODE.Infrastructure.Services

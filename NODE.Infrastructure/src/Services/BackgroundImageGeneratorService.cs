@@ -1,7 +1,6 @@
 using ImageMagick;
 using NODE.Core.Extensions;
 using NODE.Core.Helpers;
-using NODE.Core.Interfaces;
 using NODE.Core.Models;
 using NODE.Infrastructure.Helpers;
 using System;

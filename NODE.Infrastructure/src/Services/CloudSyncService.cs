@@ -4,13 +4,11 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Diagnostics;
-using NODE.Core.Interfaces;
 using NODE.Core.Models;
 using NODE.Core.Models.Web.DTO;
 
 using NODE.Core.Enums;
 using System.Data;
-using NODE.Core.Constants;
 using System.Threading;
 using ImageMagick;
 

@@ -6,8 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using NODE.Core.Enums;
 using NODE.Core.Exceptions;
-using NODE.Core.Interfaces;
-using NODE.Core.Interfaces.FactoryInterfaces;
 using NODE.Core.Models;
 using NODE.Infrastructure.Helpers;
 using System.Collections.Generic;

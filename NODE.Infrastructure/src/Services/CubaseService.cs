@@ -2,7 +2,6 @@ using Microsoft.IdentityModel.Tokens;
 using Newtonsoft.Json;
 using NODE.Core.Entities.Communication;
 using NODE.Core.Enums;
-using NODE.Core.Interfaces;
 using NODE.Core.Models;
 using NODE.Core.Models.Cubase;
 using NODE.Infrastructure.DAWCommunication.Protocols;

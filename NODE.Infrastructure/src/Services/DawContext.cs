@@ -1,7 +1,6 @@
 using Microsoft.Extensions.Logging;
 using NODE.Core.Entities.Communication;
 using NODE.Core.Enums;
-using NODE.Core.Interfaces;
 using NODE.Core.Models;
 
 namespace NODE.Infrastructure.Services

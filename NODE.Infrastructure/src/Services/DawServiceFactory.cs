@@ -1,5 +1,4 @@
 using NODE.Core.Enums;
-using NODE.Core.Interfaces;
 
 namespace NODE.Infrastructure.Services
 {

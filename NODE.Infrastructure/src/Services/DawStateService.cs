@@ -1,4 +1,3 @@
-using NODE.Core.Interfaces;
 using System.Runtime.CompilerServices;
 
 namespace NODE.Infrastructure.Services

@@ -1,4 +1,3 @@
-using NODE.Core.Interface.Services;
 using System;
 using System.Globalization;
 using System.Linq;

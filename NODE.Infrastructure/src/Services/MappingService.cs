@@ -1,7 +1,6 @@
 using NODE.Core.Entities;
 using NODE.Core.Entities.Communication;
 using NODE.Core.Enums;
-using NODE.Core.Interfaces;
 using NODE.Core.Models;
 using NODE.Infrastructure.DAWCommunication;
 using NODE.Infrastructure.Device;

@@ -3,7 +3,6 @@ using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using NODE.Core.Models;
 using NODE.Data;
-using NODE.Core.Constants;
 using System.Diagnostics;
 using ImageMagick;
 using SkiaSharp;

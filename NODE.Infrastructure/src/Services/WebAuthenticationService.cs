@@ -1,4 +1,3 @@
-using NODE.Core.Interfaces;
 using NODE.Core.Models;
 using Newtonsoft.Json;
 using NODE.Core.Models.Authentication;

@@ -1,5 +1,4 @@
 using ImageMagick;
-using NODE.Core.Interfaces;
 using System.Net.Http;
 
 namespace NODE.Infrastructure.Services

@@ -1,4 +1,3 @@
-using NODE.Core.Interfaces;
 using NODE.Core.Models;
 using NODE.Core.Models.Web.DTO;
 using Newtonsoft.Json;
