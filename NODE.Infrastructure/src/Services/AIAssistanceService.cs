@@ -7,7 +7,6 @@ using System.Text.Json;
 using OpenAI.Chat;
 using NODE.Core.Models.AI;
 using System.Text.Json.Nodes;
-using static NODE.Core.Helpers.PluginHelpers;
 using NODE.Core.Prompts;
 
 namespace NODE.Infrastructure.Services
