@@ -86,7 +86,7 @@ namespace NODE.Core.Entities.Communication
             using var memoryStream = new MemoryStream(bytes);
             using var reader = new BinaryReader(memoryStream);
             
-            var eventValue = (EventsEvent)reader.ReadByte();
+            var eventValue = reader.ReadByte();
             var status = reader.ReadByte();
             var value = reader.ReadByte();
             float floatValue = 0;
@@ -98,9 +98,8 @@ namespace NODE.Core.Entities.Communication
                 floatValue = reader.ReadSingle();
             }
 
-            // The event goes back through a byte cast so the constructor can be reused; the float
-            // is never null here.
-            var pkgEvents = new PkgEvents((byte)eventValue, status, value, floatValue);
+            // The float is never null here.
+            var pkgEvents = new PkgEvents(eventValue, status, value, floatValue);
 
             // A full frame is read again from the start as flags and knob positions.
             if (bytes.Length >= 8 + 2 * GarrotiaDeviceInfo.NumberOfKnobs)
