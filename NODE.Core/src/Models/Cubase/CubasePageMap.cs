@@ -1,4 +1,5 @@
 using System.Text;
+using NODE.Core.Entities.Communication;
 
 namespace NODE.Core.Models.Cubase;
 
@@ -15,7 +16,7 @@ public class CubasePageMap
     public byte[] toSysex()
     {
         // 0x40 opens the knob section of the message.
-        var sysex = new List<byte> { 0xF0, 0x27, 0x40 };
+        var sysex = new List<byte> { Sysex.SYSEX_START_BYTE, Sysex.SYSEX_HEADER_PAGE_MAP, Sysex.SYSEX_KNOBS_START };
         foreach (var knob in pageMap.Knobs)
         {
             sysex.Add((byte)knob.Key);
@@ -24,20 +25,20 @@ public class CubasePageMap
             var name = Encoding.ASCII.GetBytes(knob.Value);
             sysex.AddRange(name);
             // 0x7C (124) ends each label so the receiver can split names of any length.
-            sysex.Add((byte)124);
+            sysex.Add(Sysex.SYSEX_SEPARATOR);
         }
 
         // 0x41 marks the switch from the knob section to the button section.
-        sysex.Add(0x41);
+        sysex.Add(Sysex.SYSEX_BUTTONS_START);
         foreach (var btn in pageMap.Buttons)
         {
             sysex.Add((byte)btn.Key);
             var name = Encoding.ASCII.GetBytes(btn.Value);
             sysex.AddRange(name);
-            sysex.Add((byte)124);
+            sysex.Add(Sysex.SYSEX_SEPARATOR);
         }
         // F7 closes the SysEx message; it is written even when both maps are empty.
-        sysex.Add(0xF7);
+        sysex.Add(Sysex.SYSEX_END_BYTE);
         return sysex.ToArray();
     }
 }

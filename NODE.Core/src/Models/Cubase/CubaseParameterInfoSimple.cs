@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Text;
+using NODE.Core.Entities.Communication;
 
 namespace NODE.Core.Models.Cubase;
 
@@ -16,7 +17,7 @@ public class CubaseParameterInfoSimple
     public byte[] toSysex()
     {
         // Start mit F0 11 (0x11 17 Dezimal)
-        var buffer = new List<byte> { 0xF0, 0x11 };
+        var buffer = new List<byte> { Sysex.SYSEX_START_BYTE, Sysex.SYSEX_HEADER_PARAMETER_PROCESS_VALUE };
 
         // CC ID hinzufügen
         var indexString = Index.ToString();
@@ -25,7 +26,7 @@ public class CubaseParameterInfoSimple
         buffer.AddRange(indexBytes);
 
         // Trennzeichen 0x7C (124 Dezimal) für Sysex hinzufügen
-        buffer.Add(0x7C);
+        buffer.Add(Sysex.SYSEX_SEPARATOR);
 
         // CC Value hinzufügen
         var valueString = Value.ToString(CultureInfo.InvariantCulture);
@@ -33,7 +34,7 @@ public class CubaseParameterInfoSimple
         buffer.AddRange(valueBytes);
 
         // F7 beendet die Sysex-Nachricht
-        buffer.Add(0xF7);
+        buffer.Add(Sysex.SYSEX_END_BYTE);
 
         return buffer.ToArray();
     }
