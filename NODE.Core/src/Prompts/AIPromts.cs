@@ -81,9 +81,9 @@ public class AIPromts
             Converters = { new JsonStringEnumConverter() }
         };
 
-        // Despite the name, this holds the plugin parameters, not the categories; the categories
-        // go into the index list below.
-        var parameterCategoriesJson = JsonSerializer.Serialize(parameters, serializeOptions);
+        // This holds the plugin parameters, not the categories; the categories go into the index
+        // list below.
+        var parametersJson = JsonSerializer.Serialize(parameters, serializeOptions);
 
         var indexObjects = new List<AIParameter>();
         // Each category gets its list position as index, e.g. categories ["Gain","Mix"] become
@@ -111,7 +111,7 @@ public class AIPromts
         var userMessage = $"""
 
                                     We have the plugin '{plugin.Name}' by '{plugin.Vendor} of type '{category}' with the following parameter names (in JSON):
-                                    {parameterCategoriesJson}
+                                    {parametersJson}
 
                                     We also have the following categories and their indices (in JSON):
                                     {indexListJson}
