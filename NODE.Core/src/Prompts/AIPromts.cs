@@ -51,7 +51,7 @@ public class AIPromts
             typeCategories = "Drum, External, Piano, Sampler, Synth, SynthSampler, OtherInstrument";
         }
 
-        var prompt = $"""
+        return $"""
 
              You are categorizing a plugin of type {type} with the name {pluginName} and following parameters: 
              {parametersJson}
@@ -59,8 +59,6 @@ public class AIPromts
              Which of these categories does this plugin belong to: {typeCategories}
 
              """;
-        
-        return prompt;
     }
     
     /// <summary>
@@ -304,9 +302,7 @@ public class AIPromts
         };
 
         // The list is serialized as given; it is neither copied nor filtered for length.
-        var allParameters = parameters;
-        
-        var allParametersJson = JsonSerializer.Serialize(allParameters, serializeOptions);
+        var allParametersJson = JsonSerializer.Serialize(parameters, serializeOptions);
 
         // The character limit appears twice in the prompt, as the model may otherwise return names
         // that are too long.
