@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using NODE.Core.Entities;
 using NODE.Core.Enums;
 using NODE.Core.Models.AI;
 using NODE.Core.Models.Web;
@@ -149,7 +150,7 @@ public class AIPromts
         alreadyPlacedString = alreadyPlacedString.TrimEnd(',', ' ');
         // Assumes a 12-slot page; with more than 12 already placed this goes negative and is sent
         // as is.
-        var remainingSlots = 12 - alreadyPlacedParameters.Count;
+        var remainingSlots = GarrotiaDeviceInfo.NumberOfKnobs - alreadyPlacedParameters.Count;
 
         var systemMessage = $"""
 

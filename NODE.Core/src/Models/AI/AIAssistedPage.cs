@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using NODE.Core.Entities;
 
 namespace NODE.Core.Models.AI
 {
@@ -13,8 +14,8 @@ namespace NODE.Core.Models.AI
         /// The capacity of 12 only reserves space; the list still starts empty and is not limited
         /// in size.
         /// </summary>
-        public List<IndexedParameter> knobs { get; set; } = new List<IndexedParameter>(12);
-        public List<IndexedParameter> buttons { get; set; } = new List<IndexedParameter>(12);
+        public List<IndexedParameter> knobs { get; set; } = new List<IndexedParameter>(GarrotiaDeviceInfo.NumberOfKnobs);
+        public List<IndexedParameter> buttons { get; set; } = new List<IndexedParameter>(GarrotiaDeviceInfo.NumberOfSoftButtons);
     }
 
     public class IndexedParameter
