@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using NODE.Core.Entities;
 using NODE.Core.Enums;
 using NODE.Core.Models.AI;
 using NODE.Core.Models.Web;
@@ -51,7 +52,7 @@ public class AIPromts
             typeCategories = "Drum, External, Piano, Sampler, Synth, SynthSampler, OtherInstrument";
         }
 
-        var prompt = $"""
+        return $"""
 
              You are categorizing a plugin of type {type} with the name {pluginName} and following parameters: 
              {parametersJson}
@@ -59,8 +60,6 @@ public class AIPromts
              Which of these categories does this plugin belong to: {typeCategories}
 
              """;
-        
-        return prompt;
     }
     
     /// <summary>
@@ -81,9 +80,9 @@ public class AIPromts
             Converters = { new JsonStringEnumConverter() }
         };
 
-        // Despite the name, this holds the plugin parameters, not the categories; the categories
-        // go into the index list below.
-        var parameterCategoriesJson = JsonSerializer.Serialize(parameters, serializeOptions);
+        // This holds the plugin parameters, not the categories; the categories go into the index
+        // list below.
+        var parametersJson = JsonSerializer.Serialize(parameters, serializeOptions);
 
         var indexObjects = new List<AIParameter>();
         // Each category gets its list position as index, e.g. categories ["Gain","Mix"] become
@@ -111,7 +110,7 @@ public class AIPromts
         var userMessage = $"""
 
                                     We have the plugin '{plugin.Name}' by '{plugin.Vendor} of type '{category}' with the following parameter names (in JSON):
-                                    {parameterCategoriesJson}
+                                    {parametersJson}
 
                                     We also have the following categories and their indices (in JSON):
                                     {indexListJson}
@@ -151,7 +150,7 @@ public class AIPromts
         alreadyPlacedString = alreadyPlacedString.TrimEnd(',', ' ');
         // Assumes a 12-slot page; with more than 12 already placed this goes negative and is sent
         // as is.
-        var remainingSlots = 12 - alreadyPlacedParameters.Count;
+        var remainingSlots = GarrotiaDeviceInfo.NumberOfKnobs - alreadyPlacedParameters.Count;
 
         var systemMessage = $"""
 
@@ -304,9 +303,7 @@ public class AIPromts
         };
 
         // The list is serialized as given; it is neither copied nor filtered for length.
-        var allParameters = parameters;
-        
-        var allParametersJson = JsonSerializer.Serialize(allParameters, serializeOptions);
+        var allParametersJson = JsonSerializer.Serialize(parameters, serializeOptions);
 
         // The character limit appears twice in the prompt, as the model may otherwise return names
         // that are too long.

@@ -1,14 +1,12 @@
 using NODE.Core.Enums;
 using NODE.Core.Extensions;
 using NODE.Core.Helpers;
-using NODE.Core.Interfaces;
 using NODE.Core.Models.Web;
 using System.Linq;
 using System.Text.Json;
 using OpenAI.Chat;
 using NODE.Core.Models.AI;
 using System.Text.Json.Nodes;
-using static NODE.Core.Helpers.PluginHelpers;
 using NODE.Core.Prompts;
 
 namespace NODE.Infrastructure.Services
