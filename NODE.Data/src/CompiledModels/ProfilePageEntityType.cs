@@ -25,7 +25,7 @@ namespace NODE.Data.CompiledModels
 
             // Id is store-generated on add: a value equal to the sentinel 0 marks the key as unset
             // so the database assigns it, and changing it after save throws.
-            var iD = runtimeEntityType.AddProperty(
+            var id = runtimeEntityType.AddProperty(
                 "Id",
                 typeof(int),
                 propertyInfo: typeof(NODE.Core.Models.ProfilePage).GetProperty("Id", BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly),
@@ -37,7 +37,7 @@ namespace NODE.Data.CompiledModels
                 sentinel: 0);
             // All three comparers use plain int equality and return the value unchanged as hash
             // and snapshot, because an int is copied by value and needs no deep snapshot.
-            iD.TypeMapping = IntTypeMapping.Default.Clone(
+            id.TypeMapping = IntTypeMapping.Default.Clone(
                 comparer: new ValueComparer<int>(
                     (v1, v2) => v1 == v2,
                     v => v,
@@ -124,7 +124,7 @@ namespace NODE.Data.CompiledModels
                     storeTypeName: "INTEGER"));
 
             var key = runtimeEntityType.AddKey(
-                new[] { iD });
+                new[] { id });
             runtimeEntityType.SetPrimaryKey(key);
 
             // Non-unique index on ProfileId, so loading the pages of one profile and the cascade
