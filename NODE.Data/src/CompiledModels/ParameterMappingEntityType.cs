@@ -36,7 +36,7 @@ namespace NODE.Data.CompiledModels
                 sentinel: 0);
             // The Id comparers use plain int equality, and the snapshot copies the value directly,
             // because an int needs no deep copy.
-            var IdTypeMapping = global::Microsoft.EntityFrameworkCore.Storage.IntTypeMapping.Default.Clone(
+            Id.TypeMapping = global::Microsoft.EntityFrameworkCore.Storage.IntTypeMapping.Default.Clone(
                 comparer: new global::Microsoft.EntityFrameworkCore.ChangeTracking.ValueComparer<int>(
                     (v1, v2) => v1 == v2,
                     v => v,
@@ -51,7 +51,6 @@ namespace NODE.Data.CompiledModels
                     v => v),
                 mappingInfo: new global::Microsoft.EntityFrameworkCore.Storage.RelationalTypeMappingInfo(
                     storeTypeName: "INTEGER"));
-            Id.TypeMapping = IdTypeMapping;
 
             var ControlBehaviorType = runtimeEntityType.AddProperty(
                 "ControlBehaviorType",
@@ -63,7 +62,7 @@ namespace NODE.Data.CompiledModels
             // plain cast. Rows therefore keep their numbers if enum members are renamed, but
             // renumbering the members changes what existing rows mean. The JSON reader and writer
             // use the same int conversion.
-            var ControlBehaviorTypeTypeMapping = global::Microsoft.EntityFrameworkCore.Storage.IntTypeMapping.Default.Clone(
+            ControlBehaviorType.TypeMapping = global::Microsoft.EntityFrameworkCore.Storage.IntTypeMapping.Default.Clone(
                 converter: new global::Microsoft.EntityFrameworkCore.Storage.ValueConversion.ValueConverter<global::NODE.Core.Enums.ControlBehaviorType, int>(
                     v => (int)v,
                     v => (global::NODE.Core.Enums.ControlBehaviorType)v),
@@ -86,7 +85,6 @@ namespace NODE.Data.CompiledModels
                         v => (global::NODE.Core.Enums.ControlBehaviorType)v)),
                 mappingInfo: new global::Microsoft.EntityFrameworkCore.Storage.RelationalTypeMappingInfo(
                     storeTypeName: "INTEGER"));
-            ControlBehaviorType.TypeMapping = ControlBehaviorTypeTypeMapping;
             // The sentinel is set from the provider value 0. This means the enum member whose
             // numeric value is 0 is the value EF Core treats as "not set" for this property.
             ControlBehaviorType.SetSentinelFromProviderValue(0);
@@ -97,7 +95,7 @@ namespace NODE.Data.CompiledModels
                 propertyInfo: typeof(global::NODE.Core.Models.ParameterMapping).GetProperty("ControlType", global::System.Reflection.BindingFlags.Public | global::System.Reflection.BindingFlags.Instance | global::System.Reflection.BindingFlags.DeclaredOnly)!,
                 fieldInfo: typeof(global::NODE.Core.Models.ParameterMapping).GetField("<ControlType>k__BackingField", global::System.Reflection.BindingFlags.NonPublic | global::System.Reflection.BindingFlags.Instance | global::System.Reflection.BindingFlags.DeclaredOnly),
                 valueGenerated: global::Microsoft.EntityFrameworkCore.Metadata.ValueGenerated.Never);
-            var ControlTypeTypeMapping = global::Microsoft.EntityFrameworkCore.Storage.IntTypeMapping.Default.Clone(
+            ControlType.TypeMapping = global::Microsoft.EntityFrameworkCore.Storage.IntTypeMapping.Default.Clone(
                 converter: new global::Microsoft.EntityFrameworkCore.Storage.ValueConversion.ValueConverter<global::NODE.Core.Enums.ControlType, int>(
                     v => (int)v,
                     v => (global::NODE.Core.Enums.ControlType)v),
@@ -120,7 +118,6 @@ namespace NODE.Data.CompiledModels
                         v => (global::NODE.Core.Enums.ControlType)v)),
                 mappingInfo: new global::Microsoft.EntityFrameworkCore.Storage.RelationalTypeMappingInfo(
                     storeTypeName: "INTEGER"));
-            ControlType.TypeMapping = ControlTypeTypeMapping;
             // Same rule as ControlBehaviorType: the ControlType member with numeric value 0 is
             // treated as the unset value.
             ControlType.SetSentinelFromProviderValue(0);
@@ -134,7 +131,7 @@ namespace NODE.Data.CompiledModels
                 fieldInfo: typeof(global::NODE.Core.Models.ParameterMapping).GetField("<DeviceIndex>k__BackingField", global::System.Reflection.BindingFlags.NonPublic | global::System.Reflection.BindingFlags.Instance | global::System.Reflection.BindingFlags.DeclaredOnly),
                 valueGenerated: global::Microsoft.EntityFrameworkCore.Metadata.ValueGenerated.Never,
                 sentinel: 0);
-            var DeviceIndexTypeMapping = global::Microsoft.EntityFrameworkCore.Storage.IntTypeMapping.Default.Clone(
+            DeviceIndex.TypeMapping = global::Microsoft.EntityFrameworkCore.Storage.IntTypeMapping.Default.Clone(
                 comparer: new global::Microsoft.EntityFrameworkCore.ChangeTracking.ValueComparer<int>(
                     (v1, v2) => v1 == v2,
                     v => v,
@@ -149,7 +146,6 @@ namespace NODE.Data.CompiledModels
                     v => v),
                 mappingInfo: new global::Microsoft.EntityFrameworkCore.Storage.RelationalTypeMappingInfo(
                     storeTypeName: "INTEGER"));
-            DeviceIndex.TypeMapping = DeviceIndexTypeMapping;
 
             // MaxValue and MinValue are stored as REAL. Nothing in this mapping requires MinValue
             // to be at most MaxValue, so any such rule has to be enforced elsewhere.
@@ -163,7 +159,7 @@ namespace NODE.Data.CompiledModels
             // The float comparers use Equals rather than ==. With Equals, NaN matches NaN, so a
             // NaN MaxValue left unchanged is not reported as modified each time SaveChanges
             // compares it with the snapshot. The same applies to MinValue.
-            var MaxValueTypeMapping = global::Microsoft.EntityFrameworkCore.Storage.FloatTypeMapping.Default.Clone(
+            MaxValue.TypeMapping = global::Microsoft.EntityFrameworkCore.Storage.FloatTypeMapping.Default.Clone(
                 comparer: new global::Microsoft.EntityFrameworkCore.ChangeTracking.ValueComparer<float>(
                     (v1, v2) => v1.Equals(v2),
                     v => v.GetHashCode(),
@@ -178,7 +174,6 @@ namespace NODE.Data.CompiledModels
                     v => v),
                 mappingInfo: new global::Microsoft.EntityFrameworkCore.Storage.RelationalTypeMappingInfo(
                     storeTypeName: "REAL"));
-            MaxValue.TypeMapping = MaxValueTypeMapping;
 
             var MinValue = runtimeEntityType.AddProperty(
                 "MinValue",
@@ -187,7 +182,7 @@ namespace NODE.Data.CompiledModels
                 fieldInfo: typeof(global::NODE.Core.Models.ParameterMapping).GetField("<MinValue>k__BackingField", global::System.Reflection.BindingFlags.NonPublic | global::System.Reflection.BindingFlags.Instance | global::System.Reflection.BindingFlags.DeclaredOnly),
                 valueGenerated: global::Microsoft.EntityFrameworkCore.Metadata.ValueGenerated.Never,
                 sentinel: 0f);
-            var MinValueTypeMapping = global::Microsoft.EntityFrameworkCore.Storage.FloatTypeMapping.Default.Clone(
+            MinValue.TypeMapping = global::Microsoft.EntityFrameworkCore.Storage.FloatTypeMapping.Default.Clone(
                 comparer: new global::Microsoft.EntityFrameworkCore.ChangeTracking.ValueComparer<float>(
                     (v1, v2) => v1.Equals(v2),
                     v => v.GetHashCode(),
@@ -202,7 +197,6 @@ namespace NODE.Data.CompiledModels
                     v => v),
                 mappingInfo: new global::Microsoft.EntityFrameworkCore.Storage.RelationalTypeMappingInfo(
                     storeTypeName: "REAL"));
-            MinValue.TypeMapping = MinValueTypeMapping;
 
             // ParameterId is set by the application, or taken from the Parameter navigation, and
             // is never generated by the database. The sentinel 0 marks it as not yet assigned.
@@ -213,7 +207,7 @@ namespace NODE.Data.CompiledModels
                 fieldInfo: typeof(global::NODE.Core.Models.ParameterMapping).GetField("<ParameterId>k__BackingField", global::System.Reflection.BindingFlags.NonPublic | global::System.Reflection.BindingFlags.Instance | global::System.Reflection.BindingFlags.DeclaredOnly),
                 valueGenerated: global::Microsoft.EntityFrameworkCore.Metadata.ValueGenerated.Never,
                 sentinel: 0);
-            var ParameterIdTypeMapping = global::Microsoft.EntityFrameworkCore.Storage.IntTypeMapping.Default.Clone(
+            ParameterId.TypeMapping = global::Microsoft.EntityFrameworkCore.Storage.IntTypeMapping.Default.Clone(
                 comparer: new global::Microsoft.EntityFrameworkCore.ChangeTracking.ValueComparer<int>(
                     (v1, v2) => v1 == v2,
                     v => v,
@@ -228,7 +222,6 @@ namespace NODE.Data.CompiledModels
                     v => v),
                 mappingInfo: new global::Microsoft.EntityFrameworkCore.Storage.RelationalTypeMappingInfo(
                     storeTypeName: "INTEGER"));
-            ParameterId.TypeMapping = ParameterIdTypeMapping;
 
             // ProfilePageId follows the same rule as ParameterId. It is filled from the
             // ProfilePage navigation, or from membership in ProfilePage.ParameterMappings, when
@@ -240,7 +233,7 @@ namespace NODE.Data.CompiledModels
                 fieldInfo: typeof(global::NODE.Core.Models.ParameterMapping).GetField("<ProfilePageId>k__BackingField", global::System.Reflection.BindingFlags.NonPublic | global::System.Reflection.BindingFlags.Instance | global::System.Reflection.BindingFlags.DeclaredOnly),
                 valueGenerated: global::Microsoft.EntityFrameworkCore.Metadata.ValueGenerated.Never,
                 sentinel: 0);
-            var ProfilePageIdTypeMapping = global::Microsoft.EntityFrameworkCore.Storage.IntTypeMapping.Default.Clone(
+            ProfilePageId.TypeMapping = global::Microsoft.EntityFrameworkCore.Storage.IntTypeMapping.Default.Clone(
                 comparer: new global::Microsoft.EntityFrameworkCore.ChangeTracking.ValueComparer<int>(
                     (v1, v2) => v1 == v2,
                     v => v,
@@ -255,7 +248,6 @@ namespace NODE.Data.CompiledModels
                     v => v),
                 mappingInfo: new global::Microsoft.EntityFrameworkCore.Storage.RelationalTypeMappingInfo(
                     storeTypeName: "INTEGER"));
-            ProfilePageId.TypeMapping = ProfilePageIdTypeMapping;
 
             // Steps is bound to the field named "steps", not to a compiler-generated backing field
             // like the other properties. When it reads rows or takes snapshots, EF Core works
@@ -272,7 +264,7 @@ namespace NODE.Data.CompiledModels
             // Steps is a ushort, so its range is 0 to 65535. It is stored as an SQLite INTEGER,
             // and the change tracker compares it with plain ushort equality. A stored value
             // outside that range would not fit back into the property when a row is read.
-            var StepsTypeMapping = global::Microsoft.EntityFrameworkCore.Storage.UShortTypeMapping.Default.Clone(
+            Steps.TypeMapping = global::Microsoft.EntityFrameworkCore.Storage.UShortTypeMapping.Default.Clone(
                 comparer: new global::Microsoft.EntityFrameworkCore.ChangeTracking.ValueComparer<ushort>(
                     (v1, v2) => v1 == v2,
                     v => v,
@@ -287,7 +279,6 @@ namespace NODE.Data.CompiledModels
                     v => v),
                 mappingInfo: new global::Microsoft.EntityFrameworkCore.Storage.RelationalTypeMappingInfo(
                     storeTypeName: "INTEGER"));
-            Steps.TypeMapping = StepsTypeMapping;
 
             // The primary key is the Id column alone. Foreign keys built later in this class
             // resolve principal keys by looking up a property named "Id", so the Parameter and
