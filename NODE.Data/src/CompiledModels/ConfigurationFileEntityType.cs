@@ -89,15 +89,15 @@ namespace NODE.Data.CompiledModels
                 nullable: true,
                 sentinel: null);
             var PluginId_Comparer = new ValueComparer<int?>(
-                (int? v1, int? v2) => (((int?)v1).HasValue && ((int?)v2).HasValue && (int)(int?)v1 == (int)(int?)v2 || !((int?)v1).HasValue && !((int?)v2).HasValue), 
+                (int? v1, int? v2) => (v1.HasValue && v2.HasValue && (int)v1 == (int)v2 || !v1.HasValue && !v2.HasValue), 
                 (int? v) => v.HasValue ? (int)v : 0, 
                 (int? v) => v.HasValue ? (int?)(int)v : (int?)null);
             var PluginId_KeyComparer = new ValueComparer<int?>(
-                (int? v1, int? v2) => (((int?)v1).HasValue && ((int?)v2).HasValue && (int)(int?)v1 == (int)(int?)v2 || !((int?)v1).HasValue && !((int?)v2).HasValue), 
+                (int? v1, int? v2) => (v1.HasValue && v2.HasValue && (int)v1 == (int)v2 || !v1.HasValue && !v2.HasValue), 
                 (int? v) => v.HasValue ? (int)v : 0, 
                 (int? v) => v.HasValue ? (int?)(int)v : (int?)null);
             var PluginId_ProviderComparer = new ValueComparer<int?>(
-                (int? v1, int? v2) => (((int?)v1).HasValue && ((int?)v2).HasValue && (int)(int?)v1 == (int)(int?)v2 || !((int?)v1).HasValue && !((int?)v2).HasValue), 
+                (int? v1, int? v2) => (v1.HasValue && v2.HasValue && (int)v1 == (int)v2 || !v1.HasValue && !v2.HasValue), 
                 (int? v) => v.HasValue ? (int)v : 0, 
                 (int? v) => v.HasValue ? (int?)(int)v : (int?)null);
             PluginId.TypeMapping = IntTypeMapping.Default.Clone(
