@@ -1694,7 +1694,7 @@ namespace NODE.Infrastructure.Services
                 // correct background here for Max4Live:
                 if (_currentPlugin.Format == PluginFormat.Max4Live && _currentPlugin.BackgroundImageId == 0)
                 {
-                    _currentPlugin.BackgroundImageId = 3;
+                    _currentPlugin.BackgroundImageId = (uint)DefaultBackgroundImages.AbletonDefault;
                 }
 
                 // DAW-native plugins get their pages built here, once all parameter info has

@@ -1125,13 +1125,13 @@ public partial class PluginScannerService : IDisposable
         {
             case PluginFormat.VST:
             case PluginFormat.VST3:
-                plugin.BackgroundImageId = 2;
+                plugin.BackgroundImageId = (uint)DefaultBackgroundImages.GarrotiaDefault;
                 break;
             case PluginFormat.AAX:
-                plugin.BackgroundImageId = 3;
+                plugin.BackgroundImageId = (uint)DefaultBackgroundImages.AbletonDefault;
                 break;
             default:
-                plugin.BackgroundImageId = 1;
+                plugin.BackgroundImageId = (uint)DefaultBackgroundImages.Default;
                 break;
         }
 
