@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Diagnostics;
+using NODE.Core.Entities;
 using NODE.Core.Interfaces;
 using NODE.Core.Models;
 using NODE.Core.Models.Web.DTO;
@@ -684,7 +685,7 @@ namespace NODE.Infrastructure.Services
                     {
                         // The warning fires only when some automatable parameter has a name longer
                         // than 14 characters, since only then are alternate names expected.
-                        if (parameters.Any(p => p.Automatable == true && p.Name.Length > 14)) 
+                        if (parameters.Any(p => p.Automatable == true && p.Name.Length > GarrotiaDeviceInfo.MaxParameterNameLength)) 
                             _logger.LogWarning("No matching parameters found for alternate names for plugin " + plugin.Name, _loggerPrefix);
                     }
                 }

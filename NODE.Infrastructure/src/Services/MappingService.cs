@@ -73,7 +73,7 @@ namespace NODE.Infrastructure.Services
 
             // The two numbers set how the suppressor mutes echoed feedback for knobs that are
             // being moved.
-            _feedbackSuppressor = new FeedbackSuppressor(12, 200);
+            _feedbackSuppressor = new FeedbackSuppressor(GarrotiaDeviceInfo.NumberOfKnobs, 200);
 
             // encoders
             _encoderHandlerLeft = new EncoderHandler();
@@ -1377,13 +1377,13 @@ namespace NODE.Infrastructure.Services
                     {
                         // Soft button i is device index i+12, so button 0 is 12. Every button's
                         // state is re-sent on each touch packet, not only the ones that changed.
-                        await MapHardwareToDawAsync(i + 12, softButtonStates[i] ? (ushort)1 : (ushort)0);
+                        await MapHardwareToDawAsync(i + GarrotiaDeviceInfo.NumberOfKnobs, softButtonStates[i] ? (ushort)1 : (ushort)0);
 
                         // The search covers all pages, not just the current one, so the UI event
                         // fires for the first mapping on that index anywhere.
                         ParameterMapping parameterMapping = _currentProfile?.ProfilePages?
                             .SelectMany(p => p.ParameterMappings)
-                            .FirstOrDefault(p => p.DeviceIndex == i + 12);
+                            .FirstOrDefault(p => p.DeviceIndex == i + GarrotiaDeviceInfo.NumberOfKnobs);
 
                         if (parameterMapping != null)
                         {
@@ -1822,16 +1822,16 @@ namespace NODE.Infrastructure.Services
 
             var knobParameterMappings = profilePage.ParameterMappings.Where(p => p.ControlType == ControlType.Knob).ToList();
             // trim list of knob parameters down to max 12 parameters, if list is longer than 12
-            if (knobParameterMappings.Count > 12)
+            if (knobParameterMappings.Count > GarrotiaDeviceInfo.NumberOfKnobs)
             {
-                knobParameterMappings = knobParameterMappings.Take(12).ToList();
+                knobParameterMappings = knobParameterMappings.Take(GarrotiaDeviceInfo.NumberOfKnobs).ToList();
             }
 
             var switchParameterMappings = profilePage.ParameterMappings.Where(p => p.ControlType == ControlType.Button).ToList();
             // trim list of switch parameters down to max 12 parameters, if list is longer than 12
-            if (switchParameterMappings.Count > 12)
+            if (switchParameterMappings.Count > GarrotiaDeviceInfo.NumberOfSoftButtons)
             {
-                switchParameterMappings = switchParameterMappings.Take(12).ToList();
+                switchParameterMappings = switchParameterMappings.Take(GarrotiaDeviceInfo.NumberOfSoftButtons).ToList();
             }
 
             // Map knobs (device indices 0-11)
@@ -1859,7 +1859,7 @@ namespace NODE.Infrastructure.Services
                     string parameterName = parameterMapping.Parameter.Name;
                     // Switches use device indices from 12, so 14 becomes button 2. Dictionary.Add
                     // throws on a repeated index, and that entry is only logged.
-                    int buttonIndex = parameterMapping.DeviceIndex - 12; // Convert back to 0-based (0-11)
+                    int buttonIndex = parameterMapping.DeviceIndex - GarrotiaDeviceInfo.NumberOfKnobs; // Convert back to 0-based (0-11)
                     pageMap.Buttons.Add(buttonIndex, parameterName);
                 }
                 catch (Exception)
