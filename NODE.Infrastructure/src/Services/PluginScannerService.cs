@@ -2319,8 +2319,8 @@ public partial class PluginScannerService : IDisposable
         {
             using (var image = new MagickImage(screenshotData))
             {
-                uint width = (uint)image.Width;
-                uint height = (uint)image.Height;
+                uint width = image.Width;
+                uint height = image.Height;
 
                 if (height > MAX_SCREENSHOT_DIMENSION || width > MAX_SCREENSHOT_DIMENSION)
                 {

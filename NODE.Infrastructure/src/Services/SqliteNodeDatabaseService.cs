@@ -1880,7 +1880,7 @@ public class SqliteNodeDatabaseService : ISqliteNodeDatabaseService
                         DeviceIndex = pm.DeviceIndex,
                         ControlType = pm.ControlType,
                         ControlBehaviorType = pm.ControlBehaviorType,
-                        Steps = (int)pm.Steps,
+                        Steps = pm.Steps,
                         MinValue = pm.MinValue,
                         MaxValue = pm.MaxValue,
                         ParameterIndex = pm.Parameter.Index,
