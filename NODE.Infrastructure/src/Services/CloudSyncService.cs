@@ -594,8 +594,7 @@ namespace NODE.Infrastructure.Services
         {
             try
             {
-                var pluginSyncStatusBatch = await _webPluginsService.GetPluginSyncStatusBatch(pluginInfoBatch);
-                return pluginSyncStatusBatch;
+                return await _webPluginsService.GetPluginSyncStatusBatch(pluginInfoBatch);
             }
             catch (Exception ex)
             {
@@ -611,8 +610,7 @@ namespace NODE.Infrastructure.Services
         {
             try
             {
-                var pluginMetaData = await _webPluginsService.GetPluginMetaDataByPluginId(cloudPluginId);
-                return pluginMetaData;
+                return await _webPluginsService.GetPluginMetaDataByPluginId(cloudPluginId);
             }
             catch (Exception ex)
             {
@@ -625,8 +623,7 @@ namespace NODE.Infrastructure.Services
         {
             try
             {
-                var pluginMetaData = await _webPluginsService.GetPluginMetaData(pluginInfo);
-                return pluginMetaData;
+                return await _webPluginsService.GetPluginMetaData(pluginInfo);
             }
             catch (Exception ex)
             {

@@ -720,19 +720,15 @@ namespace NODE.Infrastructure.Services
                     return GetBypassParameterMapping();
                 }
 
-                IParameterMapping parameterMapping = null;
                 // The host Id is shifted by a DAW-specific offset before it is compared with
                 // Parameter.Index. CreateNewParameterWithDeviceValue adds the same offset for
                 // special parameters.
                 int parameterId = parameterInfo.Id + _dawContext.GetParameterIdOffset(_currentProfile, _currentPlugin, parameterInfo.Id);
 
-                parameterMapping = _currentProfile.ProfilePages
+                return _currentProfile.ProfilePages
                     .SelectMany(p => p.ParameterMappings)
                     .Where(p => p.Parameter.Index == parameterId)
                     .FirstOrDefault();
-
-
-                return parameterMapping;
             }
             else
             {
@@ -863,9 +859,7 @@ namespace NODE.Infrastructure.Services
                 }
 
 
-                ParameterMapping parameterMapping = null;
-
-                parameterMapping = _currentProfile.ProfilePages
+                ParameterMapping parameterMapping = _currentProfile.ProfilePages
                     .SelectMany(p => p.ParameterMappings)
                     .Where(p => p.ControlType == ControlType.Bypass)
                     .FirstOrDefault();
@@ -899,15 +893,10 @@ namespace NODE.Infrastructure.Services
                 }
 
 
-                ParameterMapping parameterMapping = null;
-
-                parameterMapping = _currentProfile.ProfilePages
+                return _currentProfile.ProfilePages
                     .SelectMany(p => p.ParameterMappings)
                     .Where(p => p.ControlType == ControlType.PresetBank)
                     .FirstOrDefault();
-
-
-                return parameterMapping;
             }
             else
             {

@@ -1892,13 +1892,12 @@ public partial class PluginScannerService : IDisposable
         Plugin scannedPlugin = await _profilesDatabaseService.GetPluginAsync(deviceInfo.Name, deviceInfo.Format);
         if (scannedPlugin != null)
         {
-            PluginInfo pluginInfo = new PluginInfo
+            return new PluginInfo
             {
                 Name = scannedPlugin.Name,
                 Version = scannedPlugin.Version,
                 Vendor = scannedPlugin.Vendor
             };
-            return pluginInfo;
         }
         return null;
     }

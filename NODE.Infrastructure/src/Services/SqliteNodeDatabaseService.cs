@@ -182,10 +182,8 @@ public class SqliteNodeDatabaseService : ISqliteNodeDatabaseService
          {
              _logger.LogWarning($"Multiple plugins found with name {name} and format {format}", _loggerPrefix);
 
-             var newestPlugin = qualifiedPlugins.Aggregate((max, current) =>
+             return qualifiedPlugins.Aggregate((max, current) =>
                  PluginVersionsHelper.CompareVersions(current.Version, max.Version) ? current : max);
-
-             return newestPlugin;
          }
 
          return qualifiedPlugins[0];
@@ -287,12 +285,10 @@ public class SqliteNodeDatabaseService : ISqliteNodeDatabaseService
          {
              version = PluginVersionsHelper.NormalizeVersion(version);
 
-             var identifier = await context.Plugins
+             return await context.Plugins
                  .Where(p => p.Name == name && p.Vendor == vendor && p.Version == version && p.Format == pluginFormat)
                  .Select(p => p.Identifier)
                  .FirstOrDefaultAsync();
-
-             return identifier;
          }
          catch (Exception e)
          {
@@ -1433,13 +1429,12 @@ public class SqliteNodeDatabaseService : ISqliteNodeDatabaseService
         {
             using var context = _contextFactory.CreateDbContext();
 
-            var plugins = await context.Plugins
+            return await context.Plugins
                 .Include(p => p.Parameters)
                 .Where(p => p.SyncStatus == syncStatus)
                 .Skip(page * pageSize)
                 .Take(pageSize)
                 .ToListAsync();
-            return plugins;
         }
 
     /// <summary>
@@ -1581,10 +1576,9 @@ public class SqliteNodeDatabaseService : ISqliteNodeDatabaseService
             using var context = _contextFactory.CreateDbContext();
             try
             {
-                var pendingFiles = await context.ConfigurationFiles.Where(
+                return await context.ConfigurationFiles.Where(
                     p => p.Status == ConfigurationFileStatus.Pending ||
                     (p.Status == ConfigurationFileStatus.Failed && p.RetryCount < 3)).ToListAsync();
-                return pendingFiles;
             }
             catch (Exception e)
             {
@@ -1597,9 +1591,8 @@ public class SqliteNodeDatabaseService : ISqliteNodeDatabaseService
             using var context = _contextFactory.CreateDbContext();
             try
             {
-                var failedFiles = await context.ConfigurationFiles.Where(
+                return await context.ConfigurationFiles.Where(
                     p => p.Status == ConfigurationFileStatus.Failed).ToListAsync();
-                return failedFiles;
             }
             catch (Exception e)
             {
@@ -1612,10 +1605,8 @@ public class SqliteNodeDatabaseService : ISqliteNodeDatabaseService
         using var context = _contextFactory.CreateDbContext();
         try
         {
-            var configsFilesThatNeedsToBeOverwritten = await context.ConfigurationFiles.Where(
+            return await context.ConfigurationFiles.Where(
                 p => p.Status == ConfigurationFileStatus.WillNotOverwrite).Select(p => p.Path).ToListAsync();
-
-            return configsFilesThatNeedsToBeOverwritten;
         }
         catch (Exception e)
         {
@@ -1628,8 +1619,7 @@ public class SqliteNodeDatabaseService : ISqliteNodeDatabaseService
         using var context = _contextFactory.CreateDbContext();
         try
         {
-            var configFile = await context.ConfigurationFiles.FirstOrDefaultAsync(p => p.Path == path);
-            return configFile;
+            return await context.ConfigurationFiles.FirstOrDefaultAsync(p => p.Path == path);
         }
         catch (Exception e)
         {
@@ -1642,8 +1632,7 @@ public class SqliteNodeDatabaseService : ISqliteNodeDatabaseService
         using var context = _contextFactory.CreateDbContext();
         try
         {
-            var configFile = await context.ConfigurationFiles.FirstOrDefaultAsync(p => p.PluginId == pluginId);
-            return configFile;
+            return await context.ConfigurationFiles.FirstOrDefaultAsync(p => p.PluginId == pluginId);
         }
         catch (Exception e)
         {
@@ -1656,8 +1645,7 @@ public class SqliteNodeDatabaseService : ISqliteNodeDatabaseService
         using var context = _contextFactory.CreateDbContext();
         try
         {
-            var configFiles = context.ConfigurationFiles.Where(p => p.Type == type).ToList();
-            return configFiles;
+            return context.ConfigurationFiles.Where(p => p.Type == type).ToList();
         }
         catch (Exception e)
         {
@@ -1670,8 +1658,7 @@ public class SqliteNodeDatabaseService : ISqliteNodeDatabaseService
         using var context = _contextFactory.CreateDbContext();
         try
         {
-            var configFiles = await context.ConfigurationFiles.Where(p => p.Type == type).ToListAsync();
-            return configFiles;
+            return await context.ConfigurationFiles.Where(p => p.Type == type).ToListAsync();
         }
         catch (Exception e)
         {
@@ -1684,8 +1671,7 @@ public class SqliteNodeDatabaseService : ISqliteNodeDatabaseService
         using var context = _contextFactory.CreateDbContext();
         try
         {
-            var configFiles = await context.ConfigurationFiles.Where(p => p.Status == status).ToListAsync();
-            return configFiles;
+            return await context.ConfigurationFiles.Where(p => p.Status == status).ToListAsync();
         }
         catch (Exception e)
         {
@@ -1864,7 +1850,7 @@ public class SqliteNodeDatabaseService : ISqliteNodeDatabaseService
             }
 
             // Convert to exported models (remove IDs, keep relational data)
-            var exportedProfile = new ExportedProfile
+            return new ExportedProfile
             {
                 PluginName = profile.Plugin.Name,
                 PluginVendor = profile.Plugin.Vendor,
@@ -1889,8 +1875,6 @@ public class SqliteNodeDatabaseService : ISqliteNodeDatabaseService
                     }).ToList()
                 }).ToList()
             };
-
-            return exportedProfile;
         }
         catch (Exception e)
         {
