@@ -917,7 +917,6 @@ namespace NODE.Infrastructure.Services
                 // background id, colours and category are stored even when setting the status
                 // fails.
                 await _profilesDatabaseService.UpdatePluginAsync(plugin);
-                var pluginSyncStatusEnumValue = pluginMeta.Status;
                 await _profilesDatabaseService.SetSyncStatus(plugin.Id, pluginMeta.Status, pluginMeta.PluginId);
                 PluginSynced?.Invoke(this, plugin.Id);
             }

@@ -1698,8 +1698,7 @@ public partial class PluginScannerService : IDisposable
         }
         catch (Exception ex)
         {
-            int pluginDataSize = pluginData.Length;
-            _logger.LogError($"Error parsing plugin data from scanner with size: {pluginDataSize} - {ex.Message}", _loggerPrefix);
+            _logger.LogError($"Error parsing plugin data from scanner with size: {pluginData.Length} - {ex.Message}", _loggerPrefix);
             await ParseFailedPluginScanDataFromScanner(pluginData, id);
         }
     }
@@ -2338,8 +2337,7 @@ public partial class PluginScannerService : IDisposable
 
                     image.Resize(newWidth, newHeight);
 
-                    var magickPngBytes = image.ToByteArray(MagickFormat.Png);
-                    screenshotData = magickPngBytes.ToArray();
+                    screenshotData = image.ToByteArray(MagickFormat.Png);
                 }
             }
         }
@@ -2489,8 +2487,7 @@ public partial class PluginScannerService : IDisposable
         using FileStream defaultBackgroundStream = File.OpenRead(defaultBackgroundFile);
         using var defaultBackgroundMagickImage = new MagickImage(defaultBackgroundStream);
         // Every default background is stored as JPEG, whatever its source format.
-        var data = defaultBackgroundMagickImage.ToByteArray(MagickFormat.Jpeg);
-        byte[] imageData = data.ToArray();
+        byte[] imageData = defaultBackgroundMagickImage.ToByteArray(MagickFormat.Jpeg);
 
         BackgroundImage defaultBackgroundImage = new BackgroundImage
         {
