@@ -370,7 +370,7 @@ public class SqliteNodeDatabaseService : ISqliteNodeDatabaseService
 
         try
         {
-            return await context.Plugins.Where(List => List.Path == pluginPath).ToListAsync();
+            return await context.Plugins.Where(p => p.Path == pluginPath).ToListAsync();
         }
         catch (Exception e)
         {
