@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Diagnostics;
+using NODE.Core.Entities;
 using NODE.Core.Models;
 using NODE.Core.Models.Web.DTO;
 
@@ -591,8 +592,7 @@ namespace NODE.Infrastructure.Services
         {
             try
             {
-                var pluginSyncStatusBatch = await _webPluginsService.GetPluginSyncStatusBatch(pluginInfoBatch);
-                return pluginSyncStatusBatch;
+                return await _webPluginsService.GetPluginSyncStatusBatch(pluginInfoBatch);
             }
             catch (Exception ex)
             {
@@ -608,8 +608,7 @@ namespace NODE.Infrastructure.Services
         {
             try
             {
-                var pluginMetaData = await _webPluginsService.GetPluginMetaDataByPluginId(cloudPluginId);
-                return pluginMetaData;
+                return await _webPluginsService.GetPluginMetaDataByPluginId(cloudPluginId);
             }
             catch (Exception ex)
             {
@@ -622,8 +621,7 @@ namespace NODE.Infrastructure.Services
         {
             try
             {
-                var pluginMetaData = await _webPluginsService.GetPluginMetaData(pluginInfo);
-                return pluginMetaData;
+                return await _webPluginsService.GetPluginMetaData(pluginInfo);
             }
             catch (Exception ex)
             {
@@ -682,7 +680,7 @@ namespace NODE.Infrastructure.Services
                     {
                         // The warning fires only when some automatable parameter has a name longer
                         // than 14 characters, since only then are alternate names expected.
-                        if (parameters.Any(p => p.Automatable == true && p.Name.Length > 14)) 
+                        if (parameters.Any(p => p.Automatable == true && p.Name.Length > GarrotiaDeviceInfo.MaxParameterNameLength)) 
                             _logger.LogWarning("No matching parameters found for alternate names for plugin " + plugin.Name, _loggerPrefix);
                     }
                 }
@@ -917,7 +915,6 @@ namespace NODE.Infrastructure.Services
                 // background id, colours and category are stored even when setting the status
                 // fails.
                 await _profilesDatabaseService.UpdatePluginAsync(plugin);
-                var pluginSyncStatusEnumValue = pluginMeta.Status;
                 await _profilesDatabaseService.SetSyncStatus(plugin.Id, pluginMeta.Status, pluginMeta.PluginId);
                 PluginSynced?.Invoke(this, plugin.Id);
             }

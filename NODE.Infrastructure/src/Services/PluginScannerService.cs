@@ -1124,13 +1124,13 @@ public partial class PluginScannerService : IDisposable
         {
             case PluginFormat.VST:
             case PluginFormat.VST3:
-                plugin.BackgroundImageId = 2;
+                plugin.BackgroundImageId = (uint)DefaultBackgroundImages.GarrotiaDefault;
                 break;
             case PluginFormat.AAX:
-                plugin.BackgroundImageId = 3;
+                plugin.BackgroundImageId = (uint)DefaultBackgroundImages.AbletonDefault;
                 break;
             default:
-                plugin.BackgroundImageId = 1;
+                plugin.BackgroundImageId = (uint)DefaultBackgroundImages.Default;
                 break;
         }
 
@@ -1697,8 +1697,7 @@ public partial class PluginScannerService : IDisposable
         }
         catch (Exception ex)
         {
-            int pluginDataSize = pluginData.Length;
-            _logger.LogError($"Error parsing plugin data from scanner with size: {pluginDataSize} - {ex.Message}", _loggerPrefix);
+            _logger.LogError($"Error parsing plugin data from scanner with size: {pluginData.Length} - {ex.Message}", _loggerPrefix);
             await ParseFailedPluginScanDataFromScanner(pluginData, id);
         }
     }
@@ -1891,13 +1890,12 @@ public partial class PluginScannerService : IDisposable
         Plugin scannedPlugin = await _profilesDatabaseService.GetPluginAsync(deviceInfo.Name, deviceInfo.Format);
         if (scannedPlugin != null)
         {
-            PluginInfo pluginInfo = new PluginInfo
+            return new PluginInfo
             {
                 Name = scannedPlugin.Name,
                 Version = scannedPlugin.Version,
                 Vendor = scannedPlugin.Vendor
             };
-            return pluginInfo;
         }
         return null;
     }
@@ -2318,8 +2316,8 @@ public partial class PluginScannerService : IDisposable
         {
             using (var image = new MagickImage(screenshotData))
             {
-                uint width = (uint)image.Width;
-                uint height = (uint)image.Height;
+                uint width = image.Width;
+                uint height = image.Height;
 
                 if (height > MAX_SCREENSHOT_DIMENSION || width > MAX_SCREENSHOT_DIMENSION)
                 {
@@ -2338,8 +2336,7 @@ public partial class PluginScannerService : IDisposable
 
                     image.Resize(newWidth, newHeight);
 
-                    var magickPngBytes = image.ToByteArray(MagickFormat.Png);
-                    screenshotData = magickPngBytes.ToArray();
+                    screenshotData = image.ToByteArray(MagickFormat.Png);
                 }
             }
         }
@@ -2489,8 +2486,7 @@ public partial class PluginScannerService : IDisposable
         using FileStream defaultBackgroundStream = File.OpenRead(defaultBackgroundFile);
         using var defaultBackgroundMagickImage = new MagickImage(defaultBackgroundStream);
         // Every default background is stored as JPEG, whatever its source format.
-        var data = defaultBackgroundMagickImage.ToByteArray(MagickFormat.Jpeg);
-        byte[] imageData = data.ToArray();
+        byte[] imageData = defaultBackgroundMagickImage.ToByteArray(MagickFormat.Jpeg);
 
         BackgroundImage defaultBackgroundImage = new BackgroundImage
         {
