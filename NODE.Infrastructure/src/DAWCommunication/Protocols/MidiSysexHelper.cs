@@ -6,6 +6,7 @@ using System.Globalization;
 using System.Text;
 using NODE.Infrastructure.Services;
 using NODE.Infrastructure.DAWCommunication.Protocols;
+using NODE.Core.Entities.Communication;
 
 namespace NODE.Infrastructure.DAWCommunication.Protocols;
 
@@ -18,7 +19,7 @@ public static class MidiSysexHelper
     {
         // Anything shorter than 3 bytes, or not framed by F0/F7, is ignored rather than rejected
         // with an error.
-        if (sysexMessage.Length < 3 || sysexMessage[0] != 0xF0 || sysexMessage[sysexMessage.Length - 1] != 0xF7)
+        if (sysexMessage.Length < 3 || sysexMessage[0] != Sysex.SYSEX_START_BYTE || sysexMessage[sysexMessage.Length - 1] != Sysex.SYSEX_END_BYTE)
         {
             return (MidiSysexAddress.None, null);
         }
@@ -30,21 +31,21 @@ public static class MidiSysexHelper
         byte device_info = dataMessage[0];
         switch (device_info)
         {
-            case 0x10:
+            case Sysex.SYSEX_HEADER_DEVICE_INFO:
                 return ParseDeviceInfo(dataMessage);
-            case 0x11:
+            case Sysex.SYSEX_HEADER_PARAMETER_PROCESS_VALUE:
                 return ParseParameterProcessValue(dataMessage);
-            case 0x12:
+            case Sysex.SYSEX_HEADER_PARAMETER_DISPLAY_VALUE:
                 return ParseParameterDisplayValue(dataMessage);
-            case 0x13:
+            case Sysex.SYSEX_HEADER_PARAMETER_INFO:
                 return ParseParameterInfo(dataMessage);
-            case 0x14:
+            case Sysex.SYSEX_HEADER_DEVICE_INFO_DONE:
                 // The empty string instead of null is needed so the caller's null check does not
                 // drop this signal.
                 return (MidiSysexAddress.DevicInfoDone, "");
-            case 0x16:
+            case Sysex.SYSEX_HEADER_NO_DEVICE_SELECTED:
                 return (MidiSysexAddress.NoDeviceSelected, "");
-            case 0x17:
+            case Sysex.SYSEX_HEADER_TRACK_INFO:
                 return ParseTrackInfo(dataMessage);
             default:
                 return (MidiSysexAddress.None, null);
@@ -53,7 +54,7 @@ public static class MidiSysexHelper
     private static (MidiSysexAddress, object) ParseDeviceInfo(byte[] message)
     {
         message = message.Skip(1).ToArray(); // Remove the first byte
-        List<byte[]> parts = SplitByteArray(message, 0x7C);
+        List<byte[]> parts = SplitByteArray(message, Sysex.SYSEX_SEPARATOR);
 
         // Six fields are expected: name, version, vendor, format, index and device count. The last
         // two are single raw bytes.
@@ -80,7 +81,7 @@ public static class MidiSysexHelper
 
         // The last three fields are single raw bytes, read by their place from the end: a raw
         // 124 would be taken for a separator by SplitByteArray.
-        if (message.Length < 6 || message[^6] != 0x7C || message[^4] != 0x7C || message[^2] != 0x7C)
+        if (message.Length < 6 || message[^6] != Sysex.SYSEX_SEPARATOR || message[^4] != Sysex.SYSEX_SEPARATOR || message[^2] != Sysex.SYSEX_SEPARATOR)
         {
             return (MidiSysexAddress.None, message); // Invalid message format
         }
@@ -106,7 +107,7 @@ public static class MidiSysexHelper
     {
         byte param_value_info = message[0];
         message = message.Skip(1).ToArray(); // Remove the first byte
-        List<byte[]> parts = SplitByteArray(message, 0x7C);
+        List<byte[]> parts = SplitByteArray(message, Sysex.SYSEX_SEPARATOR);
         if (parts.Count != 3)
         {
             return (MidiSysexAddress.None, BitConverter.ToString(message));
@@ -128,7 +129,7 @@ public static class MidiSysexHelper
     {
         byte param_value_info = message[0];
         message = message.Skip(1).ToArray(); // Remove the first byte
-        List<byte[]> parts = SplitByteArray(message, 0x7C);
+        List<byte[]> parts = SplitByteArray(message, Sysex.SYSEX_SEPARATOR);
         if (parts.Count != 3)
         {
             // Unlike the other parsers, this returns the real address with a null payload, which
@@ -150,7 +151,7 @@ public static class MidiSysexHelper
         byte param_value_info = message[0];
         message = message.Skip(1).ToArray(); // Remove the first byte
 
-        List<byte[]> parts = SplitByteArray(message, 0x7C);
+        List<byte[]> parts = SplitByteArray(message, Sysex.SYSEX_SEPARATOR);
         if (parts.Count != 4)
         {
             return (MidiSysexAddress.None, BitConverter.ToString(message));
@@ -171,46 +172,46 @@ public static class MidiSysexHelper
     }
     public static byte[] GetNextDeviceSysex(byte steps)
     {
-        return new byte[] { 0xF0, 0x20, steps, 0xF7 };
+        return new byte[] { Sysex.SYSEX_START_BYTE, Sysex.SYSEX_HEADER_NEXT_DEVICE, steps, Sysex.SYSEX_END_BYTE };
     }
     public static byte[] GetPreviousDeviceSysex(byte steps)
     {
-        return new byte[] { 0xF0, 0x21, steps, 0xF7 };
+        return new byte[] { Sysex.SYSEX_START_BYTE, Sysex.SYSEX_HEADER_PREVIOUS_DEVICE, steps, Sysex.SYSEX_END_BYTE };
     }
     public static byte[] GetUndoSysex()
     {
-        return new byte[] { 0xF0, 0x1C, 0xF7 };
+        return new byte[] { Sysex.SYSEX_START_BYTE, Sysex.SYSEX_HEADER_UNDO, Sysex.SYSEX_END_BYTE };
     }
     public static byte[] GetRedoSysex()
     {
-        return new byte[] { 0xF0, 0x1D, 0xF7 };
+        return new byte[] { Sysex.SYSEX_START_BYTE, Sysex.SYSEX_HEADER_REDO, Sysex.SYSEX_END_BYTE };
     }
     public static byte[] GetConnectSysex()
     {
-        return new byte[] { 0xF0, 0x25, 0xF7 };
+        return new byte[] { Sysex.SYSEX_START_BYTE, Sysex.SYSEX_HEADER_CONNECT, Sysex.SYSEX_END_BYTE };
     }
     public static byte[] GetBypassSysex(bool bypassOn)
     {
         // Byte 2 is 0x01 for on and 0x00 for off.
-        byte[] sysex = new byte[] { 0xF0, 0x24, 0x00, 0xF7 };
+        byte[] sysex = new byte[] { Sysex.SYSEX_START_BYTE, Sysex.SYSEX_HEADER_BYPASS, 0x00, Sysex.SYSEX_END_BYTE };
         sysex[2] = bypassOn ? (byte)0x01 : (byte)0x00;
         return sysex;
     }
     public static byte[] GetGetParametersSysex()
     {
-        return new byte[] { 0xF0, 0x1A, 0xF7 };
+        return new byte[] { Sysex.SYSEX_START_BYTE, Sysex.SYSEX_HEADER_GET_PARAMETERS, Sysex.SYSEX_END_BYTE };
     }
     public static byte[] GetNextTrackSysex(byte steps)
     {
-        return new byte[] { 0xF0, 0x22, steps, 0xF7 };
+        return new byte[] { Sysex.SYSEX_START_BYTE, Sysex.SYSEX_HEADER_NEXT_TRACK, steps, Sysex.SYSEX_END_BYTE };
     }
     public static byte[] GetPreviousTrackSysex(byte steps)
     {
-        return new byte[] { 0xF0, 0x23, steps, 0xF7 };
+        return new byte[] { Sysex.SYSEX_START_BYTE, Sysex.SYSEX_HEADER_PREVIOUS_TRACK, steps, Sysex.SYSEX_END_BYTE };
     }
     public static byte[] GetGetPresetsSysex()
     {
-        return new byte[] { 0xF0, 0x1B, 0xF7 };
+        return new byte[] { Sysex.SYSEX_START_BYTE, Sysex.SYSEX_HEADER_GET_PRESETS, Sysex.SYSEX_END_BYTE };
     }
     /// <summary>
     /// Consecutive separators produce empty parts, and so does a separator at the very end, which
