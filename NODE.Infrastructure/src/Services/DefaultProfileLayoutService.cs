@@ -1,5 +1,6 @@
 namespace NODE.Infrastructure.Services
 {
+    using NODE.Core.Entities;
     using NODE.Core.Enums;
     using NODE.Core.Models;
     using System;
@@ -41,11 +42,11 @@ namespace NODE.Infrastructure.Services
             // All automateable parameters
             parameters = parameters.Where(p => p.Automatable).ToList();
             // Maximum number of parameters based on constraints
-            if (parameters.Count > 128)
+            if (parameters.Count > MagicNumbers.MAXIMUM_NUMBER_OF_PARAMETERS_IN_PROFILE)
             {
                 // The cap counts only automatable parameters, because filtering runs first, and it
                 // keeps the first 128 in input order.
-                parameters = parameters.GetRange(0, 128);
+                parameters = parameters.GetRange(0, MagicNumbers.MAXIMUM_NUMBER_OF_PARAMETERS_IN_PROFILE);
             }
 
             // The parameters that will be added as encoders (continuous ones have 0 steps)
@@ -191,7 +192,7 @@ namespace NODE.Infrastructure.Services
             for (int i = 0; i < numberOfPages; i++)
             {
                 int switchIndex = 0;
-                int encoderIndex = 12; // encoders on the device are numbers 12-23
+                int encoderIndex = deviceButtonsCount; // encoders on the device are numbers 12-23
 
                 ProfilePage page = new()
                 {

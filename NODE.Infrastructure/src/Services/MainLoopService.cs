@@ -115,7 +115,7 @@ namespace NODE.Infrastructure.Services
         {
 
             // Packets that fail to parse are dropped without raising DeviceStatusUpdated.
-            var package = UsbPkg.Parse(e.Data, 32);
+            var package = UsbPkg.Parse(e.Data, PackageConstans.PAYLOAD_SIZE);
             if (package == null) return;
 
             try

@@ -1,3 +1,4 @@
+using NODE.Core.Entities;
 using NODE.Core.Models;
 using NODE.Core.Enums;
 using System.Text.RegularExpressions;
@@ -43,7 +44,7 @@ namespace NODE.Infrastructure.Services
                 {
                     parameterMapping.ControlBehaviorType = ControlBehaviorType.Pan;
                 }
-                else if (parameterMapping.Steps > 0 && parameterMapping.Steps <= 32)
+                else if (parameterMapping.Steps > 0 && parameterMapping.Steps <= GarrotiaDeviceInfo.MaxAllowedValuesForDiscreteControl)
                 {
                     // A knob with 32 or fewer steps is treated as discrete; a step count of 0 is a
                     // continuous parameter and stays continuous.

@@ -170,7 +170,7 @@ public class MidiCommunication : ICommunication<MidiSysexAddress>
         {
             _logger.LogError(e.Message, _loggerPrefix);
         }
-        await Task.Delay(-1);
+        await Task.Delay(Timeout.Infinite);
     }
     public void SendSysex(byte[] message)
     {
