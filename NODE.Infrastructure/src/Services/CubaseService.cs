@@ -217,7 +217,7 @@ namespace NODE.Infrastructure.Services
             //Send message to Cubase
             var parameterInfo = new CubaseParameterInfoSimple
             {
-                Index = (int)alternateDawId,
+                Index = alternateDawId,
                 Value = parameterMapping.DeviceValue.CurrentValue
             };
 
@@ -269,7 +269,7 @@ namespace NODE.Infrastructure.Services
         {
             var bypassParameterInfo = new CubaseParameterInfoSimple
             {
-                Index = (int)alternateDawId,
+                Index = alternateDawId,
                 Value = bypassParameterMapping.DeviceValue.CurrentValue
             };
 

@@ -400,7 +400,7 @@ public class PluginProfileService : IPluginProfileService
                         if (updateParameterValuesFromParameterMapping)
                         {
                             // Mapping steps are truncated to int when copied to the parameter.
-                            parameter.Steps = (int)parameterMapping.Steps;
+                            parameter.Steps = parameterMapping.Steps;
                         }
 
                         parameters.Add(parameter);

@@ -70,8 +70,8 @@ public static class MidiSysexHelper
             Version = Encoding.ASCII.GetString(parts[1]),
             Vendor = Encoding.ASCII.GetString(parts[2]),
             Format = Encoding.ASCII.GetString(parts[3]),
-            Index = (int)parts[4][0],
-            NumberOfDevicesOnCurrentTrack = (int)parts[5][0]
+            Index = parts[4][0],
+            NumberOfDevicesOnCurrentTrack = parts[5][0]
         };
         return (MidiSysexAddress.DeviceInfo, result);
     }
