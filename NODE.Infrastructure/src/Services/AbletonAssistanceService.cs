@@ -99,9 +99,7 @@ namespace NODE.Infrastructure.Services
 				return string.Empty;
 			}
 
-			string remoteScriptsFolder = Path.Combine(abletonUserLibraryPath, "Remote Scripts");
-
-			return remoteScriptsFolder;
+			return Path.Combine(abletonUserLibraryPath, "Remote Scripts");
 		}
 
 		public string GetMidiRemoteScriptSourceVersion()

@@ -21,13 +21,11 @@ namespace NODE.Infrastructure.Services
         {
             // Resolves the resource from the program directory, as GetBackgroundImage does, so the
             // app finds it whatever its working directory.
-            var background = new MagickImage(Path.Join(AppDataHelper.GetProgramDirectory(), "Resources", "DefaultBackground.jpg"));
-            return background;
+            return new MagickImage(Path.Join(AppDataHelper.GetProgramDirectory(), "Resources", "DefaultBackground.jpg"));
         }
         public MagickImage GetBackgroundImage()
         {
-            var background = new MagickImage(Path.Join(AppDataHelper.GetProgramDirectory(), "Resources", "DefaultBackground.jpg"));
-            return background;
+            return new MagickImage(Path.Join(AppDataHelper.GetProgramDirectory(), "Resources", "DefaultBackground.jpg"));
         }
 
         /// <summary>

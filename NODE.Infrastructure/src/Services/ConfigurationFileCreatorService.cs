@@ -217,7 +217,6 @@ public class ConfigurationFileCreatorService : IConfigurationFileCreatorService,
                     // Folders are created before the check, so a directory may be left behind even
                     // when the file is then skipped.
                     CreateMissingFoldersInPath(Path.GetDirectoryName(configurationFile.Path));
-                    string directoryPath = Path.GetDirectoryName(configurationFile.Path);
                     fileStatus = CheckIfFileCanBeWritten(configurationFile.Path, appVersion);
                     if (fileStatus == FileStatus.ShouldNotBeModified && !overwrite)
                     {
@@ -235,8 +234,7 @@ public class ConfigurationFileCreatorService : IConfigurationFileCreatorService,
                 {
                     CreateMissingFoldersInPath(Path.GetDirectoryName(configurationFile.Path));
                 }
-                var result = new ConfigurationFileResult{ Success = false, ErrorMessage = "" };
-                result = _abletonAssistanceService.CreateAPPCFile(plugin.Name, plugin.Vendor, plugin.Version, plugin.Format, plugin.Type,
+                var result = _abletonAssistanceService.CreateAPPCFile(plugin.Name, plugin.Vendor, plugin.Version, plugin.Format, plugin.Type,
                     uniqueParameters, plugin.Identifier, appVersion, configurationFile.Path);
                 // On success the generated content is stored on the row together with the current
                 // app version.
@@ -377,8 +375,7 @@ public class ConfigurationFileCreatorService : IConfigurationFileCreatorService,
 
     public async Task<List<string>> GetConfigurationFilesThatNeedsToBeOverwritten()
     {
-        var namesOfFilesToBeOverwritten = await _sqliteNodeDatabaseService.GetConfigurationFileNamesThatNeedsToBeOverwritten();
-        return namesOfFilesToBeOverwritten;
+        return await _sqliteNodeDatabaseService.GetConfigurationFileNamesThatNeedsToBeOverwritten();
     }
 
     /// <summary>

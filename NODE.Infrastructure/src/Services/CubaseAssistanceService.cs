@@ -19,8 +19,7 @@ public static class CubaseAssistanceService
             // start at Documents folder
 
             string documentsPath = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.DoNotVerify);
-            string midiRemotePath = Path.Combine(documentsPath, "Steinberg", "Cubase", "MIDI Remote", "Driver Scripts", "Local");
-            return midiRemotePath;
+            return Path.Combine(documentsPath, "Steinberg", "Cubase", "MIDI Remote", "Driver Scripts", "Local");
         }
         catch
         {
@@ -35,8 +34,7 @@ public static class CubaseAssistanceService
         try
         {
             string documentsPath = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.DoNotVerify);
-            string midiRemotePath = Path.Combine(documentsPath, "Steinberg", "Nuendo", "MIDI Remote", "Driver Scripts", "Local");
-            return midiRemotePath;
+            return Path.Combine(documentsPath, "Steinberg", "Nuendo", "MIDI Remote", "Driver Scripts", "Local");
         }
         catch
         {

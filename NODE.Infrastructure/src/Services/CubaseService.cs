@@ -77,13 +77,11 @@ namespace NODE.Infrastructure.Services
                         NumPlugins = cubaseDeviceInfo.NumberOfDevicesOnCurrentTrack,
                     };
 
-                    FeedbackMessage deviceInfoFeedbackMessage = new FeedbackMessage()
+                    return new FeedbackMessage()
                     {
                         Type = FeedbackType.PluginInfo,
                         Data = deviceInfo
                     };
-
-                    return deviceInfoFeedbackMessage;
 
                 case MidiSysexAddress.ParameterInfo:
                     var parameterInfo = (CubaseParameterInfo)parsedObject;
@@ -99,13 +97,11 @@ namespace NODE.Infrastructure.Services
                         Enabled = true,
                     };
 
-                    FeedbackMessage parameterInfoFeedbackMessage = new FeedbackMessage()
+                    return new FeedbackMessage()
                     {
                         Type = FeedbackType.ParameterUpdate,
                         Data = parameterInfoSimple,
                     };
-
-                    return parameterInfoFeedbackMessage;
                 case MidiSysexAddress.ParameterProcessValue:
                     var ppcParameterInfo = (CubaseParameterInfo)parsedObject;
                     // Only the process value is set. DisplayValue stays at its default, so a
@@ -117,13 +113,11 @@ namespace NODE.Infrastructure.Services
                         Value = ppcParameterInfo.ParameterProcessValue,
                     };
 
-                    FeedbackMessage ppcFeedbackMessage = new FeedbackMessage()
+                    return new FeedbackMessage()
                     {
                         Type = FeedbackType.ParameterProcessValueUpdate,
                         Data = ppcProcessValue,
                     };
-
-                    return ppcFeedbackMessage;
                 case MidiSysexAddress.ParameterDisplayValue:
                     var pdcParameterInfo = (CubaseParameterInfo)parsedObject;
                     // This is the mirror of the process-value case: only the display text is
@@ -135,26 +129,22 @@ namespace NODE.Infrastructure.Services
                         DisplayValue = pdcParameterInfo.ParameterDisplayValue,
                     };
 
-                    FeedbackMessage pdfFeedbackMessage = new FeedbackMessage()
+                    return new FeedbackMessage()
                     {
                         Type = FeedbackType.ParameterDisplayValueUpdate,
                         Data = pdfDisplayValue,
                     };
-
-                    return pdfFeedbackMessage;
                 case MidiSysexAddress.DevicInfoDone:
-                    FeedbackMessage doneFeedbackMessage = new FeedbackMessage()
+                    return new FeedbackMessage()
                     {
                         Type = FeedbackType.PluginInfoDone,
                     };
-                    return doneFeedbackMessage;
 
                 case MidiSysexAddress.NoDeviceSelected:
-                    FeedbackMessage noDeviceSelectedFeedbackMessage = new FeedbackMessage()
+                    return new FeedbackMessage()
                     {
                         Type = FeedbackType.NoPluginSelected,
                     };
-                    return noDeviceSelectedFeedbackMessage;
 
                 case MidiSysexAddress.TrackInfo:
                     var cubaseTrackInfo = (CubaseTrackInfo)parsedObject;
@@ -166,21 +156,19 @@ namespace NODE.Infrastructure.Services
                         NumberOfPlugins = cubaseTrackInfo.NumberOfPluginsOnTrack,
                     };
 
-                    FeedbackMessage trackInfoFeedbackMessage = new FeedbackMessage()
+                    return new FeedbackMessage()
                     {
                         Type = FeedbackType.TrackInfo,
                         Data = trackInfo
                     };
-                    return trackInfoFeedbackMessage;
                 // Unrecognised addresses are still forwarded with the raw parsed object, so new
                 // protocol messages reach subscribers as Unknown instead of being dropped.
                 default:
-                    FeedbackMessage defaultFeedbackMessage = new FeedbackMessage()
+                    return new FeedbackMessage()
                     {
                         Type = FeedbackType.Other,
                         Data = parsedObject
                     };
-                    return defaultFeedbackMessage;
             }
         }
 

@@ -19,13 +19,12 @@ namespace NODE.Infrastructure.Services
         public static ProfilePage CreateInitialPage()
         {
             // PageIndex -1 keeps this page apart from the numbered pages, which start at 0.
-            ProfilePage profilePage = new()
+            return new()
             { 
                 PageName = "Unsorted",
                 PageIndex = -1, // fixed for the "Unsorted" page
                 ParameterMappings = new List<ParameterMapping>(), // initialize as empty collection
             };
-            return profilePage;
         }
 
         /// <summary>

@@ -217,8 +217,7 @@ namespace NODE.Infrastructure.Services
         public async Task<PluginScanJob?> GetPluginScanJobById(int id)
         {
             using var context = _contextFactory.CreateDbContext();
-            var pluginScanJob = await context.PluginScanJobs.FirstOrDefaultAsync(p => p.Id == id);
-            return pluginScanJob;
+            return await context.PluginScanJobs.FirstOrDefaultAsync(p => p.Id == id);
         }
 
         public async Task<PluginScanJob?> GetPluginScanJobByPath(string path)
@@ -234,14 +233,13 @@ namespace NODE.Infrastructure.Services
         {
             using var _context = _contextFactory.CreateDbContext();
             // Get paths for all plugins that are not in Queued status
-            var paths = await _context.PluginScanJobs
+            return await _context.PluginScanJobs
                 .Where(p => p.Status == ScanStatus.Scanned || 
                            p.Status == ScanStatus.ScannedWithError || 
                            p.Status == ScanStatus.Parsed || 
                            p.Status == ScanStatus.ParsedWithError)
                 .Select(p => p.PluginPath)
                 .ToListAsync();
-            return paths;
         }
 
         public async Task ResetAllPlugins()
@@ -285,14 +283,12 @@ namespace NODE.Infrastructure.Services
             {
                 // A null version becomes "", so callers cannot tell a missing version from an
                 // empty one. Of jobs that share a path, the first one read is kept.
-                var plugins = (await _context.PluginScanJobs
+                return (await _context.PluginScanJobs
                     .Where(p => p.Status != ScanStatus.Deleted)
                     .Select(p => new { p.PluginPath, p.PluginSystemVersion })
                     .ToListAsync())
                     .DistinctBy(p => p.PluginPath)
                     .ToDictionary(p => p.PluginPath, p => p.PluginSystemVersion ?? "");
-                    
-                return plugins;
             }
             catch (Exception ex)
             {

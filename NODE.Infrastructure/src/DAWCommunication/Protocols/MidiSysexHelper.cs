@@ -105,7 +105,6 @@ public static class MidiSysexHelper
     /// </summary>
     private static (MidiSysexAddress, object) ParseParameterProcessValue(byte[] message)
     {
-        byte param_value_info = message[0];
         message = message.Skip(1).ToArray(); // Remove the first byte
         List<byte[]> parts = SplitByteArray(message, Sysex.SYSEX_SEPARATOR);
         if (parts.Count != 3)
@@ -127,7 +126,6 @@ public static class MidiSysexHelper
     }
     private static (MidiSysexAddress, object) ParseParameterDisplayValue(byte[] message)
     {
-        byte param_value_info = message[0];
         message = message.Skip(1).ToArray(); // Remove the first byte
         List<byte[]> parts = SplitByteArray(message, Sysex.SYSEX_SEPARATOR);
         if (parts.Count != 3)
@@ -148,7 +146,6 @@ public static class MidiSysexHelper
     }
     private static (MidiSysexAddress, object) ParseParameterInfo(byte[] message)
     {
-        byte param_value_info = message[0];
         message = message.Skip(1).ToArray(); // Remove the first byte
 
         List<byte[]> parts = SplitByteArray(message, Sysex.SYSEX_SEPARATOR);
