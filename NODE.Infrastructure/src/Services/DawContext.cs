@@ -258,20 +258,20 @@ namespace NODE.Infrastructure.Services
             await _dawService.PreviousTrack(steps);
         }
 
-        public async Task ChangePreset(int steps)
+        public async Task ChangePreset(int presetIndex)
         {
             if (_dawService == null)
             {
                 return;
             }
-            // Despite its name, steps is treated as the absolute target preset index, clamped to
+            // presetIndex is the absolute target preset index, clamped to
             // the loaded list. For example, with 5 presets a request of 9 becomes 4 and -1 becomes
             // 0. With an empty list the index is always 0.
-            int clampSteps = Math.Clamp(steps, 0, Math.Max(0, currentPresetInfoList.Count - 1));
+            int clampedPresetIndex = Math.Clamp(presetIndex, 0, Math.Max(0, currentPresetInfoList.Count - 1));
 
-            currentPresetIndex = clampSteps;
+            currentPresetIndex = clampedPresetIndex;
 
-            await _dawService.SetPresetIndex(clampSteps);
+            await _dawService.SetPresetIndex(clampedPresetIndex);
         }
 
         public async Task SendPageMap(PageMap pageMap)

@@ -32,7 +32,7 @@ public interface IDawContext
     /// <summary>
     /// Selects the preset at this index, clamped to the loaded preset list.
     /// </summary>
-    Task ChangePreset(int steps);
+    Task ChangePreset(int presetIndex);
 
     Task SendParameterChangeAsync(Profile profile, Plugin plugin, IParameterMapping parameterMapping, Dictionary<int, int> parameterUniqueIdToIndexDict);
     Task SendParameterChangeAsync(Profile profile, Plugin plugin, IParameterMapping parameterMapping, int alternateDawId);
