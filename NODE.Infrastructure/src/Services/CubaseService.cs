@@ -122,7 +122,7 @@ namespace NODE.Infrastructure.Services
                     var pdcParameterInfo = (CubaseParameterInfo)parsedObject;
                     // This is the mirror of the process-value case: only the display text is
                     // carried, and Value keeps its default.
-                    ParameterInfo pdfDisplayValue = new ParameterInfo()
+                    ParameterInfo pdcDisplayValue = new ParameterInfo()
                     {
                         Id = pdcParameterInfo.Index,
                         Name = pdcParameterInfo.ParameterName,
@@ -132,7 +132,7 @@ namespace NODE.Infrastructure.Services
                     return new FeedbackMessage()
                     {
                         Type = FeedbackType.ParameterDisplayValueUpdate,
-                        Data = pdfDisplayValue,
+                        Data = pdcDisplayValue,
                     };
                 case MidiSysexAddress.DevicInfoDone:
                     return new FeedbackMessage()
@@ -196,7 +196,7 @@ namespace NODE.Infrastructure.Services
         /// Cubase addresses parameters by an alternate index, so the dictionary-based overload is a
         /// no-op.
         /// </summary>
-        public Task SendParameterChangeAsync(Profile profile, Plugin plugin, IParameterMapping parameterMapping, Dictionary<int, int> c)
+        public Task SendParameterChangeAsync(Profile profile, Plugin plugin, IParameterMapping parameterMapping, Dictionary<int, int> parameterUniqueIdToIndexDict)
         {
             return Task.CompletedTask;
         }
