@@ -104,12 +104,12 @@ namespace NODE.Infrastructure.Services
 
 		public string GetMidiRemoteScriptSourceVersion()
 		{
-			string resourceFolder = Path.Join(AppDataHelper.GetProgramDirectory(), "Resources", "AbletonScripts", "__init__.py");
-			if (File.Exists(resourceFolder))
+			string pythonScriptPath = Path.Join(AppDataHelper.GetProgramDirectory(), "Resources", "AbletonScripts", "__init__.py");
+			if (File.Exists(pythonScriptPath))
 			{
 				// Assumes a first line of the form "#version X"; any other first line is returned
 				// trimmed but otherwise unchanged. An empty file throws.
-				string firstLine = File.ReadLines(resourceFolder).First();
+				string firstLine = File.ReadLines(pythonScriptPath).First();
 				return firstLine.Replace("#version ", "").Trim();
 			}
 

@@ -119,23 +119,23 @@ namespace NODE.Infrastructure.Services
                 ConfigurationFile? configFile = configFiles.FirstOrDefault();
                 if (configFile != null)
                 {
-                    bool fileMissing = false;
+                    bool needsReinstall = false;
                     //If it exist compare version of file, if different - update version and set status to Pending
                     if (File.Exists(configFile.Path))
                     {
                         if (configFile.Version != versionString)
                         {
-                            fileMissing = true;
+                            needsReinstall = true;
                         }
                     }
                     else
                     {
-                        fileMissing = true;
+                        needsReinstall = true;
                     }
 
                     // The flag is also set when the version differs. Either way the record takes
                     // the current source version and is marked for reinstall.
-                    if (fileMissing)
+                    if (needsReinstall)
                     {
                         configFile.Version = versionString;
                         configFile.Status = ConfigurationFileStatus.Pending;

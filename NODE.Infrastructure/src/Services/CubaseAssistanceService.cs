@@ -52,10 +52,10 @@ public static class CubaseAssistanceService
         {
             Directory.CreateDirectory(destinationPath);
         }
-        string pythonScriptPath = Path.Combine(AppDataHelper.GetProgramDirectory(), "Resources", "CubaseScripts", "Tallavik_Garrotia.js");
+        string sourceScriptPath = Path.Combine(AppDataHelper.GetProgramDirectory(), "Resources", "CubaseScripts", "Tallavik_Garrotia.js");
         // Overwrites any existing copy, so edits the user makes to this script are lost on each
         // call.
-        File.Copy(pythonScriptPath, Path.Combine(destinationPath, "Tallavik_Garrotia.js"), overwrite: true);
+        File.Copy(sourceScriptPath, Path.Combine(destinationPath, "Tallavik_Garrotia.js"), overwrite: true);
     }
 
 }

@@ -144,7 +144,7 @@ namespace NODE.Infrastructure.Services
                         await _mappingService.HandleBackgroundImageRequestAsync(pkgImage);
                         break;
                     case PackageType.DEVICE_INFO:
-                        var deviceValue = (PkgDeviceInfo)package.Payload;
+                        var deviceInfo = (PkgDeviceInfo)package.Payload;
                         break;
                     default:
                         break;

@@ -86,11 +86,11 @@ public class SettingsService : ISettingsService
     /// </summary>
     public List<string> GetVST3PluginLocations()
     {
-        var path = LoadPreferences().PluginFolders;
+        var pluginFolders = LoadPreferences().PluginFolders;
         var defaultPath = AppDataHelper.GetDefaultVST3PluginsDirectory();
-        if (!path.Contains(defaultPath))
-            path.Add(defaultPath);
-        return path;
+        if (!pluginFolders.Contains(defaultPath))
+            pluginFolders.Add(defaultPath);
+        return pluginFolders;
     }
     
     protected virtual void OnSettingsChanged(Settings settings)

@@ -28,8 +28,8 @@ public static class MidiSysexHelper
         byte[] dataMessage = new byte[sysexMessage.Length - 2];
         Array.Copy(sysexMessage, 1, dataMessage, 0, sysexMessage.Length - 2);
 
-        byte device_info = dataMessage[0];
-        switch (device_info)
+        byte command = dataMessage[0];
+        switch (command)
         {
             case Sysex.SYSEX_HEADER_DEVICE_INFO:
                 return ParseDeviceInfo(dataMessage);
