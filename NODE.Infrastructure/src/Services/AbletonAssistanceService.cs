@@ -98,19 +98,17 @@ namespace NODE.Infrastructure.Services
 				return string.Empty;
 			}
 
-			string remoteScriptsFolder = Path.Combine(abletonUserLibraryPath, "Remote Scripts");
-
-			return remoteScriptsFolder;
+			return Path.Combine(abletonUserLibraryPath, "Remote Scripts");
 		}
 
 		public string GetMidiRemoteScriptSourceVersion()
 		{
-			string resourceFolder = Path.Join(AppDataHelper.GetProgramDirectory(), "Resources", "AbletonScripts", "__init__.py");
-			if (File.Exists(resourceFolder))
+			string pythonScriptPath = Path.Join(AppDataHelper.GetProgramDirectory(), "Resources", "AbletonScripts", "__init__.py");
+			if (File.Exists(pythonScriptPath))
 			{
 				// Assumes a first line of the form "#version X"; any other first line is returned
 				// trimmed but otherwise unchanged. An empty file throws.
-				string firstLine = File.ReadLines(resourceFolder).First();
+				string firstLine = File.ReadLines(pythonScriptPath).First();
 				return firstLine.Replace("#version ", "").Trim();
 			}
 

@@ -19,8 +19,7 @@ public static class CubaseAssistanceService
             // start at Documents folder
 
             string documentsPath = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.DoNotVerify);
-            string midiRemotePath = Path.Combine(documentsPath, "Steinberg", "Cubase", "MIDI Remote", "Driver Scripts", "Local");
-            return midiRemotePath;
+            return Path.Combine(documentsPath, "Steinberg", "Cubase", "MIDI Remote", "Driver Scripts", "Local");
         }
         catch
         {
@@ -35,8 +34,7 @@ public static class CubaseAssistanceService
         try
         {
             string documentsPath = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.DoNotVerify);
-            string midiRemotePath = Path.Combine(documentsPath, "Steinberg", "Nuendo", "MIDI Remote", "Driver Scripts", "Local");
-            return midiRemotePath;
+            return Path.Combine(documentsPath, "Steinberg", "Nuendo", "MIDI Remote", "Driver Scripts", "Local");
         }
         catch
         {
@@ -54,10 +52,10 @@ public static class CubaseAssistanceService
         {
             Directory.CreateDirectory(destinationPath);
         }
-        string pythonScriptPath = Path.Combine(AppDataHelper.GetProgramDirectory(), "Resources", "CubaseScripts", "Tallavik_Garrotia.js");
+        string sourceScriptPath = Path.Combine(AppDataHelper.GetProgramDirectory(), "Resources", "CubaseScripts", "Tallavik_Garrotia.js");
         // Overwrites any existing copy, so edits the user makes to this script are lost on each
         // call.
-        File.Copy(pythonScriptPath, Path.Combine(destinationPath, "Tallavik_Garrotia.js"), overwrite: true);
+        File.Copy(sourceScriptPath, Path.Combine(destinationPath, "Tallavik_Garrotia.js"), overwrite: true);
     }
 
 }

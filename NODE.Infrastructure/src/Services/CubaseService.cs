@@ -76,13 +76,11 @@ namespace NODE.Infrastructure.Services
                         NumPlugins = cubaseDeviceInfo.NumberOfDevicesOnCurrentTrack,
                     };
 
-                    FeedbackMessage deviceInfoFeedbackMessage = new FeedbackMessage()
+                    return new FeedbackMessage()
                     {
                         Type = FeedbackType.PluginInfo,
                         Data = deviceInfo
                     };
-
-                    return deviceInfoFeedbackMessage;
 
                 case MidiSysexAddress.ParameterInfo:
                     var parameterInfo = (CubaseParameterInfo)parsedObject;
@@ -98,13 +96,11 @@ namespace NODE.Infrastructure.Services
                         Enabled = true,
                     };
 
-                    FeedbackMessage parameterInfoFeedbackMessage = new FeedbackMessage()
+                    return new FeedbackMessage()
                     {
                         Type = FeedbackType.ParameterUpdate,
                         Data = parameterInfoSimple,
                     };
-
-                    return parameterInfoFeedbackMessage;
                 case MidiSysexAddress.ParameterProcessValue:
                     var ppcParameterInfo = (CubaseParameterInfo)parsedObject;
                     // Only the process value is set. DisplayValue stays at its default, so a
@@ -116,44 +112,38 @@ namespace NODE.Infrastructure.Services
                         Value = ppcParameterInfo.ParameterProcessValue,
                     };
 
-                    FeedbackMessage ppcFeedbackMessage = new FeedbackMessage()
+                    return new FeedbackMessage()
                     {
                         Type = FeedbackType.ParameterProcessValueUpdate,
                         Data = ppcProcessValue,
                     };
-
-                    return ppcFeedbackMessage;
                 case MidiSysexAddress.ParameterDisplayValue:
                     var pdcParameterInfo = (CubaseParameterInfo)parsedObject;
                     // This is the mirror of the process-value case: only the display text is
                     // carried, and Value keeps its default.
-                    ParameterInfo pdfDisplayValue = new ParameterInfo()
+                    ParameterInfo pdcDisplayValue = new ParameterInfo()
                     {
                         Id = pdcParameterInfo.Index,
                         Name = pdcParameterInfo.ParameterName,
                         DisplayValue = pdcParameterInfo.ParameterDisplayValue,
                     };
 
-                    FeedbackMessage pdfFeedbackMessage = new FeedbackMessage()
+                    return new FeedbackMessage()
                     {
                         Type = FeedbackType.ParameterDisplayValueUpdate,
-                        Data = pdfDisplayValue,
+                        Data = pdcDisplayValue,
                     };
-
-                    return pdfFeedbackMessage;
                 case MidiSysexAddress.DevicInfoDone:
-                    FeedbackMessage doneFeedbackMessage = new FeedbackMessage()
+                    return new FeedbackMessage()
                     {
                         Type = FeedbackType.PluginInfoDone,
                     };
-                    return doneFeedbackMessage;
 
                 case MidiSysexAddress.NoDeviceSelected:
-                    FeedbackMessage noDeviceSelectedFeedbackMessage = new FeedbackMessage()
+                    return new FeedbackMessage()
                     {
                         Type = FeedbackType.NoPluginSelected,
                     };
-                    return noDeviceSelectedFeedbackMessage;
 
                 case MidiSysexAddress.TrackInfo:
                     var cubaseTrackInfo = (CubaseTrackInfo)parsedObject;
@@ -165,21 +155,19 @@ namespace NODE.Infrastructure.Services
                         NumberOfPlugins = cubaseTrackInfo.NumberOfPluginsOnTrack,
                     };
 
-                    FeedbackMessage trackInfoFeedbackMessage = new FeedbackMessage()
+                    return new FeedbackMessage()
                     {
                         Type = FeedbackType.TrackInfo,
                         Data = trackInfo
                     };
-                    return trackInfoFeedbackMessage;
                 // Unrecognised addresses are still forwarded with the raw parsed object, so new
                 // protocol messages reach subscribers as Unknown instead of being dropped.
                 default:
-                    FeedbackMessage defaultFeedbackMessage = new FeedbackMessage()
+                    return new FeedbackMessage()
                     {
                         Type = FeedbackType.Other,
                         Data = parsedObject
                     };
-                    return defaultFeedbackMessage;
             }
         }
 
@@ -207,7 +195,7 @@ namespace NODE.Infrastructure.Services
         /// Cubase addresses parameters by an alternate index, so the dictionary-based overload is a
         /// no-op.
         /// </summary>
-        public Task SendParameterChangeAsync(Profile profile, Plugin plugin, IParameterMapping parameterMapping, Dictionary<int, int> c)
+        public Task SendParameterChangeAsync(Profile profile, Plugin plugin, IParameterMapping parameterMapping, Dictionary<int, int> parameterUniqueIdToIndexDict)
         {
             return Task.CompletedTask;
         }
@@ -216,7 +204,7 @@ namespace NODE.Infrastructure.Services
             //Send message to Cubase
             var parameterInfo = new CubaseParameterInfoSimple
             {
-                Index = (int)alternateDawId,
+                Index = alternateDawId,
                 Value = parameterMapping.DeviceValue.CurrentValue
             };
 
@@ -268,7 +256,7 @@ namespace NODE.Infrastructure.Services
         {
             var bypassParameterInfo = new CubaseParameterInfoSimple
             {
-                Index = (int)alternateDawId,
+                Index = alternateDawId,
                 Value = bypassParameterMapping.DeviceValue.CurrentValue
             };
 

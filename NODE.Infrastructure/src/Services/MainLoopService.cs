@@ -114,7 +114,7 @@ namespace NODE.Infrastructure.Services
         {
 
             // Packets that fail to parse are dropped without raising DeviceStatusUpdated.
-            var package = UsbPkg.Parse(e.Data, 32);
+            var package = UsbPkg.Parse(e.Data, PackageConstans.PAYLOAD_SIZE);
             if (package == null) return;
 
             try
@@ -143,7 +143,7 @@ namespace NODE.Infrastructure.Services
                         await _mappingService.HandleBackgroundImageRequestAsync(pkgImage);
                         break;
                     case PackageType.DEVICE_INFO:
-                        var deviceValue = (PkgDeviceInfo)package.Payload;
+                        var deviceInfo = (PkgDeviceInfo)package.Payload;
                         break;
                     default:
                         break;
